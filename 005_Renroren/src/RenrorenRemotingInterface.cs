@@ -1,0 +1,16 @@
+/*
+Remote Copying Interface
+*/
+
+namespace Renroren
+{
+	/// <summary>
+	/// Contract seen by remote callers; the class above returns an empty string on failure.
+	/// </summary>
+	public interface RenrorenRemotingInterface
+	{
+		string  GetInfo(uint copier_number);
+		string  ResetCopier(uint copier_number);
+		string  CopierNoInfo();
+	}
+}
