@@ -77,7 +77,7 @@ namespace Renroren_Manager
             _ip = ip;
             SNMPMessage m = new SNMPMessage();
             m.RequestId = requestid++;
-            m.Command = getnext ? ASN_PUD.GetNextRequest : ASN_PUD.GetRequest;
+            m.Command = getnext ? ASN_PUD.SNMP_GetNextRequest : ASN_PUD.SNMP_GetRequest;
             _l.Clear();
             foreach (KeyValuePair<string, string> kvp in oid_list)
             {

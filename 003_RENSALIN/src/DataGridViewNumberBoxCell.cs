@@ -47,7 +47,10 @@ namespace RENSALIN
         /// </summary>
         public override void InitializeEditingControl(int rowIndex, object initialFormattedValue, DataGridViewCellStyle dataGridViewCellStyle)
         {
-            base.InitializeEditingControl(rowIndex, initialFormattedValue, dataGridViewCellStyle);
+            // Mono's DataGridViewTextBoxCell puts its own text box in place of the EditType
+            // control, so the base is called only on .NET.
+            if (Type.GetType("Mono.Runtime") == null)
+                base.InitializeEditingControl(rowIndex, initialFormattedValue, dataGridViewCellStyle);
             DataGridViewNumberBoxEditingControl ctl = this.DataGridView.EditingControl as DataGridViewNumberBoxEditingControl;
             DataGridViewColumn col = this.OwningColumn;
 

@@ -7,7 +7,7 @@ namespace RENSALIN
 	/// Editing control hosted in a DataGridView cell. Every text change marks the current cell
 	/// dirty.
 	/// </summary>
-	class DataGridViewPriceBoxEditingControl : PriceBox, IDataGridViewEditingControl
+	class DataGridViewPriceBoxEditingControl : OldPriceBox, IDataGridViewEditingControl
 	{
 		protected int rowIndex;
 		protected bool valueChanged = false;
@@ -226,13 +226,13 @@ namespace RENSALIN
 			if (Str.Length > 1)
 			{
 				// Decimals are padded with zeros, then cut without rounding to
-				// CurrencyDecimalDigits, plus one when allowTenth is set. Example with 2 digits:
+				// CurrencyDecimalDigits, plus one when AllowTenth is set. Example with 2 digits:
 				// "12.5" becomes "12,50 €" and "1,999" becomes "1,99 €".
-				Str[1] += new String('0', System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalDigits + Convert.ToByte(allowTenth));
-				Str[0] += System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator + Str[1].Substring(0, System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalDigits + Convert.ToByte(allowTenth));
+				Str[1] += new String('0', System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalDigits + Convert.ToByte(AllowTenth));
+				Str[0] += System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator + Str[1].Substring(0, System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalDigits + Convert.ToByte(AllowTenth));
 			}
 			else
-				Str[0] += System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator + new String('0', System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalDigits + Convert.ToByte(allowTenth));
+				Str[0] += System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator + new String('0', System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalDigits + Convert.ToByte(AllowTenth));
 
 			this.Text = Str[0] + " " + System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencySymbol;
 		}

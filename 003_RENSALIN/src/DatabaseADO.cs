@@ -133,14 +133,12 @@ namespace RENSALIN
                 return false;
             
             // The probe fills the shared ds; if the table is missing the SELECT throws inside
-            // SQL_GetDataSet, ds stays cleared with no tables, and the Tables.Count check below
-            // catches it.
+            // SQL_GetDataSet and ds holds no tables.
             SQL_GetTableColumns(table);
 
-            // ds is non-null after any earlier SQL_GetDataSet call, so this branch only runs on
-            // the very first probe; a missing table found later is handled by the Tables.Count
-            // check instead, and CREATE is not retried.
-            if (ds == null)
+            // A missing table is created, then probed again; if that fails too, the Tables.Count
+            // check below returns false.
+            if (ds == null || ds.Tables.Count == 0)
             {
                 SQL_DoCommand("CREATE TABLE " + table + "(id INTEGER PRIMARY KEY AUTOINCREMENT);");
                 SQL_GetTableColumns(table);
@@ -244,8 +242,9 @@ namespace RENSALIN
                     // comma, the '=' split in GetInsertString still works but the value is quoted
                     // as text rather than stored as a number.
                     case PRICE: vals.Add(PRICE + "=" + cst.All_ToPay.ToString()); break;                    
-                    case DATE: vals.Add(DATE + "=" + "'" + DateTime.Now.ToString("yyyy-MM-dd") + "'"); break;
-                    case TIME: vals.Add(TIME + "=" + "'" + DateTime.Now.ToString("HH:mm:ss") + "'"); break;
+                    // Date and time are passed bare; GetInsertString quotes them.
+                    case DATE: vals.Add(DATE + "=" + DateTime.Now.ToString("yyyy-MM-dd")); break;
+                    case TIME: vals.Add(TIME + "=" + DateTime.Now.ToString("HH:mm:ss")); break;
                 }
             }
             return SQL_DoCommand(GetInsertString(trTable, vals));            
@@ -277,9 +276,9 @@ namespace RENSALIN
                     }
                     catch
                     {
-                        // A value that already carries quotes, like the date in SaveTransaction,
-                        // arrives as "'2024-01-02'" and becomes ''2024-01-02'', so callers pass
-                        // such values bare when going through this builder.
+                        // A value that already carries quotes, such as "'2024-01-02'", would
+                        // become ''2024-01-02'', so callers pass such values bare when going
+                        // through this builder.
                         strVals += "'" + keyval[1] + "'";
                     }
                 }

@@ -100,4 +100,39 @@ namespace RENSALIN
             }
         }
     }
+
+    /// <summary>
+    /// Kopienzähler eines Schrittes als Wert
+    /// </summary>
+    public struct CopyCounters
+    {
+        public uint A4_sw;
+        public uint A3_sw;
+        public uint A4_1C;
+        public uint A3_1C;
+        public uint A4_Color;
+        public uint A3_Color;
+    }
+
+    /// <summary>
+    /// Druckzähler eines Schrittes als Wert
+    /// </summary>
+    public struct PrintCounters
+    {
+        public uint A4_sw;
+        public uint A3_sw;
+        public uint A4_Color;
+        public uint A3_Color;
+    }
+
+    /// <summary>
+    /// Alle Zähler eines Schrittes als Wert, so dass ein neuer Schritt sofort beschrieben werden kann
+    /// </summary>
+    public struct FormatsCounters
+    {
+        public CopyCounters Copies;
+        public PrintCounters Prints;
+        public uint Scans;
+        public uint Faxes;
+    }
 }

@@ -329,10 +329,10 @@ namespace RENSALIN
                     {
                         if (step.Selected)
                         {
-                            Copies -= step.Counters.Copies;
-                            Prints -= step.Counters.Prints;
-                            Scans -= step.Counters.Scans;
-                            Faxes -= step.Counters.Faxes;
+                            other.Copies -= step.Counters.Copies;
+                            other.Prints -= step.Counters.Prints;
+                            other.Scans -= step.Counters.Scans;
+                            other.Faxes -= step.Counters.Faxes;
                         }
                     }
                     other.UndoSteps.RemoveAllSelected();
@@ -352,6 +352,122 @@ namespace RENSALIN
                     result &= other.Copies.IsZero && other.Prints.IsZero && other.Scans == 0 && other.Faxes == 0;
                 return result && Copies.IsZero && Prints.IsZero && Scans == 0 && Faxes == 0;
             }
+        }
+    }
+
+    /// <summary>
+    /// Kopienzähler eines Kopierers
+    /// </summary>
+    public class copies
+    {
+        public uint A4_sw;
+        public uint A3_sw;
+        public uint A4_1C;
+        public uint A3_1C;
+        public uint A4_Color;
+        public uint A3_Color;
+
+        public void Reset()
+        {
+            Set(new CopyCounters());
+        }
+
+        public void Set(CopyCounters cnt)
+        {
+            A4_sw = cnt.A4_sw;
+            A3_sw = cnt.A3_sw;
+            A4_1C = cnt.A4_1C;
+            A3_1C = cnt.A3_1C;
+            A4_Color = cnt.A4_Color;
+            A3_Color = cnt.A3_Color;
+        }
+
+        public copies Clone()
+        {
+            return MemberwiseClone() as copies;
+        }
+
+        public CopyCounters CopyCounters
+        {
+            get { return new CopyCounters() { A4_sw = A4_sw, A3_sw = A3_sw, A4_1C = A4_1C, A3_1C = A3_1C, A4_Color = A4_Color, A3_Color = A3_Color }; }
+        }
+
+        public uint TotalPages
+        {
+            get { return A4_sw + A3_sw + A4_1C + A3_1C + A4_Color + A3_Color; }
+        }
+
+        public bool IsZero
+        {
+            get { return A4_sw == 0 && A3_sw == 0 && A4_1C == 0 && A3_1C == 0 && A4_Color == 0 && A3_Color == 0; }
+        }
+
+        public static copies operator +(copies cnt1, copies cnt2)
+        {
+            return new copies() { A4_sw = cnt1.A4_sw + cnt2.A4_sw, A3_sw = cnt1.A3_sw + cnt2.A3_sw, A4_1C = cnt1.A4_1C + cnt2.A4_1C,
+                A3_1C = cnt1.A3_1C + cnt2.A3_1C, A4_Color = cnt1.A4_Color + cnt2.A4_Color, A3_Color = cnt1.A3_Color + cnt2.A3_Color };
+        }
+
+        public static copies operator -(copies cnt1, CopyCounters cnt2)
+        {
+            return new copies() { A4_sw = cnt1.A4_sw - cnt2.A4_sw, A3_sw = cnt1.A3_sw - cnt2.A3_sw, A4_1C = cnt1.A4_1C - cnt2.A4_1C,
+                A3_1C = cnt1.A3_1C - cnt2.A3_1C, A4_Color = cnt1.A4_Color - cnt2.A4_Color, A3_Color = cnt1.A3_Color - cnt2.A3_Color };
+        }
+    }
+
+    /// <summary>
+    /// Druckzähler eines Kopierers
+    /// </summary>
+    public class prints
+    {
+        public uint A4_sw;
+        public uint A3_sw;
+        public uint A4_Color;
+        public uint A3_Color;
+
+        public void Reset()
+        {
+            Set(new PrintCounters());
+        }
+
+        public void Set(PrintCounters cnt)
+        {
+            A4_sw = cnt.A4_sw;
+            A3_sw = cnt.A3_sw;
+            A4_Color = cnt.A4_Color;
+            A3_Color = cnt.A3_Color;
+        }
+
+        public prints Clone()
+        {
+            return MemberwiseClone() as prints;
+        }
+
+        public PrintCounters PrintCounters
+        {
+            get { return new PrintCounters() { A4_sw = A4_sw, A3_sw = A3_sw, A4_Color = A4_Color, A3_Color = A3_Color }; }
+        }
+
+        public uint TotalPages
+        {
+            get { return A4_sw + A3_sw + A4_Color + A3_Color; }
+        }
+
+        public bool IsZero
+        {
+            get { return A4_sw == 0 && A3_sw == 0 && A4_Color == 0 && A3_Color == 0; }
+        }
+
+        public static prints operator +(prints cnt1, prints cnt2)
+        {
+            return new prints() { A4_sw = cnt1.A4_sw + cnt2.A4_sw, A3_sw = cnt1.A3_sw + cnt2.A3_sw,
+                A4_Color = cnt1.A4_Color + cnt2.A4_Color, A3_Color = cnt1.A3_Color + cnt2.A3_Color };
+        }
+
+        public static prints operator -(prints cnt1, PrintCounters cnt2)
+        {
+            return new prints() { A4_sw = cnt1.A4_sw - cnt2.A4_sw, A3_sw = cnt1.A3_sw - cnt2.A3_sw,
+                A4_Color = cnt1.A4_Color - cnt2.A4_Color, A3_Color = cnt1.A3_Color - cnt2.A3_Color };
         }
     }
 }

@@ -208,7 +208,7 @@ namespace RENSALIN {
       // late duplicate does not match again.
       Int32 req_id=++_iReqID;
       foreach (OID_RequestData o in o1) { o.packet_id=req_id; }
-      SNMPMessage.RequestOID ( _s, _ip, o1.RequestedOIDs, o1[0].UseGetNext ? ASN_PUD.GetNextRequest : ASN_PUD.GetRequest , req_id );
+      SNMPMessage.RequestOID ( _s, _ip, o1.RequestedOIDs, o1[0].UseGetNext ? ASN_PUD.SNMP_GetNextRequest : ASN_PUD.SNMP_GetRequest , req_id );
     }
 
     protected virtual void _tSend_Elapsed ( object source, ElapsedEventArgs e ) {

@@ -70,7 +70,8 @@ namespace RENSALIN
                     // ICMP-Reports aktivieren
                     byte[] inValue = new byte[] { 0, 0, 0, 0 };
                     inValue[inValue.Length - 1] = 1;
-                    _s.IOControl(unchecked((int)0x9800000C), inValue, null);
+                    try { _s.IOControl(unchecked((int)0x9800000C), inValue, null); }
+                    catch (SocketException) { } // die Option gibt es nur unter Windows
 
                     // asynchrones Lesen starten
                     try

@@ -88,6 +88,11 @@ namespace RENSALIN
 			Initialise(ip, 0, commandtype, grp, com, maxdatalength, encode);
 		}
 
+		public udpBuffer(IPAddress ip, ushort sitecode, udpCommand commandtype, byte grp, byte com) {
+			
+			Initialise(ip, sitecode, commandtype, grp, com, 24, true);
+		}
+
 		public udpBuffer(IPAddress ip, ushort sitecode, udpCommand commandtype, byte grp, byte com, uint maxdatalength, bool encode) {
 			
 			Initialise(ip, sitecode, commandtype, grp, com, maxdatalength, encode);

@@ -94,7 +94,8 @@ namespace RENSALIN
                     // option.
                     inValue[inValue.Length - 1] = 1;
                     // Sends the IOControl code 0x9800000C with the value 1.
-                    _s.IOControl(unchecked((int)0x9800000C), inValue, null);
+                    try { _s.IOControl(unchecked((int)0x9800000C), inValue, null); }
+                    catch (SocketException) { } // die Option gibt es nur unter Windows
 
                     // Führe asynchrones Lesen aus
                     rem = new IPEndPoint(IPAddress.Any, i);

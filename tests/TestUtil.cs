@@ -1,0 +1,21 @@
+using System.IO;
+
+namespace Tests
+{
+    static class TestUtil
+    {
+        /// <summary>A new empty folder under the temp folder.</summary>
+        public static string NewDir()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rensalin-" + Path.GetRandomFileName())).FullName;
+        }
+
+        /// <summary>Writes a file into the folder and returns its path.</summary>
+        public static string Write(string dir, string name, string text)
+        {
+            string path = Path.Combine(dir, name);
+            File.WriteAllText(path, text);
+            return path;
+        }
+    }
+}
