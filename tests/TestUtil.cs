@@ -1,4 +1,8 @@
 using System.IO;
+using Xunit;
+
+// Windows Forms, sockets on fixed port ranges and the stand-ins do not take tests in parallel.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {
