@@ -48,9 +48,12 @@ namespace RENSALIN
         public override void InitializeEditingControl(int rowIndex, object initialFormattedValue, DataGridViewCellStyle dataGridViewCellStyle)
         {
             // Mono's DataGridViewTextBoxCell puts its own text box in place of the EditType
-            // control, so the base is called only on .NET.
+            // control, so the base is called only on .NET; here the shown text is set as the base
+            // would, so a null cell's "0" is selected below and the first digit replaces it.
             if (Type.GetType("Mono.Runtime") == null)
                 base.InitializeEditingControl(rowIndex, initialFormattedValue, dataGridViewCellStyle);
+            else
+                this.DataGridView.EditingControl.Text = Convert.ToString(initialFormattedValue);
             DataGridViewNumberBoxEditingControl ctl = this.DataGridView.EditingControl as DataGridViewNumberBoxEditingControl;
             DataGridViewColumn col = this.OwningColumn;
 
@@ -76,6 +79,9 @@ namespace RENSALIN
         {
             DataGridViewCellStyle nStyle = new DataGridViewCellStyle(cellStyle);
             nStyle.NullValue = "0";
+            // Mono's base formats null as "" and never reads NullValue.
+            if (value == null || value == DBNull.Value)
+                return nStyle.NullValue;
             return base.GetFormattedValue(value, rowIndex, ref nStyle, valueTypeConverter, formattedValueTypeConverter, context);
         }
 

@@ -79,7 +79,8 @@ namespace RENSALIN
         [Description("Text")]
         [DefaultValue(0)]
         [Browsable(true)]
-        public new string Text;
+        // Kept in the control's own Text, so every change runs OnTextChanged, which keeps four groups.
+        public new string Text { get { return base.Text; } set { base.Text = value; } }
 
         public ipBox():base()
         {
