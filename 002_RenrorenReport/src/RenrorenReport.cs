@@ -556,7 +556,6 @@ namespace Renroren_Report {
                 dt.Columns.Clear();
             } catch (Exception) {
             }
-            dataGridView1.DataSource = dt;
 
             foreach (CopierData cop in CopData.CopArr) {
                 DateTime dtF1 = dateTimePicker1.Value;
@@ -573,6 +572,8 @@ namespace Renroren_Report {
                     dt.Merge(dtr, false);
                     break;
             }
+            // Bound once the columns are in: Mono's grid does not add columns to a bound table.
+            dataGridView1.DataSource = dt;
 
             try {
                 dataGridView1.Columns["Datum"].DefaultCellStyle.Format = "ddd, dd.MM.yyyy";

@@ -371,6 +371,13 @@ namespace RENSALIN
         }
         public DataTable SQL_GetData(string CommandString)
         {
+            return SQL_GetData(CommandString, null);
+        }
+        /// <summary>
+        /// Wie SQL_GetData, die Werte der Platzhalter (z.B. "@copier") als Parameter
+        /// </summary>
+        public DataTable SQL_GetData(string CommandString, Dictionary<string, object> Parameters)
+        {
             switch (_dbType)
             {
                 case DataBaseType.SQLite:
@@ -380,6 +387,8 @@ namespace RENSALIN
                         conn.Open();
                         SQLiteCommand cmd = new SQLiteCommand(conn);
                         cmd.CommandText = CommandString;
+                        if (Parameters != null)
+                            foreach (KeyValuePair<string, object> p in Parameters) cmd.Parameters.AddWithValue(p.Key, p.Value);
                         SQLiteDataReader rdr = cmd.ExecuteReader();
                         DataTable result = new DataTable();
                         string value;
@@ -419,9 +428,9 @@ namespace RENSALIN
                                     break;
                                 case "varchar":
                                 case "string":
-                                    result.Columns.Add(value, typeof(string));
-                                    break;
                                 default:
+                                    // ohne bekannten Typ (SUM, CASE ...) als Text, wie die Zeilen ihn schreiben
+                                    result.Columns.Add(value, typeof(string));
                                     break;
                             }
                         }
@@ -547,6 +556,8 @@ namespace RENSALIN
                         conn2 = new SqlConnection(GetConnectionString());
                         conn2.Open();
                         cmd2 = new SqlCommand(CommandString, conn2);
+                        if (Parameters != null)
+                            foreach (KeyValuePair<string, object> p in Parameters) cmd2.Parameters.AddWithValue(p.Key, p.Value);
                         DataTable result = new DataTable();
                         SqlDataAdapter adapter = new SqlDataAdapter(cmd2);
                         adapter.Fill(result);
