@@ -86,6 +86,7 @@ namespace RENSALIN
                 {
                     _s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                     _s.EnableBroadcast = true;
+                    _s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false); // Mono setzt es von sich aus
                     _s.Bind(new IPEndPoint(IPAddress.Any, i));
 
                     // ICMP-Reports aktivieren
