@@ -205,8 +205,10 @@ namespace RENSALIN
 
         private void OwnOnReceive(object sender, udpEventArgs e)
         {
-            // Iterates a copy because matched packets are removed from ubufs inside the loop.
-            List<udpBuffer> l = new List<udpBuffer>(ubufs.ToArray());
+            // Iterates a copy because matched packets are removed from ubufs inside the loop; other
+            // threads send (add) at the same time, so every access to ubufs takes its lock.
+            List<udpBuffer> l;
+            lock (ubufs) l = new List<udpBuffer>(ubufs.ToArray());
 
             foreach (udpBuffer packet in l)
             {
@@ -303,7 +305,7 @@ namespace RENSALIN
                                 {
                                     try
                                     {
-                                        ubufs.Remove(packet as udpBuffer);
+                                        lock (ubufs) ubufs.Remove(packet as udpBuffer);
                                     }
                                     catch { }
                                     (packet as udpBuffer).buffer = e.packetData.buffer.Clone() as byte[];
@@ -338,7 +340,7 @@ namespace RENSALIN
                 packet.GotAnswer = false;
                 // Registered before sending so that a fast reply cannot arrive before the packet
                 // is pending.
-                ubufs.Add(packet);
+                lock (ubufs) ubufs.Add(packet);
 
                 _s.SendTo(packet.buffer, packet.buffer.Length, 0, new IPEndPoint(ip, port));
 
@@ -397,7 +399,7 @@ namespace RENSALIN
                 {
                     try
                     {
-                        ubufs.Remove(packet);
+                        lock (ubufs) ubufs.Remove(packet);
                     }
                     catch { }
                     return false;
