@@ -16,11 +16,6 @@ namespace Tests
 {
     public class ReportTests
     {
-        // The report reads Renroren.ini beside the running exe (in a test that is the runner) or
-        // from CommonApplicationData (Mono: /usr/share), and its databases from the same folder:
-        // a test's data lies there only while the test runs.
-        static readonly string CommonDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-        static readonly string DataDir = Path.Combine(CommonDir, "RENSALIN", "Renroren");
         const string Ini = "[Renroren]\nUseDataBase=1\n[1]\nInfo=Flur\n[2]\nInfo=Keller\n";
 
         static readonly DateTime LastMonth = DateTime.Today.AddMonths(-1);
@@ -81,7 +76,7 @@ namespace Tests
         [Fact]
         public void Report_CountersView_ShowsPeriodeAndTotalPerCopier()
         {
-            using (ReportRun run = new ReportRun(Ini, MakeData))
+            using (ProgramRun run = new ProgramRun("RenrorenReport.exe", Ini, MakeData))
             {
                 string[][] grid = run.Driver.Show(0, DateTime.Today, DateTime.Today);
 
@@ -96,7 +91,7 @@ namespace Tests
         [Fact]
         public void Report_TransactionsView_ListsBothMonthsAndTheSumRow()
         {
-            using (ReportRun run = new ReportRun(Ini, MakeData))
+            using (ProgramRun run = new ProgramRun("RenrorenReport.exe", Ini, MakeData))
             {
                 string[][] grid = run.Driver.Show(1, LastMonth.AddDays(1 - LastMonth.Day), DateTime.Today);
 
@@ -116,14 +111,14 @@ namespace Tests
                 Assert.Equal(2, grid.Length);
                 grid = run.Driver.Show(1, LastMonth.AddDays(1 - LastMonth.Day), LastMonth.AddDays(1 - LastMonth.Day + 5));
                 Assert.Equal(2, grid.Length);
-                Assert.False(File.Exists(MonthFile(DataDir, new DateTime(2020, 1, 1))));
+                Assert.False(File.Exists(MonthFile(ProgramRun.DataDir, new DateTime(2020, 1, 1))));
             }
         }
 
         [Fact]
         public void Report_Export_WritesHeaderAndEveryRowShown()
         {
-            using (ReportRun run = new ReportRun(Ini, MakeData))
+            using (ProgramRun run = new ProgramRun("RenrorenReport.exe", Ini, MakeData))
             {
                 string[][] grid = run.Driver.Show(1, LastMonth.AddDays(1 - LastMonth.Day), DateTime.Today);
                 string file = Path.Combine(TestUtil.NewDir(), "bericht");
@@ -141,12 +136,12 @@ namespace Tests
         [Fact]
         public void Report_RefusesToStartWithoutIniOrWithDatabaseOff()
         {
-            using (ReportRun run = new ReportRun(null, null))
+            using (ProgramRun run = new ProgramRun("RenrorenReport.exe", null, null))
             {
                 Assert.Equal(new[] { "Fehler", "Konfigurationsdatei nicht gefunden (RenrorenReport.ini)" }, run.Driver.CloseMessage());
                 Assert.True(run.Driver.Ended());
             }
-            using (ReportRun run = new ReportRun(Ini.Replace("UseDataBase=1", "UseDataBase=0"), null))
+            using (ProgramRun run = new ProgramRun("RenrorenReport.exe", Ini.Replace("UseDataBase=1", "UseDataBase=0"), null))
             {
                 Assert.Equal(new[] { "Fehler", "Die Datenbank ist in der Konfiguration ausgeschaltet (UseDataBase)" }, run.Driver.CloseMessage());
                 Assert.True(run.Driver.Ended());
@@ -247,169 +242,6 @@ namespace Tests
             Assert.Equal(new object[] { "a", "3", "A" }, dt.Rows[0].ItemArray);
             Assert.Single(db.SQL_GetData("SELECT * FROM t WHERE name=@name;", new Dictionary<string, object> { { "@name", "b'x" } }).Rows);
         }
-
-        /// <summary>
-        /// One start of the report from its Main, in an AppDomain of its own: Main makes the
-        /// report's exe the entry assembly, where Program finds its language file and the form its
-        /// icon. The config folder is filled before and removed after.
-        /// </summary>
-        sealed class ReportRun : IDisposable
-        {
-            public readonly ReportDriver Driver;
-            readonly AppDomain domain;
-            readonly bool madeCommon;
-
-            public ReportRun(string ini, Action<string> data)
-            {
-                // Never take over a folder that was there before.
-                Assert.False(Directory.Exists(DataDir), DataDir + " exists");
-                Assert.False(File.Exists(Path.Combine(CommonDir, "Renroren", "Renroren.ini")));
-                madeCommon = !Directory.Exists(Path.Combine(CommonDir, "RENSALIN"));
-                if (ini != null)
-                {
-                    Directory.CreateDirectory(DataDir);
-                    File.WriteAllText(Path.Combine(DataDir, "Renroren.ini"), ini);
-                    if (data != null)
-                        data(DataDir);
-                }
-                string bin = AppDomain.CurrentDomain.BaseDirectory;
-                domain = AppDomain.CreateDomain("RenrorenReport", null, new AppDomainSetup() { ApplicationBase = bin });
-                Driver = (ReportDriver)domain.CreateInstanceAndUnwrap(typeof(ReportDriver).Assembly.FullName, typeof(ReportDriver).FullName);
-                Driver.Start(Path.Combine(bin, "RenrorenReport.exe"));
-            }
-
-            public void Dispose()
-            {
-                try
-                {
-                    Driver.Close();
-                    AppDomain.Unload(domain);
-                }
-                finally
-                {
-                    if (Directory.Exists(DataDir))
-                        Directory.Delete(DataDir, true);
-                    string common = Path.Combine(CommonDir, "RENSALIN");
-                    if (madeCommon && Directory.Exists(common) && !Directory.EnumerateFileSystemEntries(common).Any())
-                        Directory.Delete(common);
-                }
-            }
-        }
     }
 
-    /// <summary>
-    /// Lives in the report's AppDomain: starts the report's Main on a thread of its own and works
-    /// the open windows there, on the window's thread, as a user would.
-    /// </summary>
-    public class ReportDriver : MarshalByRefObject
-    {
-        const int Timeout = 20000;
-        Thread main;
-
-        public void Start(string exe)
-        {
-            main = new Thread(() => AppDomain.CurrentDomain.ExecuteAssembly(exe));
-            main.SetApartmentState(ApartmentState.STA);
-            main.IsBackground = true;
-            main.Start();
-        }
-
-        static Form WaitForm(string typeName)
-        {
-            for (int i = 0; i < Timeout / 50; i++)
-            {
-                try
-                {
-                    foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
-                        if (f.GetType().Name == typeName && f.IsHandleCreated && f.Visible)
-                            return f;
-                }
-                catch (InvalidOperationException) { }
-                Thread.Sleep(50);
-            }
-            throw new TimeoutException("no " + typeName);
-        }
-
-        /// <summary>A private field of Mono's Windows Forms, in the object's class or a base class.</summary>
-        static T Field<T>(object o, string name)
-        {
-            for (Type t = o.GetType(); ; t = t.BaseType)
-            {
-                FieldInfo f = t.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
-                if (f != null)
-                    return (T)f.GetValue(o);
-            }
-        }
-
-        /// <summary>Title and text of the message box shown, which is then closed.</summary>
-        public string[] CloseMessage()
-        {
-            Form box = WaitForm("MessageBoxForm");
-            return (string[])box.Invoke(new Func<string[]>(() =>
-            {
-                string[] r = { box.Text, Field<string>(box, "msgbox_text") };
-                box.Close();
-                return r;
-            }));
-        }
-
-        /// <summary>True when Main has returned.</summary>
-        public bool Ended()
-        {
-            return main.Join(Timeout) && Application.OpenForms.Count == 0;
-        }
-
-        /// <summary>
-        /// Sets From and Until, picks the view (0 counters, 1 transactions) and gives back the
-        /// grid: the header texts, then per row the cell texts and the row's back colour.
-        /// </summary>
-        public string[][] Show(int view, DateTime from, DateTime until)
-        {
-            Form report = WaitForm("RenrorenReport");
-            return (string[][])report.Invoke(new Func<string[][]>(() =>
-            {
-                DateTimePicker p1 = (DateTimePicker)report.Controls.Find("dateTimePicker1", true)[0];
-                DateTimePicker p2 = (DateTimePicker)report.Controls.Find("dateTimePicker2", true)[0];
-                ComboBox box = (ComboBox)report.Controls.Find("comboBox1", true)[0];
-                p1.Value = from;
-                p2.Value = until;
-                p1.Value = from;
-                if (box.SelectedIndex == view)
-                    box.SelectedIndex = 1 - view;
-                box.SelectedIndex = view;
-
-                DataGridView grid = (DataGridView)report.Controls.Find("dataGridView1", true)[0];
-                List<string[]> rows = new List<string[]>();
-                rows.Add(grid.Columns.Cast<DataGridViewColumn>().Select(c => c.HeaderText).ToArray());
-                foreach (DataGridViewRow row in grid.Rows)
-                    rows.Add(row.Cells.Cast<DataGridViewCell>().Select(c => Convert.ToString(c.Value))
-                        .Concat(new[] { row.DefaultCellStyle.BackColor.Name }).ToArray());
-                return rows.ToArray();
-            }));
-        }
-
-        /// <summary>Clicks Export..., saves under the given name and gives back the file written.</summary>
-        public string Export(string file)
-        {
-            Form report = WaitForm("RenrorenReport");
-            report.BeginInvoke(new Action(() => ((Button)report.Controls.Find("button1", true)[0]).PerformClick()));
-            Form dialogForm = WaitForm("DialogForm");
-            FileDialog dialog = Field<FileDialog>(dialogForm, "owner");
-            dialogForm.Invoke(new Action(() =>
-            {
-                Field<ComboBox>(dialog, "fileNameComboBox").Text = file;
-                Field<Button>(dialog, "openSaveButton").PerformClick();
-            }));
-            for (int i = 0; i < Timeout / 50 && !File.Exists(file + ".csv"); i++)
-                Thread.Sleep(50);
-            return file + ".csv";
-        }
-
-        public void Close()
-        {
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
-                f.Invoke(new Action(f.Close));
-            main.Join(Timeout);
-        }
-    }
 }
