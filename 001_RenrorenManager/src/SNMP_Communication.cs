@@ -26,7 +26,6 @@ namespace Renroren_Manager
 
         void _s_OnReceive(object sender, snmpEventArgs e)
         {
-            _t.Stop();
             if (e.ip.Equals(_ip))
             {
                 SNMPMessage m = new SNMPMessage(e.Data);
@@ -62,8 +61,6 @@ namespace Renroren_Manager
                     return;
                 }
             }
-            // Restarts the 200 ms timer, so each ignored reply resets the timeout.
-            _t.Start();
         }
 
         void _t_Tick(object sender, EventArgs e)
@@ -91,7 +88,10 @@ namespace Renroren_Manager
             }
             _s.SendPacket(_ip, m.Binary);
             _wait = true;
-            while (_wait) { System.Threading.Thread.Sleep(50); };
+            // Der Timer gehört dem Thread, der ihn startet: die Warteschleife lässt seinen Tick zu
+            _t.Start();
+            while (_wait) { Application.DoEvents(); System.Threading.Thread.Sleep(50); };
+            _t.Stop();
             oid_list.Clear();
             foreach (KeyValuePair<string, string> kvp in _l)
             {

@@ -274,7 +274,7 @@ namespace RENSALIN {
                                       69,     //fastEtherFX(69),
                                       117     //gigabitEthernet(117)
                                     }
-          )) _l.Add("1.3.6.1.2.1.2.2.1.6",false);
+          )) _l.Add("1.3.6.1.2.1.2.2.1.6",true);
       }
       OID_RequestData o2=recData["1.3.6.1.2.1.2.2.1.6"]; o1=o2;
       if (o2!=null && o1.OID_Answered.StartsWith("1.3.6.1.2.1.2.2.1.6")) {

@@ -65,6 +65,8 @@ namespace RENSALIN
                 try
                 {
                     _s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                    // Mono setzt SO_REUSEADDR: sonst bänden alle Sockets denselben Port
+                    _s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
                     _s.Bind(new IPEndPoint(IPAddress.Any, i));
 
                     // ICMP-Reports aktivieren
