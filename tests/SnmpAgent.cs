@@ -100,7 +100,7 @@ namespace Tests
         public string RunInside(string code, int timeout)
         {
             string script = TestUtil.Write(TestUtil.NewDir(), "job.cs", "using System.Net; using System.Threading; using RENSALIN;\n" + code);
-            string lib = typeof(RENSALIN.NetScanner).Assembly.Location;
+            string lib = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RENSALIN.dll");   // with the stand-ins beside it
             return SnmpAgent.Run("ip", "netns exec rs6b csharp -r:" + lib + " -r:System.Windows.Forms " + script, timeout);
         }
 

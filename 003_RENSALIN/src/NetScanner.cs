@@ -301,7 +301,8 @@ namespace RENSALIN
                 }
             if (UIparent != null) sp.ChangeProgress(66);
 
-            while (!hosts.DetectionFinished) ;
+            // Ohne Pause hängt diese Schleife unter Mono zuweilen, während die Host-Threads anlaufen
+            while (!hosts.DetectionFinished) Thread.Sleep(10);
             if (UIparent != null)
             {
                 sp.ChangeProgress(100, 100);
