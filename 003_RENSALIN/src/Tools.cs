@@ -8,7 +8,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Threading.Tasks;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace RENSALIN
@@ -156,17 +156,26 @@ namespace RENSALIN
             if (last - first > 1) { first++; last--; }
 
             List<IPAddress> hosts = new List<IPAddress>();
-            List<Task<PingReply>> pings = new List<Task<PingReply>>();
+            List<Thread> pings = new List<Thread>();
             for (uint host = first; ; host++)
             {
                 IPAddress ip = new IPAddress(new byte[] { (byte)(host >> 24), (byte)(host >> 16), (byte)(host >> 8), (byte)host });
-                pings.Add(new Ping().SendPingAsync(ip, 1000));
+                Thread t = new Thread(() =>
+                {
+                    try
+                    {
+                        using (Ping p = new Ping())
+                            if (p.Send(ip, 1000).Status == IPStatus.Success) lock (hosts) hosts.Add(ip);
+                    }
+                    catch { }
+                });
+                t.IsBackground = true;
+                t.Start();
+                pings.Add(t);
                 // Je 256 Pings gleichzeitig
                 if (pings.Count == 256 || host == last)
                 {
-                    foreach (Task<PingReply> t in pings)
-                        try { if (t.Result.Status == IPStatus.Success) hosts.Add(t.Result.Address); }
-                        catch { }
+                    foreach (Thread p in pings) p.Join();
                     pings.Clear();
                 }
                 if (host == last) break;
