@@ -77,6 +77,18 @@ namespace Tests
 
             Assert.Equal("10.0.0.25", ip.Text);
             Assert.Equal(IPAddress.Parse("10.0.0.25"), ip.IP_Address);
+
+            Clipboard.SetText("192.168.1.12");
+            Key(ip, Keys.Control | Keys.A);
+            Key(ip, Keys.Control | Keys.V);
+            Assert.Equal("192.168.1.12", ip.Text);
+            Assert.Equal(IPAddress.Parse("192.168.1.12"), ip.IP_Address);
+
+            ip.SelectionStart = 4;
+            ip.SelectionLength = 3;
+            Key(ip, Keys.Control | Keys.X);
+            Assert.Equal("192..1.12", ip.Text);
+            Assert.Equal("168", Clipboard.GetText());
         }
 
         [Fact]
@@ -97,6 +109,7 @@ namespace Tests
         public void ValueBox_TakesAndFormatsAPrice()
         {
             ValueBox box = Show(new ValueBox());
+            Assert.Equal("0,00 €", box.Text);
             box.Select();
             Type(box, "12,5");
             other.Select();

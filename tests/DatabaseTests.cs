@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using RENSALIN;
 using Xunit;
 
@@ -51,20 +53,24 @@ namespace Tests
         public void DatabaseADO_SavesATransactionRow()
         {
             string file = Path.Combine(TestUtil.NewDir(), "Renroren-2612.cdb");
-            Customer cst = new Customer() { ToPay = 1.25M };
+            Customer cst = new Customer() { ToPay = 0.25M };
             cst.Add(Cnt(4, 2, 0), 0, 3);
             Customer other = new Customer() { ToPay = 1M };
             other.Add(Cnt(1, 0, 0));
             cst.OtherCounters.Add(other);
 
-            Assert.True(new DatabaseADO() { Server = file }.SaveTransaction(cst));
+            // Saved on a German installation: the price's decimal comma must not reach SQLite.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try { Assert.True(new DatabaseADO() { Server = file }.SaveTransaction(cst)); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
 
             DataTable rows = new DataBase(DataBase.DataBaseType.SQLite, file, "", "", "").SQL_GetData("SELECT * FROM transactions");
             Assert.Equal(1, rows.Rows.Count);
             Assert.Equal(3L, rows.Rows[0]["copier"]);
             Assert.Equal(5L, rows.Rows[0]["copy_a4_sw"]);
             Assert.Equal(2L, rows.Rows[0]["print_a3_color"]);
-            Assert.Equal(2.25, Convert.ToDouble(rows.Rows[0]["price"]), 3);
+            Assert.Equal(1.25, Convert.ToDouble(rows.Rows[0]["price"]), 3);
             Assert.Equal(DateTime.Today, ((DateTime)rows.Rows[0]["date"]).Date);
         }
 

@@ -310,6 +310,8 @@ namespace Tests
             Assert.Equal("Box Flur", d.DeviceName);
             Assert.Equal("0012AB34CD56", d.MAC);
             Assert.Equal("2.31", d.SoftwareVersion);
+            WaitFor(() => d.InitFinished, 5000);
+            Assert.True(d.InitFinished);
 
             BlockingCollection<string> events = new BlockingCollection<string>();
             udpCommunication.CardInfo inserted = null;

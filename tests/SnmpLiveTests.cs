@@ -73,11 +73,22 @@ namespace Tests
         public void SnmpShadow_TakesNameSerialNoAndMacFromTheAgent()
         {
             snmpShadow s = new snmpShadow(Agent);
+            int finished = 0;
+            s.OnInitialisationFinished += sender => Interlocked.Increment(ref finished);
 
             Assert.True(WaitFor(() => s.MAC != "NoMac" && s.SerialNo != "NoSerial"), s.MAC + " " + s.SerialNo);
             Assert.Equal("Office MFP 4500", s.Name);
             Assert.Equal("SN4500-0815", s.SerialNo);
             Assert.Equal("001BA9123456", s.MAC);
+            Assert.True(WaitFor(() => finished > 0));
+
+            // The ping timer keeps it online while the agent answers; between two pings it may be
+            // off for a moment.
+            Thread.Sleep(2000);
+            Stopwatch sw = Stopwatch.StartNew();
+            while (!s.IsOnline && sw.ElapsedMilliseconds < 300) Thread.Sleep(10);
+            Assert.True(s.IsOnline);
+            Assert.Equal(1, finished);
         }
 
         [Fact]

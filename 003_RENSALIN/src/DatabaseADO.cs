@@ -238,10 +238,8 @@ namespace RENSALIN
                     case SCAN: vals.Add(SCAN + "=" + cnt.Scans.ToString()); break;
                     case FAX: vals.Add(FAX + "=" + cnt.Faxes.ToString()); break;
 
-                    // All_ToPay is formatted with the current culture; where that uses a decimal
-                    // comma, the '=' split in GetInsertString still works but the value is quoted
-                    // as text rather than stored as a number.
-                    case PRICE: vals.Add(PRICE + "=" + cst.All_ToPay.ToString()); break;                    
+                    // All_ToPay is formatted invariantly, so SQLite stores it as a number whatever the culture.
+                    case PRICE: vals.Add(PRICE + "=" + cst.All_ToPay.ToString(System.Globalization.CultureInfo.InvariantCulture)); break;                    
                     // Date and time are passed bare; GetInsertString quotes them.
                     case DATE: vals.Add(DATE + "=" + DateTime.Now.ToString("yyyy-MM-dd")); break;
                     case TIME: vals.Add(TIME + "=" + DateTime.Now.ToString("HH:mm:ss")); break;

@@ -427,6 +427,7 @@ namespace RENSALIN
                     return true;
                 }
 
+                _bInitFinished = true;
                 return false;
             }
             finally { m.ReleaseMutex(); }

@@ -214,17 +214,8 @@ namespace RENSALIN
             KeyPressed = false;
             allowTenth = false;
             MaxVal = 100;
-            // Formats for PriceBox, because btype is already set. The decimal suffix is then
-            // appended again below.
+            // Formats for PriceBox, because btype is already set, e.g. "0,00".
             Text = "";
-            // Appends the currency decimal separator and zeros once more. For example, with 2
-            // currency digits the text "0,00" becomes "0,00,00" at this point, and the next
-            // reformat keeps only the first group.
-            if ((btype == BoxTypes.PriceBox) && (CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalDigits > 0))
-            {
-                text += CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator;
-                text += new string('0', CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalDigits);
-            }
             CheckAndChangeSize();
         }
 

@@ -432,8 +432,8 @@ namespace RENSALIN
                     if(e.Control)
                     {
                         if(SelLen>0)
-                            Text.Remove(SelStart,SelLen);
-                        Text.Insert(SelStart,System.Windows.Forms.Clipboard.GetText());
+                            Text=Text.Remove(SelStart,SelLen);
+                        Text=Text.Insert(SelStart,System.Windows.Forms.Clipboard.GetText());
                         e.Handled=true;
                     }
                     break;
@@ -443,7 +443,7 @@ namespace RENSALIN
                         if(SelLen>0)
                         {
                             System.Windows.Forms.Clipboard.SetText(Text.Substring(SelStart,SelLen));
-                            Text.Remove(SelStart,SelLen);
+                            Text=Text.Remove(SelStart,SelLen);
                         }
                         e.Handled=true;
                     }

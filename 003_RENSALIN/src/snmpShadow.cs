@@ -87,6 +87,7 @@ namespace RENSALIN {
       _ip=ip;
       InitVariables();
       SendPing ( PingMarker.Instantiated );
+      _tPing.Start();
     }
     #endregion
     #region Member
@@ -173,6 +174,7 @@ namespace RENSALIN {
           // caller.
           PingReply r=p.Send ( (pingdata as PingData).IP, 30000 );
           if (r.Status!=IPStatus.Success) {
+            if (_isonline) { _isonline=false; DoOfflineEvent(); }
             _isonline=false; _tSend.Stop(); 
           }
           else {
@@ -203,7 +205,7 @@ namespace RENSALIN {
 
     private void SendPacket ( ) {
     //------------------------------------------------------------
-      OID_RequestsCollection o1=_l.ElementsToRequest(8); if (o1.Count==0) { var x=Name; return; }
+      OID_RequestsCollection o1=_l.ElementsToRequest(8); if (o1.Count==0) { var x=Name; if (OnInitialisationFinished!=null) OnInitialisationFinished(this); return; }
       // The incremented id ties the reply to the batch; entries are reset to 0 on receipt so a
       // late duplicate does not match again.
       Int32 req_id=++_iReqID;
@@ -317,7 +319,7 @@ namespace RENSALIN {
     #region Events
     public IsOfflineEventDelegate OnIsOfflineDelegate;
     public event IsOfflineEventDelegate OnIsOffline;
-    private void DoOfflineEvent ( ) { }
+    private void DoOfflineEvent ( ) { if (OnIsOffline!=null) OnIsOffline(this); }
     public InitialisationFinishedEventDelegate OnInitialisationFinishedDelegate;
     public event InitialisationFinishedEventDelegate OnInitialisationFinished;
     public ConsumableStatesFinishedEventDelegate OnConsumableStatesFinishedDelegate;
