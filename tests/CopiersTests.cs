@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.IO;
 using System.Net;
+using System.Threading;
 using RENSALIN;
 using Xunit;
 
@@ -64,6 +66,7 @@ namespace Tests
             Copiers c = new Copiers(Path.Combine(TestUtil.NewDir(), "Renroren.ini"));
             Assert.Null(c.CopArr);
             Assert.Equal("", c.ConfigDir);
+            c.Sort();
         }
 
         [Fact]
@@ -128,6 +131,31 @@ namespace Tests
             Assert.Equal(0.2M, q.Prices[1].fax);
             Assert.Empty(back[1].Prices);
             Assert.Null(back[5]);
+        }
+
+        [Fact]
+        public void PriceLists_SavedUnderGermanLoadUnderEnglish()
+        {
+            string file = Path.Combine(TestUtil.NewDir(), "Renroren.xml");
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                PriceListsCollection lists = new PriceListsCollection();
+                lists.PriceLists.Add(new PriceListObject("Schule") { PrintCharge = 1.5M });
+                lists["Schule"].Add(1, 0.05M);
+                lists.SaveToFile(file);
+
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+                PriceListsCollection back = new PriceListsCollection();
+                back.LoadFromFile(file);
+                Assert.Equal(1.5M, back["Schule"].PrintCharge);
+                Assert.Equal(0.05M, back["Schule"].Prices[0].copy_sw_a4);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }

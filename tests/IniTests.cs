@@ -66,6 +66,25 @@ namespace Tests
             Assert.Equal(new[] { "A", "B" }, ini.Areas);
             Assert.Equal("2", ini["B", "x"]);
             Assert.Null(ini["C", "x"]);
+
+            // Write() goes to the file that was opened, not to the included one
+            ini.AddKeyValue("A", "y", "3");
+            ini.Write();
+            Assert.Equal("[B]\nx=2\n", File.ReadAllText(other));
+            Assert.Equal("3", new IniClass_Encoded(file)["A", "y"]);
+        }
+
+        [Fact]
+        public void IniClassEncoded_EscapedLineBreaksAndTabsStayInTheValue()
+        {
+            string file = TestUtil.Write(TestUtil.NewDir(), "esc.ini", "[A]\nText=a\\nb\\tc\nNext=1\n");
+            IniClass_Encoded ini = new IniClass_Encoded(file);
+            Assert.Equal("a\nb\tc", ini["A", "Text"]);
+
+            ini.Write();
+            IniClass_Encoded back = new IniClass_Encoded(file);
+            Assert.Equal("a\nb\tc", back["A", "Text"]);
+            Assert.Equal("1", back["A", "Next"]);
         }
     }
 }

@@ -92,6 +92,9 @@ namespace Tests
             // Dotted: what stands before "1.3.6." is cut off; the value is NULL as in a request
             v = new SNMPValue("2.1.3.6.1.2.1.1.5.0");
             Assert.Equal("300C06082B060102010105000500", Hex(v.ToASN1Value().Binary));
+
+            // Dotted without "1.3.6.": taken as it is
+            Assert.Equal("OID: 1.0.8802.1.1.2.1.3.2.0", new SNMPValue("1.0.8802.1.1.2.1.3.2.0").OID.Text);
         }
 
         [Fact]

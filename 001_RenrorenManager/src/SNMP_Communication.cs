@@ -14,6 +14,7 @@ namespace Renroren_Manager
         private Timer _t = new Timer();
         private Dictionary<string, string> _l = new Dictionary<string, string>();
         private bool _wait;
+        private bool _answered;
         private int requestid=1;
 
         public SNMP_Communication()
@@ -57,6 +58,7 @@ namespace Renroren_Manager
                             }
                         }
                     }
+                    _answered = true;
                     _wait = false;
                     return;
                 }
@@ -86,6 +88,7 @@ namespace Renroren_Manager
                 v.OID.Value = ASN1Value.String2OID(kvp.Key);
                 m.Values.Add(v);
             }
+            _answered = false;
             _s.SendPacket(_ip, m.Binary);
             _wait = true;
             // Der Timer gehört dem Thread, der ihn startet: die Warteschleife lässt seinen Tick zu
@@ -97,7 +100,7 @@ namespace Renroren_Manager
             {
                 oid_list.Add(kvp.Key, kvp.Value);
             }
-            return (true);
+            return (_answered);
         }
     }
 }

@@ -152,7 +152,7 @@ namespace RENSALIN
                 catch { CpD.CntA3 = ""; }
                 
                 try { CpD.CntCP_1CL = ini.GetIniValue(CopierNo[i].ToString(), "CNT-CP-1CL").Trim().Replace(" ", "").TrimEnd(new char[] { ',' }); }
-                catch { CpD.CntCP_1CL = ""; CpD.AnzA3 = 0; }
+                catch { CpD.CntCP_1CL = ""; CpD.AnzCP_1CL = 0; }
                 
                 try { CpD.CntCP_FCL = ini.GetIniValue(CopierNo[i].ToString(), "CNT-CP-FCL").Trim().Replace(" ", "").TrimEnd(new char[] { ',' }); }
                 catch { CpD.CntCP_FCL = ""; CpD.AnzCP_FCL = 0; }
@@ -167,7 +167,7 @@ namespace RENSALIN
                 catch { CpD.CntScn = ""; CpD.AnzScn = 0; }
                 
                 try { CpD.CntFax = ini.GetIniValue(CopierNo[i].ToString(), "CNT-FAX").Trim().Replace(" ", "").TrimEnd(new char[] { ',' }); }
-                catch { CpD.CntFax = ""; CpD.AnzScn = 0; }
+                catch { CpD.CntFax = ""; CpD.AnzFax = 0; }
                 
                 try { CpD.CntTO = Convert.ToUInt32(ini.GetIniValue(CopierNo[i].ToString(), "CNT-TO")); }
                 catch { CpD.CntTO = 0; }
@@ -193,7 +193,7 @@ namespace RENSALIN
 
         public void Sort()
         {
-            CopArr.Sort(CompareCopierData);
+            if (CopArr != null) CopArr.Sort(CompareCopierData);
         }
 
         static int CompareCopierData(CopierData x, CopierData y)

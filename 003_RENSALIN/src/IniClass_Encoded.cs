@@ -38,7 +38,7 @@ namespace RENSALIN
                 case true:
                     try
                     {
-                        _filename = filename;
+                        if (_filename == null) _filename = filename;
                         stream = Tools.GetEmbeddedStream(filename);
                         if (stream == null) lines = File.ReadAllLines(filename);
                         else
@@ -180,7 +180,7 @@ namespace RENSALIN
                 lines.Add("[" + s.Key + "]");
                 foreach (KeyValuePair<string, string> t in s.Value)
                 {
-                    lines.Add(t.Key + "=" + t.Value);
+                    lines.Add(t.Key + "=" + (t.Value ?? "").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t"));
                 }
             }
             

@@ -108,7 +108,8 @@ namespace RENSALIN
 		{
 			if (!filename.EndsWith(".lng"))
 				filename += ".lng";
-			Common(new StreamReader(path.TrimEnd('\\') + "\\" + filename));
+			string file = path.TrimEnd('\\') + "\\" + filename;
+			Common(File.Exists(file) ? new StreamReader(file) : null);
 		}
 		/// <summary>
 		/// read INI-File

@@ -146,7 +146,9 @@ namespace RENSALIN
 			int size=Marshal.SizeOf(typeof(MapiRecipDesc));
 			int count = to.Length + cc.Length + bcc.Length;
 			IntPtr recipIntPtr=Marshal.AllocHGlobal(size*count);
-			int ptr=(int)recipIntPtr;
+			IntPtr fileIntPtr=IntPtr.Zero;
+			try {
+			IntPtr ptr=recipIntPtr;
 
 			foreach (string t in to)
 			{
@@ -182,8 +184,8 @@ namespace RENSALIN
             count = files.Length;
 
             
-			IntPtr fileIntPtr = Marshal.AllocHGlobal(size*count);
-			ptr=(int)fileIntPtr;
+			fileIntPtr = Marshal.AllocHGlobal(size*count);
+			ptr=fileIntPtr;
 
 			foreach (string f in files)
 			{
@@ -202,8 +204,12 @@ namespace RENSALIN
 				
 				System.Windows.Forms.MessageBox.Show(@"Fehler beim Versenden der eMail");
 
+			for (int i = 0; i < msg.recipCount; i++) Marshal.DestroyStructure(recipIntPtr + i * Marshal.SizeOf(typeof(MapiRecipDesc)), typeof(MapiRecipDesc));
+			for (int i = 0; i < count; i++) Marshal.DestroyStructure(fileIntPtr + i * size, typeof(MapiFileDesc));
+			} finally {
 			Marshal.FreeHGlobal(recipIntPtr);
 			Marshal.FreeHGlobal(fileIntPtr);
+			}
 
             msg = null;
             rep = null;

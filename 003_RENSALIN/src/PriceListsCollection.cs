@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Globalization;
 using System.Xml;
 using System.Windows.Forms;
 using System.Collections.Generic;
@@ -59,6 +60,7 @@ namespace RENSALIN
 			XmlTextWriter xtw = new XmlTextWriter(filename, Encoding.UTF8);
 			if (xtw == null) return false;
 			
+			try {
 			xtw.Formatting = Formatting.Indented;
 			
 			xtw.WriteStartDocument();
@@ -73,9 +75,9 @@ namespace RENSALIN
 				xtw.WriteElementString("Tenth", PriceLists[ctr].tenth.ToString());
 				xtw.WriteElementString("SepPrint", PriceLists[ctr].sep_print.ToString());
 				
-				xtw.WriteElementString("PrintCharge", PriceLists[ctr].PrintCharge.ToString());
-				xtw.WriteElementString("UsageCharge", PriceLists[ctr].UsageCharge.ToString());
-				xtw.WriteElementString("UsagePeriodeCharge", PriceLists[ctr].UsagePeriodeCharge.ToString());
+				xtw.WriteElementString("PrintCharge", PriceLists[ctr].PrintCharge.ToString(CultureInfo.InvariantCulture));
+				xtw.WriteElementString("UsageCharge", PriceLists[ctr].UsageCharge.ToString(CultureInfo.InvariantCulture));
+				xtw.WriteElementString("UsagePeriodeCharge", PriceLists[ctr].UsagePeriodeCharge.ToString(CultureInfo.InvariantCulture));
 				xtw.WriteElementString("UsagePeriode", PriceLists[ctr].UsagePeriode.ToString());
 				xtw.WriteElementString("Sep1Color", PriceLists[ctr].sep_1col.ToString());
 				xtw.WriteElementString("A3Double", PriceLists[ctr].a3_double.ToString());
@@ -87,19 +89,19 @@ namespace RENSALIN
 				{
 					xtw.WriteStartElement("Price");
 					xtw.WriteElementString("No", PriceLists[ctr].Prices[ctr1].no.ToString());
-					xtw.WriteElementString("CopyA4", PriceLists[ctr].Prices[ctr1].copy_sw_a4.ToString());
-					xtw.WriteElementString("CopyA3", PriceLists[ctr].Prices[ctr1].copy_sw_a3.ToString());
-					xtw.WriteElementString("Copy1CA4", PriceLists[ctr].Prices[ctr1].copy_1c_a4.ToString());
-					xtw.WriteElementString("Copy1CA3", PriceLists[ctr].Prices[ctr1].copy_1c_a3.ToString());
-					xtw.WriteElementString("CopyCA4", PriceLists[ctr].Prices[ctr1].copy_c_a4.ToString());
-					xtw.WriteElementString("CopyCA3", PriceLists[ctr].Prices[ctr1].copy_c_a3.ToString());
-					xtw.WriteElementString("PrintA4", PriceLists[ctr].Prices[ctr1].print_sw_a4.ToString());
-					xtw.WriteElementString("PrintA3", PriceLists[ctr].Prices[ctr1].print_sw_a3.ToString());
-					xtw.WriteElementString("PrintCA4", PriceLists[ctr].Prices[ctr1].print_c_a4.ToString());
-					xtw.WriteElementString("PrintCA3", PriceLists[ctr].Prices[ctr1].print_c_a3.ToString());
-					xtw.WriteElementString("ScanA4", PriceLists[ctr].Prices[ctr1].scan_a4.ToString());
-					xtw.WriteElementString("ScanA3", PriceLists[ctr].Prices[ctr1].scan_a3.ToString());
-					xtw.WriteElementString("Fax", PriceLists[ctr].Prices[ctr1].fax.ToString());
+					xtw.WriteElementString("CopyA4", PriceLists[ctr].Prices[ctr1].copy_sw_a4.ToString(CultureInfo.InvariantCulture));
+					xtw.WriteElementString("CopyA3", PriceLists[ctr].Prices[ctr1].copy_sw_a3.ToString(CultureInfo.InvariantCulture));
+					xtw.WriteElementString("Copy1CA4", PriceLists[ctr].Prices[ctr1].copy_1c_a4.ToString(CultureInfo.InvariantCulture));
+					xtw.WriteElementString("Copy1CA3", PriceLists[ctr].Prices[ctr1].copy_1c_a3.ToString(CultureInfo.InvariantCulture));
+					xtw.WriteElementString("CopyCA4", PriceLists[ctr].Prices[ctr1].copy_c_a4.ToString(CultureInfo.InvariantCulture));
+					xtw.WriteElementString("CopyCA3", PriceLists[ctr].Prices[ctr1].copy_c_a3.ToString(CultureInfo.InvariantCulture));
+					xtw.WriteElementString("PrintA4", PriceLists[ctr].Prices[ctr1].print_sw_a4.ToString(CultureInfo.InvariantCulture));
+					xtw.WriteElementString("PrintA3", PriceLists[ctr].Prices[ctr1].print_sw_a3.ToString(CultureInfo.InvariantCulture));
+					xtw.WriteElementString("PrintCA4", PriceLists[ctr].Prices[ctr1].print_c_a4.ToString(CultureInfo.InvariantCulture));
+					xtw.WriteElementString("PrintCA3", PriceLists[ctr].Prices[ctr1].print_c_a3.ToString(CultureInfo.InvariantCulture));
+					xtw.WriteElementString("ScanA4", PriceLists[ctr].Prices[ctr1].scan_a4.ToString(CultureInfo.InvariantCulture));
+					xtw.WriteElementString("ScanA3", PriceLists[ctr].Prices[ctr1].scan_a3.ToString(CultureInfo.InvariantCulture));
+					xtw.WriteElementString("Fax", PriceLists[ctr].Prices[ctr1].fax.ToString(CultureInfo.InvariantCulture));
 					xtw.WriteEndElement();
 				}
 				xtw.WriteEndElement();
@@ -109,7 +111,7 @@ namespace RENSALIN
 			
 			xtw.Flush();
 			
-			xtw.Close();
+			} finally { xtw.Close(); }
 			
 			return true;
 		}
@@ -130,6 +132,7 @@ namespace RENSALIN
 			bool in_data  = false;
 			uint pno = 0;
 			
+			try {
 			while (xtr.Read())
 			{
 				switch (xtr.NodeType)
@@ -155,9 +158,9 @@ namespace RENSALIN
 							switch (tag) {
 							case "Tenth"           : try { this[plname].tenth          = Convert.ToBoolean(xtr.Value); } catch (Exception) { this[plname].tenth          = false; } break;
 							case "SepPrint"        : try { this[plname].sep_print      = Convert.ToBoolean(xtr.Value); } catch (Exception) { this[plname].sep_print      = false; } break;
-							case "PrintCharge"     : try { this[plname].PrintCharge    = Convert.ToDecimal(xtr.Value); } catch (Exception) { this[plname].PrintCharge    = 0;     } break;
-							case "UsageCharge"     : try { this[plname].UsageCharge    = Convert.ToDecimal(xtr.Value); } catch (Exception) { this[plname].UsageCharge    = 0;     } break;
-							case "UsagePeriodeCharge":try{ this[plname].UsagePeriodeCharge = Convert.ToDecimal(xtr.Value); } catch (Exception) { this[plname].UsagePeriodeCharge = 0;     } break;
+							case "PrintCharge"     : try { this[plname].PrintCharge    = Convert.ToDecimal(xtr.Value.Replace(',', '.'), CultureInfo.InvariantCulture); } catch (Exception) { this[plname].PrintCharge    = 0;     } break;
+							case "UsageCharge"     : try { this[plname].UsageCharge    = Convert.ToDecimal(xtr.Value.Replace(',', '.'), CultureInfo.InvariantCulture); } catch (Exception) { this[plname].UsageCharge    = 0;     } break;
+							case "UsagePeriodeCharge":try{ this[plname].UsagePeriodeCharge = Convert.ToDecimal(xtr.Value.Replace(',', '.'), CultureInfo.InvariantCulture); } catch (Exception) { this[plname].UsagePeriodeCharge = 0;     } break;
 							case "UsagePeriode"    : try { this[plname].UsagePeriode   = Convert.ToUInt16(xtr.Value);  } catch (Exception) { this[plname].UsagePeriode   = 0;     } break;
 							case "Sep1Color"       : try { this[plname].sep_1col       = Convert.ToBoolean(xtr.Value); } catch (Exception) { this[plname].sep_1col       = false; } break;
 							case "A3Double"        : try { this[plname].a3_double      = Convert.ToBoolean(xtr.Value); } catch (Exception) { this[plname].a3_double      = false; } break;
@@ -170,7 +173,7 @@ namespace RENSALIN
 								break;
 							case "CopyA4"     : if (pno > 0) { 
 								decimal value;
-								try { value = Convert.ToDecimal(xtr.Value); } catch (Exception) { value = 0m; }
+								try { value = Convert.ToDecimal(xtr.Value.Replace(',', '.'), CultureInfo.InvariantCulture); } catch (Exception) { value = 0m; }
 								for (int retr = 0; retr < this[plname].Prices.Count; retr++)
 								{
 									if (this[plname].Prices[retr].no == pno)
@@ -183,7 +186,7 @@ namespace RENSALIN
 							} break;
 							case "CopyA3"     : if (pno > 0) { 
 								decimal value;
-								try { value = Convert.ToDecimal(xtr.Value); } catch (Exception) { value = 0m; }
+								try { value = Convert.ToDecimal(xtr.Value.Replace(',', '.'), CultureInfo.InvariantCulture); } catch (Exception) { value = 0m; }
 								for (int retr = 0; retr < this[plname].Prices.Count; retr++)
 								{
 									if (this[plname].Prices[retr].no == pno)
@@ -196,7 +199,7 @@ namespace RENSALIN
 							} break;
 							case "Copy1CA4"   : if (pno > 0) { 
 								decimal value;
-								try { value = Convert.ToDecimal(xtr.Value); } catch (Exception) { value = 0m; }
+								try { value = Convert.ToDecimal(xtr.Value.Replace(',', '.'), CultureInfo.InvariantCulture); } catch (Exception) { value = 0m; }
 								for (int retr = 0; retr < this[plname].Prices.Count; retr++)
 								{
 									if (this[plname].Prices[retr].no == pno)
@@ -209,7 +212,7 @@ namespace RENSALIN
 							} break;
 							case "Copy1CA3"   : if (pno > 0) { 
 								decimal value;
-								try { value = Convert.ToDecimal(xtr.Value); } catch (Exception) { value = 0m; }
+								try { value = Convert.ToDecimal(xtr.Value.Replace(',', '.'), CultureInfo.InvariantCulture); } catch (Exception) { value = 0m; }
 								for (int retr = 0; retr < this[plname].Prices.Count; retr++)
 								{
 									if (this[plname].Prices[retr].no == pno)
@@ -222,7 +225,7 @@ namespace RENSALIN
 							} break;
 							case "CopyCA4"    : if (pno > 0) { 
 								decimal value;
-								try { value = Convert.ToDecimal(xtr.Value); } catch (Exception) { value = 0m; }
+								try { value = Convert.ToDecimal(xtr.Value.Replace(',', '.'), CultureInfo.InvariantCulture); } catch (Exception) { value = 0m; }
 								for (int retr = 0; retr < this[plname].Prices.Count; retr++)
 								{
 									if (this[plname].Prices[retr].no == pno)
@@ -235,7 +238,7 @@ namespace RENSALIN
 							} break;
 							case "CopyCA3"    : if (pno > 0) { 
 								decimal value;
-								try { value = Convert.ToDecimal(xtr.Value); } catch (Exception) { value = 0m; }
+								try { value = Convert.ToDecimal(xtr.Value.Replace(',', '.'), CultureInfo.InvariantCulture); } catch (Exception) { value = 0m; }
 								for (int retr = 0; retr < this[plname].Prices.Count; retr++)
 								{
 									if (this[plname].Prices[retr].no == pno)
@@ -248,7 +251,7 @@ namespace RENSALIN
 							} break;
 							case "PrintA4"    : if (pno > 0) { 
 								decimal value;
-								try { value = Convert.ToDecimal(xtr.Value); } catch (Exception) { value = 0m; }
+								try { value = Convert.ToDecimal(xtr.Value.Replace(',', '.'), CultureInfo.InvariantCulture); } catch (Exception) { value = 0m; }
 								for (int retr = 0; retr < this[plname].Prices.Count; retr++)
 								{
 									if (this[plname].Prices[retr].no == pno)
@@ -261,7 +264,7 @@ namespace RENSALIN
 							} break;
 							case "PrintA3"    : if (pno > 0) { 
 								decimal value;
-								try { value = Convert.ToDecimal(xtr.Value); } catch (Exception) { value = 0m; }
+								try { value = Convert.ToDecimal(xtr.Value.Replace(',', '.'), CultureInfo.InvariantCulture); } catch (Exception) { value = 0m; }
 								for (int retr = 0; retr < this[plname].Prices.Count; retr++)
 								{
 									if (this[plname].Prices[retr].no == pno)
@@ -274,7 +277,7 @@ namespace RENSALIN
 							} break;
 							case "PrintCA4"   : if (pno > 0) { 
 								decimal value;
-								try { value = Convert.ToDecimal(xtr.Value); } catch (Exception) { value = 0m; }
+								try { value = Convert.ToDecimal(xtr.Value.Replace(',', '.'), CultureInfo.InvariantCulture); } catch (Exception) { value = 0m; }
 								for (int retr = 0; retr < this[plname].Prices.Count; retr++)
 								{
 									if (this[plname].Prices[retr].no == pno)
@@ -287,7 +290,7 @@ namespace RENSALIN
 							} break;
 							case "PrintCA3"   : if (pno > 0) { 
 								decimal value;
-								try { value = Convert.ToDecimal(xtr.Value); } catch (Exception) { value = 0m; }
+								try { value = Convert.ToDecimal(xtr.Value.Replace(',', '.'), CultureInfo.InvariantCulture); } catch (Exception) { value = 0m; }
 								for (int retr = 0; retr < this[plname].Prices.Count; retr++)
 								{
 									if (this[plname].Prices[retr].no == pno)
@@ -300,7 +303,7 @@ namespace RENSALIN
 							} break;
 							case "ScanA4"     : if (pno > 0) { 
 								decimal value;
-								try { value = Convert.ToDecimal(xtr.Value); } catch (Exception) { value = 0m; }
+								try { value = Convert.ToDecimal(xtr.Value.Replace(',', '.'), CultureInfo.InvariantCulture); } catch (Exception) { value = 0m; }
 								for (int retr = 0; retr < this[plname].Prices.Count; retr++)
 								{
 									if (this[plname].Prices[retr].no == pno)
@@ -313,7 +316,7 @@ namespace RENSALIN
 							} break;
 							case "ScanA3"     : if (pno > 0) { 
 								decimal value;
-								try { value = Convert.ToDecimal(xtr.Value); } catch (Exception) { value = 0m; }
+								try { value = Convert.ToDecimal(xtr.Value.Replace(',', '.'), CultureInfo.InvariantCulture); } catch (Exception) { value = 0m; }
 								for (int retr = 0; retr < this[plname].Prices.Count; retr++)
 								{
 									if (this[plname].Prices[retr].no == pno)
@@ -326,7 +329,7 @@ namespace RENSALIN
 							} break;
 							case "Fax"        : if (pno > 0) { 
 								decimal value;
-								try { value = Convert.ToDecimal(xtr.Value); } catch (Exception) { value = 0m; }
+								try { value = Convert.ToDecimal(xtr.Value.Replace(',', '.'), CultureInfo.InvariantCulture); } catch (Exception) { value = 0m; }
 								for (int retr = 0; retr < this[plname].Prices.Count; retr++)
 								{
 									if (this[plname].Prices[retr].no == pno)
@@ -365,7 +368,7 @@ namespace RENSALIN
 					break;
 				}
 			}
-			xtr.Close();
+			} finally { xtr.Close(); }
 			
 			return true;
 		}

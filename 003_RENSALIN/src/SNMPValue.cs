@@ -43,9 +43,9 @@ namespace RENSALIN
             if (allHex)
             {
                 byte[] bytes = Tools.ConvertToByteArray(oidstring.Trim());
-                // Any input that does not convert back to the full hex length leaves OID empty and
-                // Value untouched.
-                if (bytes.Length * 2 != oidstring.Trim().Length) return;
+                // Empty input or any input that does not convert back to the full hex length leaves
+                // OID empty and Value untouched.
+                if (bytes.Length == 0 || bytes.Length * 2 != oidstring.Trim().Length) return;
                 if (bytes[0] == (byte)ASN_PUD.OBJECT_IDENTIFIER)
                 {
                     if (bytes.Length > 127) return;
@@ -66,11 +66,11 @@ namespace RENSALIN
             else
                 if (allDots)
                 {
-                    // Anything before "1.3.6." is cut off. If "1.3.6." is absent, i1 is -1 and the
-                    // whole string is appended after the prefix.
+                    // Anything before "1.3.6." is cut off. If "1.3.6." is absent, the string is taken
+                    // as it is.
                     int i1 = oidstring.IndexOf("1.3.6.");
 
-                    OID = new ASN1Value(ASN_PUD.OBJECT_IDENTIFIER, "1.3.6." + oidstring.Substring(i1 + "1.3.6.".Length));
+                    OID = new ASN1Value(ASN_PUD.OBJECT_IDENTIFIER, i1 < 0 ? oidstring : "1.3.6." + oidstring.Substring(i1 + "1.3.6.".Length));
                     Value = new ASN1Value();
                 }
         }

@@ -127,7 +127,7 @@ namespace RENSALIN
 
             server = OpenServer(ServerName);
             // A failed open gives null instead of an empty array, so callers must check for null.
-            if ((int)server <= 0)
+            if (server == IntPtr.Zero)
                 return null;
 
             try
@@ -142,9 +142,8 @@ namespace RENSALIN
                 Int32 dataSize = Marshal.SizeOf(typeof(WTS_SESSION_INFO));
 
 
-                // The pointer is cast to a 32-bit integer, so this walk only works in a 32-bit
-                // process.
-                Int32 current = (int)ppSessionInfo;
+                // The walk steps an IntPtr, so it works in 32- and 64-bit processes.
+                IntPtr current = ppSessionInfo;
                 uint bytes = 0;
                 if (retval != 0)
                 {
@@ -152,12 +151,13 @@ namespace RENSALIN
                     {
                         WTS_SESSION_INFO si = (WTS_SESSION_INFO)Marshal.PtrToStructure((System.IntPtr)current, typeof(WTS_SESSION_INFO));
                         current += dataSize;
-                        // Return values are ignored; on failure buffer and domain keep the
-                        // previous session's pointers, and neither query buffer is freed here.
-                        WTSQuerySessionInformation(server, si.SessionID, WTS_INFO_CLASS.WTSUserName, out buffer, out bytes);
-                        WTSQuerySessionInformation(server, si.SessionID, WTS_INFO_CLASS.WTSDomainName, out domain, out bytes);
-                        String userDomain = Marshal.PtrToStringAnsi(domain);
-                        String user = Marshal.PtrToStringAnsi(buffer);
+                        // A failed query gives null; each query buffer is freed after reading.
+                        bool userOk = WTSQuerySessionInformation(server, si.SessionID, WTS_INFO_CLASS.WTSUserName, out buffer, out bytes);
+                        bool domainOk = WTSQuerySessionInformation(server, si.SessionID, WTS_INFO_CLASS.WTSDomainName, out domain, out bytes);
+                        String userDomain = domainOk ? Marshal.PtrToStringAnsi(domain) : null;
+                        String user = userOk ? Marshal.PtrToStringAnsi(buffer) : null;
+                        if (domainOk) WTSFreeMemory(domain);
+                        if (userOk) WTSFreeMemory(buffer);
 
                         // Sessions without a user name, such as services and the listener, are
                         // skipped.
@@ -181,7 +181,7 @@ namespace RENSALIN
             return users.ToArray();
         }
 
-        public static void ChangeUserPassword(string username, string old_password, string new_password)
+        public static bool ChangeUserPassword(string username, string old_password, string new_password)
         {
             // Addresses a local account through the WinNT ADSI provider; domain accounts are not
             // reached by this path.
@@ -194,16 +194,17 @@ namespace RENSALIN
                         new object[] { old_password, new_password }
                         );
                     // ChangePassword needs the correct old password; any failure, including a
-                    // wrong one, is swallowed by the empty catch, so callers get no result.
+                    // wrong one, gives false.
                     en.Invoke("ChangePassword", pwdparams.ToArray());
                     en.CommitChanges();
                     en.Close();
                     // Waits one second after committing before returning.
                     Thread.Sleep(1000);
                 }
+                return true;
             }
             catch
-            { }
+            { return false; }
         }
 
         /// <summary>
@@ -245,11 +246,12 @@ namespace RENSALIN
 
                 foreach (int session in sessionID)
                 {
-                    WTSQuerySessionInformation(server, session, WTS_INFO_CLASS.WTSUserName, out buffer, out bytes);
+                    // A failed query is skipped; each buffer is freed after reading.
+                    if (!WTSQuerySessionInformation(server, session, WTS_INFO_CLASS.WTSUserName, out buffer, out bytes)) continue;
                     user_name = Marshal.PtrToStringAnsi(buffer);
-                    // A failed query leaves buffer null or stale, and PtrToStringAnsi then gives
-                    // null, which makes Equals throw.
-                    if (user_name.Equals(username))
+                    WTSFreeMemory(buffer);
+                    buffer = IntPtr.Zero;
+                    if (string.Equals(user_name, username))
                     {
                         try
                         {
@@ -265,8 +267,7 @@ namespace RENSALIN
             finally
             {
                 WTSCloseServer(server);
-                // Only the last queried buffer is freed; earlier ones from the loop are not.
-                WTSFreeMemory(buffer);
+                if (buffer != IntPtr.Zero) WTSFreeMemory(buffer);
             }
         }
     }
