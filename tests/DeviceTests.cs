@@ -5,7 +5,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using RENSALIN;
 using Xunit;
@@ -265,6 +268,60 @@ namespace Tests
         }
 
         [Fact]
+        public void UdpBuffer_HoldsFullLowercaseAndLongPackets()
+        {
+            udpBuffer full = new udpBuffer(ip, udpCommand.DATA, 0, 1);
+            full.SetData(0, Encoding.ASCII.GetBytes(new string('z', 24)));
+            full.EncodePacket();
+            Assert.Equal(new string('z', 24), full.GetDataString(0));
+
+            udpBuffer low = new udpBuffer(ip, udpCommand.read, 0, 1);
+            low.SetData(0, Encoding.ASCII.GetBytes(new string('x', (int)low.MaxDataLength)));
+            Assert.Equal(new string('x', 24), low.GetDataString(0));
+
+            udpBuffer big = new udpBuffer(ip, udpCommand.WRIT, 0, 1, 250, false);
+            big.SetData(0, Encoding.ASCII.GetBytes(new string('y', 250)));
+            Assert.True(Task.Run(() => big.EncodePacket()).Wait(5000), "EncodePacket hangs");
+            udpBuffer received = new udpBuffer(ip, udpCommand.DATA, 0, 1, 250, false);
+            big.buffer.CopyTo(received.buffer, 0);
+            Task<bool> decoded = Task.Run(() => received.DecodePacket());
+            Assert.True(decoded.Wait(5000) && decoded.Result, "DecodePacket hangs or fails");
+            Assert.Equal(new string('y', 250), received.GetDataString(0));
+
+            received.SetCommand(udpCommand.READ, (ushort)0x1301);
+            Assert.Equal(0x1301, received.GetCommand());
+            Assert.Equal(0x13, received.Group);
+        }
+
+        [Fact]
+        public void UdpSocket_TakesACardReplyOnlyForTheSameCard()
+        {
+            IPAddress box = IPAddress.Parse("127.0.0.19");
+            using (UdpClient device = new UdpClient(new IPEndPoint(box, 0)))
+            {
+                device.Client.ReceiveTimeout = 2000;
+                udpBuffer request = new udpBuffer(box, udpCommand.WRIT, 0xE0, 0x21);
+                request.SetData(0, new byte[] { 1, 0x67, 0x12, 0xD2, 4, 0x10, 0x27, 0 });
+                request.DataLength = 8;
+                S.Socket.SendPacket(box, ((IPEndPoint)device.Client.LocalEndPoint).Port, request);
+                IPEndPoint from = null;
+                byte[] sent = device.Receive(ref from);
+                // first the answer for card 0x1268, then the one for the requested card 0x1267
+                foreach (byte card in new byte[] { 0x68, 0x67 })
+                {
+                    udpBuffer reply = new udpBuffer(box, udpCommand.DATA, 0xE0, 0x21);
+                    Array.Copy(sent, 7, reply.buffer, 7, 24);
+                    reply.buffer[8] = card;
+                    reply.DataLength = 8;
+                    reply.EncodePacket();
+                    device.Send(reply.buffer, reply.buffer.Length, from);
+                    WaitFor(() => request.GotAnswer, 500);
+                    Assert.Equal(card == 0x67, request.GotAnswer);
+                }
+            }
+        }
+
+        [Fact]
         public void UdpSocket_MatchesRepliesByAddressCommandAndIndex()
         {
             S.State(Box.Concat(new[] { "groups=5,10" }).ToArray());
@@ -315,7 +372,8 @@ namespace Tests
 
             BlockingCollection<string> events = new BlockingCollection<string>();
             udpCommunication.CardInfo inserted = null;
-            Device.CardInserted onInserted = c => { inserted = c; events.Add("inserted " + c.No + " " + c.Value); };
+            // a failing handler does not stop the polling
+            Device.CardInserted onInserted = c => { inserted = c; events.Add("inserted " + c.No + " " + c.Value); throw new InvalidOperationException("handler"); };
             Device.CardValueChanged onChanged = c => events.Add("changed " + c.Value);
             Device.CardRemoved onRemoved = () => events.Add("removed");
             d.OnCardInserted += onInserted;

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using RENSALIN;
 using Xunit;
 
@@ -39,6 +40,34 @@ namespace Tests
             Assert.Empty(d.KSTFiles);
             Assert.True(File.Exists(Path.Combine(dir, "12-a.csv.bak")));
             Assert.False(File.Exists(Path.Combine(dir, "12-a.csv")));
+        }
+
+        [Fact]
+        public void Devices_SearchesSticksPastOtherCsvFiles()
+        {
+            // Under Mono the root "/" is the drive whose RENSALIN\KST folder is searched.
+            string top = "/RENSALIN", dir = Path.Combine(top, "KST");
+            Assert.False(Directory.Exists(top), top + " is there already");
+            Directory.CreateDirectory(dir);
+            try
+            {
+                TestUtil.Write(dir, "liste.csv", "1;Y;Y;nl;1;1;1\n");
+                TestUtil.Write(dir, "12-a.csv", "1;Y;Y;nl;1;1;1\n");
+                TestUtil.Write(dir, "70000-b.csv", "1;Y;Y;nl;1;1;1\n");
+
+                Devices devices = new Devices();
+                devices.SearchKstSticks();
+                Assert.Equal(new ushort[] { 12 }, devices.Items.Select(d => d.DeviceNo));
+                Assert.Single(devices[(ushort)12].KSTFiles);
+
+                DeviceCollection collection = new DeviceCollection();
+                collection.SearchKstSticks();
+                Assert.Equal(new ushort[] { 12 }, collection.Select(d => d.DeviceNo));
+            }
+            finally
+            {
+                Directory.Delete(top, true);
+            }
         }
     }
 }

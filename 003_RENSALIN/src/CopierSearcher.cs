@@ -100,7 +100,7 @@ namespace RENSALIN
         {
             _bBusy = true;
 
-            KnownIPs2.Clear();
+            lock (KnownIPs) KnownIPs2.Clear();
             foreach (Network n in SearchNetworks)
             {
                 try
@@ -134,7 +134,7 @@ namespace RENSALIN
                 try
                 {
                     bool bExists = false;
-                    foreach (IPAddress _ip in KnownIPs)
+                    lock (KnownIPs) foreach (IPAddress _ip in KnownIPs)
                     {
                         if (!KnownIPs2.Contains(_ip))
                         {
@@ -146,7 +146,7 @@ namespace RENSALIN
                     {
                         System.Threading.Thread.Sleep(1000);
                         bExists = false;
-                        foreach (IPAddress _ip in KnownIPs)
+                        lock (KnownIPs) foreach (IPAddress _ip in KnownIPs)
                         {
                             if (!KnownIPs2.Contains(_ip))
                             {
@@ -159,7 +159,7 @@ namespace RENSALIN
                             System.Threading.Thread.Sleep(1000);
                         }
                         // Iterates over a copy because KnownIPs is modified inside the loop.
-                        foreach (IPAddress _ip in new List<IPAddress>(KnownIPs))
+                        lock (KnownIPs) foreach (IPAddress _ip in new List<IPAddress>(KnownIPs))
                         {
                             if (!KnownIPs2.Contains(_ip))
                             {
@@ -201,7 +201,8 @@ namespace RENSALIN
         private void s_OnReceive(object sender, snmpEventArgs e)
         {
             // A known device only needs to be marked as present, so its reply is not parsed.
-            if (KnownIPs.Contains(e.ip))
+            // The search thread walks and clears the same lists, so every access takes the lock.
+            lock (KnownIPs) if (KnownIPs.Contains(e.ip))
             {
                 KnownIPs2.Add(e.ip);
                 return;
@@ -223,8 +224,7 @@ namespace RENSALIN
                 // table would have a different prefix.
                 if (sOID.StartsWith("1.3.6.1.2.1.43.10.2.1.4."))
                 {
-                    KnownIPs.Add(e.ip);
-                    KnownIPs2.Add(e.ip);
+                    lock (KnownIPs) { KnownIPs.Add(e.ip); KnownIPs2.Add(e.ip); }
 
                     if (OnNewCopierFound != null) OnNewCopierFound(e.ip);
                 }

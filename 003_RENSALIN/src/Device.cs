@@ -235,9 +235,9 @@ namespace RENSALIN
 
         private void ConstructionCommon()
         {
+            _uc = new udpCommunication(_s);
             _s.OnReceive += new udpSocket.OnReceiveEvent(_s_OnReceive);
             CheckUnrequested();
-            _uc = new udpCommunication(_s);
             _t = new System.Timers.Timer(500);
             _t.Elapsed += new ElapsedEventHandler(_t_Elapsed);
             _t.Start();
@@ -254,65 +254,71 @@ namespace RENSALIN
         private void _t_Elapsed(object sender, EventArgs e)
         {
             (sender as Timer).Stop();
-            // While CheckUnrequested is still collecting device details or authenticating, no card
-            // is polled. Card events start only after all details are known.
-            if (!CheckUnrequested())
+            try
             {
-                if (cardInsertedHandler != null || cardRemovedHandler != null)
+                // While CheckUnrequested is still collecting device details or authenticating, no card
+                // is polled. Card events start only after all details are known.
+                if (!CheckUnrequested())
                 {
-                    udpCommunication.CardInfo info = null;
+                    if (cardInsertedHandler != null || cardRemovedHandler != null)
+                    {
+                        udpCommunication.CardInfo info = null;
 
-                    info = GetCardInfo();
-                    if (info == null)
-                    {
-                        // CardInfoError counts down from 3 on each failed read and is reset to 3
-                        // by any answer. With the 500 ms interval, a removal is assumed only after
-                        // three failed reads in a row (about 1.5 s plus call time), so a single
-                        // lost packet does not fire OnCardRemoved.
-                        if (CardInfoError > 0)
-                            CardInfoError--;
-                    }
-                    else CardInfoError = 3;
-                    // A card number of 0 or 4294967295 means no card is present, so only real
-                    // numbers can raise insert or value events.
-                    if ((info != null) && (info.No > 0) && (info.No != defaultCardNo))
-                    {
-                        // A new number counts as an insertion even if no removal was seen in
-                        // between. The value is stored so the next poll with the same card only
-                        // reports real changes.
-                        if (info.No != _lstCardNo) //card removed or inserted?
+                        info = GetCardInfo();
+                        if (info == null)
                         {
-                            _lstCardNo = info.No;
-                            _lstCardValue = info.Value;
-                            if (cardInsertedHandler != null)
-                                cardInsertedHandler(info);
+                            // CardInfoError counts down from 3 on each failed read and is reset to 3
+                            // by any answer. With the 500 ms interval, a removal is assumed only after
+                            // three failed reads in a row (about 1.5 s plus call time), so a single
+                            // lost packet does not fire OnCardRemoved.
+                            if (CardInfoError > 0)
+                                CardInfoError--;
                         }
-                        else //value changed?
+                        else CardInfoError = 3;
+                        // A card number of 0 or 4294967295 means no card is present, so only real
+                        // numbers can raise insert or value events.
+                        if ((info != null) && (info.No > 0) && (info.No != defaultCardNo))
                         {
-                            if (_lstCardValue != info.Value)
+                            // A new number counts as an insertion even if no removal was seen in
+                            // between. The value is stored so the next poll with the same card only
+                            // reports real changes.
+                            if (info.No != _lstCardNo) //card removed or inserted?
                             {
+                                _lstCardNo = info.No;
                                 _lstCardValue = info.Value;
-                                if (cardValueChangedHandler != null)
-                                    cardValueChangedHandler(info);
+                                CardInserted inserted = cardInsertedHandler;
+                                if (inserted != null)
+                                    inserted(info);
+                            }
+                            else //value changed?
+                            {
+                                if (_lstCardValue != info.Value)
+                                {
+                                    _lstCardValue = info.Value;
+                                    CardValueChanged changed = cardValueChangedHandler;
+                                    if (changed != null)
+                                        changed(info);
+                                }
                             }
                         }
-                    }
 
-                    // Removal fires when the error count has run out or when the device answers
-                    // without a card. It fires only if a real card was recorded before, so it is
-                    // raised once per card.
-                    if (CardInfoError == 0 || ((info != null) && ((info.No <= 0) || (info.No == defaultCardNo))))
-                    {
-                        if ((_lstCardNo > 0) && (_lstCardNo != defaultCardNo))
+                        // Removal fires when the error count has run out or when the device answers
+                        // without a card. It fires only if a real card was recorded before, so it is
+                        // raised once per card.
+                        if (CardInfoError == 0 || ((info != null) && ((info.No <= 0) || (info.No == defaultCardNo))))
                         {
-                            _lstCardNo = defaultCardNo;
-                            if (cardRemovedHandler != null)
-                                cardRemovedHandler();
+                            if ((_lstCardNo > 0) && (_lstCardNo != defaultCardNo))
+                            {
+                                _lstCardNo = defaultCardNo;
+                                CardRemoved removed = cardRemovedHandler;
+                                if (removed != null)
+                                    removed();
+                            }
                         }
                     }
                 }
             }
-            (sender as Timer).Start();
+            finally { (sender as Timer).Start(); }
         }
 
         /// <summary>
@@ -692,7 +698,7 @@ namespace RENSALIN
         {
             if (this == other)
                 return 0;
-            return 1;
+            return other == null ? 1 : DeviceNo.CompareTo(other.DeviceNo);
         }
         #endregion
 

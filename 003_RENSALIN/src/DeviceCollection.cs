@@ -129,12 +129,12 @@ namespace RENSALIN
         /// </summary>
         public void SearchOnlineDevices()
         {
+            udpSocket.OnReceiveEvent e = new udpSocket.OnReceiveEvent(us_OnReceive);
             try
             {
 
                 udpBuffer sendData = new udpBuffer(System.Net.IPAddress.Parse("255.255.255.255"), udpCommand.READ, 0, 1);
 
-                udpSocket.OnReceiveEvent e = new udpSocket.OnReceiveEvent(us_OnReceive);
                 _s.OnReceive += e;
 
                 _s.SendPacket(sendData); // Einschalten des Listeners
@@ -143,14 +143,16 @@ namespace RENSALIN
                 // the default of 5000, a call from the UI thread freezes the form for five
                 // seconds.
                 System.Threading.Thread.Sleep(SearchTimeOut);
-
-                _s.OnReceive -= e; // und Ausschalten des Listeners. Momentan wird nur so eine Art Kommunikation im Hintergrund aufgemacht != stateless
             }
             catch (Exception oe)
             {
                 // The error is only shown in a dialog, so the caller cannot tell a failed send
                 // from a search that found nothing.
                 MessageBox.Show("Fehler beim Senden des UDP-Pakets: " + oe, "Fehler", MessageBoxButtons.OK);
+            }
+            finally
+            {
+                _s.OnReceive -= e; // und Ausschalten des Listeners. Momentan wird nur so eine Art Kommunikation im Hintergrund aufgemacht != stateless
             }
 
         }
@@ -203,9 +205,9 @@ namespace RENSALIN
                     foreach (string sFile in f)
                     {
                         // The part of the file name before the first '-' must be a number from 0
-                        // to 65535, so "123-x.csv" gives 123. Any other text throws here, is not
-                        // caught, and ends the search over the remaining drives.
-                        UInt16 deviceno = System.Convert.ToUInt16(Path.GetFileNameWithoutExtension(sFile).Split('-')[0]);
+                        // to 65535, so "123-x.csv" gives 123. Other files are skipped.
+                        UInt16 deviceno;
+                        if (!UInt16.TryParse(Path.GetFileNameWithoutExtension(sFile).Split('-')[0], out deviceno)) continue;
                         AddDevice(deviceno);
                         Device fDevice = this[deviceno];
                         if (fDevice != null) fDevice.KSTFiles.Add(sFile);

@@ -116,26 +116,28 @@ namespace RENSALIN
         /// </summary>
         public void SearchOnlineDevices()
         {
+            udpSocket.OnReceiveEvent e = new udpSocket.OnReceiveEvent(us_OnReceive);
             try
             {
 
                 udpBuffer sendData = new udpBuffer(System.Net.IPAddress.Parse("255.255.255.255"), udpCommand.READ, 0, 1);
 
-                udpSocket.OnReceiveEvent e = new udpSocket.OnReceiveEvent(us_OnReceive);
                 us.OnReceive += e;
 
                 // Blocks the calling thread for SearchTimeOut milliseconds, and only replies in
                 // this window are added. The default of 5000 holds a UI thread for five seconds.
                 us.SendPacket(sendData); // Einschalten des Listeners
                 System.Threading.Thread.Sleep(SearchTimeOut);
-
-                us.OnReceive -= e; // und Ausschalten des Listeners. Momentan wird nur so eine Art Kommunikation im Hintergrund aufgemacht != stateless
             }
             catch (Exception oe)
             {
                 // Errors end up only in a dialog, and the caller sees the same result as an empty
                 // search.
                 MessageBox.Show("Fehler beim Senden des UDP-Pakets: " + oe, "Fehler", MessageBoxButtons.OK);
+            }
+            finally
+            {
+                us.OnReceive -= e; // und Ausschalten des Listeners. Momentan wird nur so eine Art Kommunikation im Hintergrund aufgemacht != stateless
             }
 
         }
@@ -185,9 +187,9 @@ namespace RENSALIN
                     foreach (string sFile in f)
                     {
                         // The text before the first '-' in the file name must fit a UInt16 (0 to
-                        // 65535), so "42-abc.csv" gives 42. Anything else throws, is not caught,
-                        // and ends the scan of all remaining drives.
-                        UInt16 deviceno = System.Convert.ToUInt16(Path.GetFileNameWithoutExtension(sFile).Split('-')[0]);
+                        // 65535), so "42-abc.csv" gives 42. Other files are skipped.
+                        UInt16 deviceno;
+                        if (!UInt16.TryParse(Path.GetFileNameWithoutExtension(sFile).Split('-')[0], out deviceno)) continue;
                         AddDevice(deviceno);
                         Device fDevice = this[deviceno];
                         if(fDevice != null) fDevice.KSTFiles.Add(sFile);

@@ -25,6 +25,7 @@ namespace RENSALIN
                     if (Port9100 == triState.Unknown) return false;
                     if (SNMP == triState.Unknown) return false;
                     if (Port60970 == triState.Unknown) return false;
+                    if (_fileshares == null) return false;
                     return true;
                 }
             }

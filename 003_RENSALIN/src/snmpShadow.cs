@@ -94,8 +94,11 @@ namespace RENSALIN {
     private void InitVariables ( ) {
     //------------------------------------------------------------
       _iPingCounter=PingTries;
-      _l.Clear();
-      _l.Add ( OIDsStart, true );
+      // The receive thread and the ping thread walk _l too, so every change takes its lock.
+      lock (_l) {
+        _l.Clear();
+        _l.Add ( OIDsStart, true );
+      }
     }
 
     public string SerialNo { get {
@@ -205,12 +208,14 @@ namespace RENSALIN {
 
     private void SendPacket ( ) {
     //------------------------------------------------------------
-      OID_RequestsCollection o1=_l.ElementsToRequest(8); if (o1.Count==0) { var x=Name; if (OnInitialisationFinished!=null) OnInitialisationFinished(this); return; }
-      // The incremented id ties the reply to the batch; entries are reset to 0 on receipt so a
-      // late duplicate does not match again.
-      Int32 req_id=++_iReqID;
-      foreach (OID_RequestData o in o1) { o.packet_id=req_id; }
-      SNMPMessage.RequestOID ( _s, _ip, o1.RequestedOIDs, o1[0].UseGetNext ? ASN_PUD.SNMP_GetNextRequest : ASN_PUD.SNMP_GetRequest , req_id );
+      lock (_l) {
+        OID_RequestsCollection o1=_l.ElementsToRequest(8); if (o1.Count==0) { var x=Name; if (OnInitialisationFinished!=null) OnInitialisationFinished(this); return; }
+        // The incremented id ties the reply to the batch; entries are reset to 0 on receipt so a
+        // late duplicate does not match again.
+        Int32 req_id=++_iReqID;
+        foreach (OID_RequestData o in o1) { o.packet_id=req_id; }
+        SNMPMessage.RequestOID ( _s, _ip, o1.RequestedOIDs, o1[0].UseGetNext ? ASN_PUD.SNMP_GetNextRequest : ASN_PUD.SNMP_GetRequest , req_id );
+      }
     }
 
     protected virtual void _tSend_Elapsed ( object source, ElapsedEventArgs e ) {
@@ -222,29 +227,31 @@ namespace RENSALIN {
     //------------------------------------------------------------
       SNMPMessage m=new SNMPMessage(e.Data);
 
-      OID_RequestsCollection o1=_l.GetOIDs(m.RequestId);
-      foreach (OID_RequestData o in o1) { o.packet_id=0; }
+      lock (_l) {
+        OID_RequestsCollection o1=_l.GetOIDs(m.RequestId);
+        foreach (OID_RequestData o in o1) { o.packet_id=0; }
 
-      // Values are paired with requests by position, so a reply with a different count is ignored.
-      // Its entries stay pending and are requested again in the next batch.
-      if (o1.Count>0 && o1.Count == m.Values.Count) {
-        for (Int32 i=0; i<m.Values.Count; i++) {
-          SNMPValue v=m.Values[i];
-          OID_RequestData o=o1[i];
-          o.RefreshValue=false;
-          o.OID_Answered=ASN1Value.OID2String( v.OID.Value );
-          // At the reported error index the answered OID is stored but the value is kept from
-          // before.
-          if (m.ErrorStatus !=0 && m.ErrorIndex==i) break;
-          o.Value_Old=o.Value;
-          o.Value=v.Value;
+        // Values are paired with requests by position, so a reply with a different count is ignored.
+        // Its entries stay pending and are requested again in the next batch.
+        if (o1.Count>0 && o1.Count == m.Values.Count) {
+          for (Int32 i=0; i<m.Values.Count; i++) {
+            SNMPValue v=m.Values[i];
+            OID_RequestData o=o1[i];
+            o.RefreshValue=false;
+            o.OID_Answered=ASN1Value.OID2String( v.OID.Value );
+            // At the reported error index the answered OID is stored but the value is kept from
+            // before.
+            if (m.ErrorStatus !=0 && m.ErrorIndex==i) break;
+            o.Value_Old=o.Value;
+            o.Value=v.Value;
+          }
+          ChkRec_General    ( o1 );
+          ChkRec_Paper      ( o1 );
+          ChkRec_Consumables( o1 ); 
         }
-        ChkRec_General    ( o1 );
-        ChkRec_Paper      ( o1 );
-        ChkRec_Consumables( o1 ); 
+        // Each reply triggers the next batch, which makes sending one request at a time per device.
+        SendPacket();
       }
-      // Each reply triggers the next batch, which makes sending one request at a time per device.
-      SendPacket();
     }
 
     private void ChkRec_Paper ( OID_RequestsCollection recData ) 

@@ -89,6 +89,7 @@ namespace RENSALIN
                 }
                 catch (SocketException se)
                 {
+                    if (_s != null) _s.Close();
                     _s = null;
                     if (se.SocketErrorCode != SocketError.AddressAlreadyInUse)
                     {

@@ -101,8 +101,8 @@ namespace RENSALIN
 		
 		private void Initialise(IPAddress ip, ushort sitecode, udpCommand commandtype, byte grp, byte com, uint maxdatalength, bool encode) {
 			Encode = encode;
-			if (maxdatalength <= 24) buffer = new byte[32];
-			else if (maxdatalength <= 255 && commandtype != udpCommand.read && commandtype != udpCommand.writ && commandtype != udpCommand.data) buffer = new byte[8+maxdatalength]; // READ,WRIT,DATA
+			if (maxdatalength < 24) maxdatalength = 24;
+			if (maxdatalength <= 255 && commandtype != udpCommand.read && commandtype != udpCommand.writ && commandtype != udpCommand.data) buffer = new byte[8+maxdatalength]; // READ,WRIT,DATA
 			else buffer = new byte[11 + maxdatalength];                       // read,writ,data
 			this.ip = ip;
 			buffer.Initialize();
@@ -119,11 +119,11 @@ namespace RENSALIN
 		}
 		
 		public void SetCommand(udpCommand command, bool encode, ushort com) {
-			SetCommand(command, encode, Convert.ToByte(com), Convert.ToByte(com >> 8));
+			SetCommand(command, encode, (byte)(com >> 8), (byte)com);
 		}
 
 		public void SetCommand(udpCommand command, ushort com) {
-			SetCommand(command, false, Convert.ToByte(com), Convert.ToByte(com >> 8));
+			SetCommand(command, false, (byte)(com >> 8), (byte)com);
 		}
 
 		public void SetCommand(udpCommand command, byte grp, byte com) {
@@ -229,7 +229,7 @@ namespace RENSALIN
 		
 		public string GetDataString(uint startbyte) {
 			string str = "";
-			for(uint ctr = startbyte+DataStart; ctr < 0+35 && buffer[ctr] != 0; ctr++)
+			for(uint ctr = startbyte+DataStart; ctr < (UpperCommand ? BccIndex : (uint)buffer.Length) && buffer[ctr] != 0; ctr++)
 			{
 				switch (buffer[ctr]) {
 				case 8  : str += "€"; break;
@@ -318,7 +318,7 @@ namespace RENSALIN
 			
 			// prepare header BCC
 			byte BCC = 0;
-			for(byte ctr = 0; ctr < BccIndex; ctr++) BCC ^= buffer[ctr];
+			for(uint ctr = 0; ctr < BccIndex; ctr++) BCC ^= buffer[ctr];
 			
 			// write encoded BCC
 			buffer[BccIndex] += BCC;
@@ -337,7 +337,7 @@ namespace RENSALIN
 			
 			// generate original BCC
 			byte BCC = 0;
-			byte ctr;
+			uint ctr;
 			for(ctr = 0; ctr < BccIndex; ctr++) BCC ^= buffer[ctr];
 			
 			if (buffer[BccIndex] == BCC)
@@ -368,7 +368,7 @@ namespace RENSALIN
 
 			// Calculate the BCC CRC (write now so that application can read it - all non encoded commands do this (NAD))
 			BCC = 0;
-			for(byte n = 0; n < BccIndex; n++) BCC ^= buffer[n];
+			for(uint n = 0; n < BccIndex; n++) BCC ^= buffer[n];
 			buffer[BccIndex] = BCC;
 
 			// If the BCC CRC is verified, try checking if the secondary CRC matches

@@ -172,7 +172,7 @@ namespace RENSALIN
 
         public class CardInfo
         {
-            public string ToString()
+            public override string ToString()
             {
                 return String.Join(";", new String[] { "No=" + No
                                                     , this.TypeID
@@ -560,8 +560,8 @@ namespace RENSALIN
             if (randombytes == null)
             {
                 randombytes = new byte[23];
-                System.Security.Cryptography.RNGCryptoServiceProvider random = new System.Security.Cryptography.RNGCryptoServiceProvider();
-                random.GetNonZeroBytes(randombytes);
+                using (System.Security.Cryptography.RNGCryptoServiceProvider random = new System.Security.Cryptography.RNGCryptoServiceProvider())
+                    random.GetNonZeroBytes(randombytes);
             }
 
             if (randombytes.Length != 23)

@@ -97,7 +97,7 @@ namespace RENSALIN
 		//------------------------------------------------------------
 		{
 			_bBusy=true;
-			KnownIPs2.Clear();
+			lock (KnownIPs) KnownIPs2.Clear();
 			foreach (Network n in SearchNetworks) {
 				try {
 					DateTime d0=DateTime.Now;
@@ -116,11 +116,11 @@ namespace RENSALIN
 					bool SomethingLost=false;
 					// A lost device is retried once after one second and waits another second
 					// before removal, so a single dropped reply does not raise OnDeviceRemoved.
-					foreach (IPAddress ip in KnownIPs) if (!KnownIPs2.Contains(ip)) { SomethingLost=true; break; }
+					lock (KnownIPs) foreach (IPAddress ip in KnownIPs) if (!KnownIPs2.Contains(ip)) { SomethingLost=true; break; }
 					if (SomethingLost) {
 						Thread.Sleep(1000);
 						SomethingLost=false;
-						foreach (IPAddress ip in KnownIPs) {
+						lock (KnownIPs) foreach (IPAddress ip in KnownIPs) {
 							if (!KnownIPs2.Contains(ip)) { 
 								SendRequest ( ip );
 								SomethingLost=true;
@@ -129,7 +129,7 @@ namespace RENSALIN
 						if (SomethingLost) Thread.Sleep(1000);
 						// ToArray is iterated because removing from KnownIPs inside a foreach over
 						// it would throw.
-						foreach (IPAddress ip in KnownIPs.ToArray()) {
+						lock (KnownIPs) foreach (IPAddress ip in KnownIPs.ToArray()) {
 							if (!KnownIPs2.Contains(ip)) { 
 								KnownIPs.Remove (ip);
 								OnDeviceRemoved(ip);
@@ -159,15 +159,15 @@ namespace RENSALIN
 		private void s_OnReceive(object sender, udpEventArgs e)
 		//------------------------------------------------------------
 		{
-			if (KnownIPs.Contains (e.packetData.ip)) {
+			// The search thread walks and clears the same lists, so every access takes the lock.
+			lock (KnownIPs) if (KnownIPs.Contains (e.packetData.ip)) {
 				KnownIPs2.Add (e.packetData.ip);
 				return;
 			}
 			// Without a subscriber, a new device is not recorded, so it is reported as new on a
 			// later pass once a handler exists.
 			if (OnNewDeviceFound!=null) {
-				KnownIPs.Add (e.packetData.ip);
-				KnownIPs2.Add (e.packetData.ip);
+				lock (KnownIPs) { KnownIPs.Add (e.packetData.ip); KnownIPs2.Add (e.packetData.ip); }
 				string modell=e.packetData.GetDataString ( 0 );
 				OnNewDeviceFound ( new NewDeviceEventArgs ( e.packetData.ip, modell, "" ) );
 			}

@@ -107,13 +107,16 @@ namespace RENSALIN
                     catch (Exception ex)
                     {
                         Console.Write(ex.Message);
-                        // The socket is closed but left assigned, so the loop returns with a
-                        // closed socket.
+                        // The socket is closed and the next port is tried.
                         _s.Close();
+                        _s = null;
+                        i++;
+                        continue;
                     }
                 }
                 catch (SocketException se)
                 {
+                    if (_s != null) _s.Close();
                     _s = null;
                     if (se.SocketErrorCode != SocketError.AddressAlreadyInUse)
                     {
@@ -281,14 +284,13 @@ namespace RENSALIN
                                     case 0xE021:
                                     case 0xE022:
                                     case 0xE023:
-                                        // The inner break exits only the for loop, so gotAnswer is
-                                        // always set for these commands, whatever the bytes are.
+                                        // The first five data bytes must all match.
+                                        gotAnswer = true;
                                         for (uint j = (packet as udpBuffer).DataStart; j <= (packet as udpBuffer).DataStart + 4; j++)
                                         {
                                             if (e.packetData.buffer[j] != (packet as udpBuffer).buffer[j])
-                                                break;
+                                                gotAnswer = false;
                                         }
-                                        gotAnswer = true;
                                         break;
 
                                     case 0xE001:
