@@ -218,7 +218,7 @@ namespace RENSALIN
                 if (e.packetData.ip.Equals(packet.ip))
                 {
                     // A reply matches a pending request with the same IP and command; then,
-                    // depending on the command, the first 1 to 4 data bytes must also match.
+                    // depending on the command, the first 1 to 5 data bytes must also match.
                     if (e.packetData.GetCommand() == (packet as udpBuffer).GetCommand())
                     {
                         if (!packet.GotAnswer)
