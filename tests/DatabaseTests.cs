@@ -75,6 +75,31 @@ namespace Tests
         }
 
         [Fact]
+        public void DatabaseADO_OneObject_CountersThenAMonthsTransactions_BusyMonth()
+        {
+            string dir = TestUtil.NewDir();
+            DatabaseADO db = new DatabaseADO() { Server = Path.Combine(dir, "Renroren.cdb") };
+            Assert.True(db.IncCounters(1, Cnt(1, 0, 0)));
+
+            // The same object then writes a new month's file: its transactions table is made there.
+            string month = Path.Combine(dir, "Renroren-2612.cdb");
+            db.Server = month;
+            Customer cst = new Customer() { ToPay = 0.1M };
+            cst.Add(Cnt(1, 0, 2), 0, 1);
+            Assert.True(db.SaveTransaction(cst));
+
+            // A busy month: 1300 transactions in the file, then 100 more are saved one by one.
+            DataBase file = new DataBase(DataBase.DataBaseType.SQLite, month, "", "", "");
+            Assert.True(file.SQL_DoCommand("WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i+1 FROM n WHERE i<1300) INSERT INTO transactions "
+                + "SELECT NULL, 2, 11, 0, 0, 0, 0, 0, 12, 0, 0, 0, 0, 0, '2026-12-01', '08:00:00', 0.1 FROM n;"));
+            for (int i = 0; i < 100; i++)
+                Assert.True(db.SaveTransaction(cst), "transaction " + i);
+            DataTable rows = file.SQL_GetData("SELECT copier, fax FROM transactions ORDER BY id");
+            Assert.Equal(1401, rows.Rows.Count);
+            Assert.Equal(new object[] { 1L, 2L }, rows.Rows[1400].ItemArray);
+        }
+
+        [Fact]
         public void DataBase_SQLite_CreatesExtendsWritesAndReadsTables()
         {
             string file = Path.Combine(TestUtil.NewDir(), "test.cdb");
@@ -95,6 +120,18 @@ namespace Tests
             Assert.Equal("Flur", dt.Rows[0]["name"]);
             Assert.Equal(new DateTime(2026, 12, 1), dt.Rows[0]["d"]);
             Assert.Null(db.SQL_GetData("SELECT * FROM nix"));
+
+            // A double column keeps its fractions, also on a German installation; a value may hold '='.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.True(db.CheckTable("p", new[] { "id INTEGER PRIMARY KEY AUTOINCREMENT", "name varchar(20)", "price double" }));
+                Assert.True(db.SQL_DoCommand(DataBase.GetInsertString("p", new List<string> { "name='a=b'", "price=2.5" })));
+                dt = db.SQL_GetData("SELECT name, price FROM p");
+                Assert.Equal(new object[] { "a=b", 2.5 }, dt.Rows[0].ItemArray);
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         [Fact]

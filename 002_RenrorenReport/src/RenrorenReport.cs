@@ -705,9 +705,9 @@ namespace Renroren_Report {
                                 char c = s[j];
                                 // A value is quoted once it has any character other than a digit
                                 // or '.', so "-5" and "1,5" are quoted. Empty values stay
-                                // unquoted.
+                                // unquoted. Quotes inside the value are doubled.
                                 if (!Char.IsDigit(c) && c != '.') {
-                                    strs[i] = "\"" + strs[i] + "\"";
+                                    strs[i] = "\"" + strs[i].Replace("\"", "\"\"") + "\"";
                                     break;
                                 }
 

@@ -407,7 +407,7 @@ namespace RENSALIN
                             switch (typ)
                             {
                                 case "double":
-                                    result.Columns.Add(value, typeof(long));
+                                    result.Columns.Add(value, typeof(double));
                                     break;
                                 case "integer":
                                 case "int":
@@ -505,7 +505,7 @@ namespace RENSALIN
                                                 }
                                                 continue;
                                             case 6:
-                                                try { row[spalte_name] = Convert.ToInt64(spalte_value); }
+                                                try { row[spalte_name] = Convert.ToDouble(spalte_value); }
                                                 catch
                                                 {
                                                     row[spalte_name] = 0;
@@ -583,7 +583,7 @@ namespace RENSALIN
             string Daten = "";
             foreach (string wert in Values)
             {
-                string[] splittedwert = wert.Split('=');
+                string[] splittedwert = wert.Split(new char[] { '=' }, 2);
                 if (splittedwert.Length == 2)
                 {
                     if (Spalten.Length > 0) { Spalten += ","; }

@@ -74,8 +74,8 @@ namespace RENSALIN
                         scon.Version = 3;
                         // MaxPageCount caps how many pages the database file may grow to; past
                         // that cap SQLite refuses further inserts, and SQL_DoCommand reports that
-                        // as false.
-                        scon.MaxPageCount = 20;
+                        // as false. This is SQLite's own default cap.
+                        scon.MaxPageCount = 1073741823;
 
                         SQLiteConnection sqliteCon = new SQLiteConnection(scon.ToString());
                         sqliteCon.Open();
@@ -211,7 +211,7 @@ namespace RENSALIN
             Check_n_Create_Table(trTable);
                         
             SQL_GetTableColumns(trTable);
-            if (ds == null)
+            if (ds == null || ds.Tables.Count == 0)
             {
                 return false;
             }
@@ -413,10 +413,9 @@ namespace RENSALIN
         {
             if (ds == null)
                 ds = new DataSet();
-            // Clear empties rows but keeps the DataTable and its columns from the previous query;
-            // Fill then adds into that table, which is why a failed query can leave stale columns
-            // behind.
-            ds.Clear();
+            // Reset drops the tables of the previous query, so a failed query leaves no tables and
+            // Fill does not add to columns of another table.
+            ds.Reset();
 
             switch (dbType)
             {
