@@ -91,6 +91,50 @@ namespace Tests
             Assert.Equal("168", Clipboard.GetText());
         }
 
+        /// <summary>A left click: button down and up at x, y.</summary>
+        static void Click(Control c, int x, int y)
+        {
+            foreach (int msg in new int[] { 0x201, 0x202 })
+            {
+                Message m = Message.Create(c.Handle, msg, (IntPtr)(msg == 0x201 ? 1 : 0), (IntPtr)((y << 16) | x));
+                typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { m });
+            }
+        }
+
+        [Fact]
+        public void IpBox_AClickBesideTheDigitsPutsTheCaretAtAnEndAndTheDigitsArePainted()
+        {
+            ipBox ip = Show(new ipBox());
+            ip.Text = "10.0.0.25";
+            ip.Select();
+            Click(ip, 1, ip.Height / 2);
+            Type(ip, "1");
+            Assert.Equal("110.0.0.25", ip.Text);
+
+            Click(ip, ip.Width - 1, ip.Height / 2);
+            Type(ip, "1");
+            Assert.Equal("110.0.0.251", ip.Text);
+
+            Application.VisualStyleState = System.Windows.Forms.VisualStyles.VisualStyleState.NoneEnabled;
+            try
+            {
+                using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(ip.Width, ip.Height))
+                {
+                    ip.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, ip.Width, ip.Height));
+                    int ink = 0;
+                    for (int x = 0; x < bmp.Width; x++)
+                        for (int y = 0; y < bmp.Height; y++)
+                            if (bmp.GetPixel(x, y).GetBrightness() < 0.5)
+                                ink++;
+                    Assert.True(ink > 0);
+                }
+            }
+            finally
+            {
+                Application.VisualStyleState = System.Windows.Forms.VisualStyles.VisualStyleState.ClientAndNonClientAreasEnabled;
+            }
+        }
+
         [Fact]
         public void IpBox_RefusesAGroupAbove255AndMovesOnAfterThreeDigits()
         {
@@ -143,6 +187,44 @@ namespace Tests
         }
 
         [Fact]
+        public void ValueBox_SeparatorAfterSelectAllAndPlusBeforeAMinus()
+        {
+            ValueBox box = Show(new ValueBox() { MinimumValue = -10 });
+            box.Select();
+            Type(box, "12");
+            Key(box, Keys.Control | Keys.A);
+            Type(box, ",5-");
+            Key(box, Keys.Home);
+            Type(box, "+");
+            other.Select();
+
+            Assert.Equal("0,50 €", box.Text);
+        }
+
+        [Fact]
+        public void ValueBox_StepsMinimumAndNumbers()
+        {
+            ValueBox secs = Show(new ValueBox() { BoxType = ValueBox.BoxTypes.SecondsBox, ValueSteps = 0.1 });
+            ValueBox min = Show(new ValueBox() { MinimumValue = 5 });
+            secs.Select();
+            Type(secs, "0,3");
+            min.Select();
+            Assert.Equal("0,3 s", secs.Text);
+            Assert.True(min.Focused);
+
+            Type(min, "2");
+            other.Select();
+            Assert.True(min.Focused);
+
+            ValueBox number = new ValueBox() { BoxType = ValueBox.BoxTypes.NumberBox, Value = 42 };
+            Assert.Equal("42", number.Text);
+
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+            secs = new ValueBox() { BoxType = ValueBox.BoxTypes.SecondsBox, ValueSteps = 0.25, Value = 3.5 };
+            Assert.Equal(3.5, secs.Value);
+        }
+
+        [Fact]
         public void OldPriceBox_TakesAndFormatsAPrice()
         {
             OldPriceBox box = Show(new OldPriceBox());
@@ -169,6 +251,36 @@ namespace Tests
             Type(box, "1,2555");
             other.Select();
             Assert.Equal("1,255 €", box.Text);
+        }
+
+        [Fact]
+        public void OldPriceBox_AllowNegativeAddsOrDropsTheSignAndANegativeValueReads()
+        {
+            OldPriceBox box = Show(new OldPriceBox() { Value = 7.5 });
+            box.AllowNegative = true;
+            Assert.Equal("+7,50 €", box.Text);
+            Assert.Equal(7.5, box.Value);
+
+            box.Value = -5;
+            Assert.Equal(-5, box.Value);
+            box.AllowTenth = true;
+            Assert.Equal("-5,000 €", box.Text);
+            box.AllowNegative = false;
+            Assert.Equal("5,000 €", box.Text);
+        }
+
+        [Fact]
+        public void OldPriceBox_CommaOverASelectionWithTheCommaGoesWhereTheSelectionWas()
+        {
+            OldPriceBox box = Show(new OldPriceBox());
+            box.Select();
+            Type(box, "12,5");
+            box.SelectionStart = 1;
+            box.SelectionLength = 3;
+            Type(box, ",");
+            other.Select();
+
+            Assert.Equal("1,00 €", box.Text);
         }
 
         DataGridView Grid(out DataGridViewPriceBoxColumn price, out DataGridViewNumberBoxColumn number)
@@ -242,6 +354,24 @@ namespace Tests
             Assert.Equal(6.125, grid.Rows[0].Cells[0].Value);
             Assert.Equal("6,125 €", grid.Rows[0].Cells[0].FormattedValue);
             Assert.Equal(123L, Convert.ToInt64(grid.Rows[0].Cells[1].Value));
+        }
+
+        [Fact]
+        public void Grid_TakesAPastedPriceWithAGroupingDot()
+        {
+            DataGridViewPriceBoxColumn price;
+            DataGridViewNumberBoxColumn number;
+            DataGridView grid = Grid(out price, out number);
+            price.MaximumValue = 5000;
+            grid.CurrentCell = grid.Rows[0].Cells[0];
+            grid.BeginEdit(true);
+            Clipboard.SetText("1.234,5");
+            grid.EditingControl.Focus();
+            ((TextBox)grid.EditingControl).Paste();
+            other.Select();
+            Application.DoEvents();
+
+            Assert.Equal(1234.5, grid.Rows[0].Cells[0].Value);
         }
 
         [Fact]

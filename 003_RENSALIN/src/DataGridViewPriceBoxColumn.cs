@@ -31,7 +31,7 @@ namespace RENSALIN
             {
                 // A null template passes without a check. Any other value that fails the type test
                 // throws before the template is replaced.
-                if (value != null && !value.GetType().IsAssignableFrom(typeof(DataGridViewPriceBoxCell)))
+                if (value != null && !typeof(DataGridViewPriceBoxCell).IsAssignableFrom(value.GetType()))
                 {
                     throw new System.InvalidCastException("Cell type is not based upon the DataGridViewPriceBoxCell.");
                 }

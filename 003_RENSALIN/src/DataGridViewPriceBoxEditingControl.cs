@@ -213,10 +213,12 @@ namespace RENSALIN
 		private void FormatText(string text)
 		{
 			string[] Str;
-			// Spaces, the culture's currency symbol and "EUR" are removed. Every '.' becomes the
-			// culture's decimal separator, and the text is split on that separator's first
-			// character. Thus "1.234,5" splits into three parts and ends as "1,23 €" in a culture
-			// that uses ','.
+			// Spaces, the culture's currency symbol and "EUR" are removed. When the text already
+			// holds the culture's decimal separator, group separators are dropped, so "1.234,5"
+			// ends as "1234,50 €" in a culture that uses ','. Otherwise every '.' becomes the
+			// decimal separator. The text is split on that separator's first character.
+			if (text.Contains(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator))
+				text = text.Replace(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencyGroupSeparator, "");
 			Str = text.Replace(" ", "").Replace(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencySymbol, "").Replace("EUR", "").Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator).Split(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator[0]);
 
 			// An empty integer part becomes "0", so ",5" ends as "0,50".

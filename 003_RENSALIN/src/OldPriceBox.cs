@@ -41,10 +41,10 @@ namespace RENSALIN
 				if (NegVal && (this.Text.TrimStart(' ')[0] != '+' && this.Text.TrimStart(' ')[0] != '-'))
 				{
 					int pos = this.SelectionStart;
-					this.Text = this.Text.TrimStart('+', '-').Remove(this.SelectionStart, this.SelectionLength).Insert(this.SelectionStart, ",");
+					this.Text = "+" + this.Text;
 					if (this.Text.Replace(" ", "").Replace("-", "").Replace("+", "")[0] == ',')
 					{
-						this.Text = this.Text.Insert(pos, "0");
+						this.Text = this.Text.Insert(1, "0");
 						++pos;
 					}
 					this.SelectionStart = (pos + 1);
@@ -55,7 +55,7 @@ namespace RENSALIN
 					// same digit.
 					int pos = this.SelectionStart;
 					this.Text = this.Text.TrimStart('+', '-');
-					this.SelectionStart = (pos - 1);
+					this.SelectionStart = Math.Max(pos - 1, 0);
 				}
 				this.Invalidate();
 			}
@@ -153,7 +153,10 @@ namespace RENSALIN
 		{
 			string[] Str;
 			// Example: "7.5" becomes "7,50 €", "12" becomes "12,00 €" and "1,999" becomes "1,99
-			// €". Any parts after a second comma are dropped.
+			// €". Beside a comma a '.' groups thousands, so "1.234,5" becomes "1234,50 €". Any
+			// parts after a second comma are dropped.
+			if (text.Contains(","))
+				text = text.Replace(".", "");
 			Str = text.Replace(" ", "").Replace("€", "").Replace("EUR", "").Replace(".", ",").Split(',');
 
 			if (Str[0].Length == 0)
@@ -171,6 +174,7 @@ namespace RENSALIN
 		}
 		protected override void OnMouseDown(MouseEventArgs e)
 		{
+			base.OnMouseDown(e);
 			// The first mouse press after entering selects the whole number. OnClick clears
 			// NowEnter afterwards.
 			if (this.NowEnter)
@@ -187,6 +191,7 @@ namespace RENSALIN
 		}
 		protected override void OnClick(EventArgs e)
 		{
+			base.OnClick(e);
 			if (!NowEnter && this.SelectionStart + this.SelectionLength + 2 >= this.Text.Length)
 			{
 				this.SelectionStart = this.Text.Length - 2;
@@ -303,7 +308,11 @@ namespace RENSALIN
 				case ',':
 				case '.':
 					if (this.Text.Substring(this.SelectionStart, this.SelectionLength).Contains(","))
+					{
+						int start = this.SelectionStart;
 						this.Text = this.Text.Remove(this.SelectionStart, this.SelectionLength);
+						this.SelectionStart = start;
+					}
 					// Only one comma is allowed. A leading comma gets a "0" before it, and the
 					// caret moves past the comma.
 					if (!this.Text.Contains(","))
@@ -331,7 +340,8 @@ namespace RENSALIN
 		}
 		private double Currency2Double(string str)
 		{
-			return Convert.ToDouble("0" + str.Replace(" ", "").Replace("€", "").Replace("EUR", "").Replace(".", ","));
+			str = str.Replace(" ", "").Replace("€", "").Replace("EUR", "").Replace(".", ",");
+			return Convert.ToDouble(str.Length == 0 ? "0" : str);
 		}
 		private string Double2Currency(double val)
 		{

@@ -102,7 +102,9 @@ namespace RENSALIN
         }
         private void textBox_TextChanged(object sender, System.EventArgs e)
         {
-            SizeF textSize = textBox.CreateGraphics().MeasureString(textBox.Text, textBox.Font);
+            Graphics g = textBox.CreateGraphics();
+            SizeF textSize = g.MeasureString(textBox.Text, textBox.Font);
+            g.Dispose();
             int dlgWidth = (int)(textSize.Width + iBorderSize + iBorderSize);
             if (dlgWidth >= iMinWidth)
             {
@@ -124,7 +126,7 @@ namespace RENSALIN
         // Show and close the dialog
         public void Show(System.Windows.Forms.Form owner)
         {
-            if (!owner.IsAccessible) dlg.StartPosition = FormStartPosition.CenterScreen;
+            if (owner == null || !owner.Visible) dlg.StartPosition = FormStartPosition.CenterScreen;
             dlg.Show(owner);
         }
 

@@ -280,20 +280,18 @@ namespace RENSALIN
         }
 
         /// <summary>
-        /// Cancels validation, which keeps focus here, when the value is off-step or above the
-        /// maximum. The minimum is enforced only for negative values, so a positive value below a
-        /// positive minimum passes.
+        /// Cancels validation, which keeps focus here, when the value is off-step, below the
+        /// minimum or above the maximum.
         /// </summary>
         protected override void OnValidating(CancelEventArgs e)
         {
             double val = GetValue(text);
-            // Step test by whole multiples. For example, step 0.5 and value 1.5 gives
-            // truncate(3)*0.5 = 1.5 and passes. Floating error can reject values that should pass,
-            // such as steps like 0.1.
-            if (ValueSteps != 0 && Math.Truncate(val / ValueSteps) * ValueSteps != val)
+            // Step test by whole multiples, in decimal so that steps like 0.1 carry no floating
+            // error. For example, step 0.5 and value 1.5 leaves no remainder and passes.
+            if (ValueSteps != 0 && (decimal)val % (decimal)ValueSteps != 0)
                 e.Cancel = true;
 
-            if (val < 0 && val < MinimumValue)
+            if (val < MinimumValue)
                 e.Cancel = true;
 
             if (val > MaximumValue)
@@ -304,7 +302,7 @@ namespace RENSALIN
 
         /// <summary>
         /// Normalises raw input to the box type's display form. Only digits, '.', ',' and '-'
-        /// survive the first pass. NumberBox falls through and returns an empty string.
+        /// survive the first pass. NumberBox falls through and returns that filtered text.
         /// </summary>
         private string FormatText(string txt2fmt)
         {
@@ -325,15 +323,14 @@ namespace RENSALIN
                 {
                     if (tts.Length == 1)
                     {
-                        // The decimal separator written here is always ',', whatever the culture.
-                        // Existing decimals are padded with zeros and cut to the step's decimal
+                        // The decimal separator written here is the culture's. Existing decimals are padded with zeros and cut to the step's decimal
                         // count, so "3,4" with step 0,25 becomes "3,40". A third part such as
                         // "1,2,3" is dropped.
-                        tts[0] += "," + new string('0', steps[1].Length);
+                        tts[0] += CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator + new string('0', steps[1].Length);
                     }
                     else
                     {
-                        tts[0] += "," + (tts[1] + new string('0', steps[1].Length)).Substring(0, steps[1].Length);
+                        tts[0] += CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator + (tts[1] + new string('0', steps[1].Length)).Substring(0, steps[1].Length);
                     }
                 }
                 return tts[0];
@@ -372,7 +369,7 @@ namespace RENSALIN
                 }
                 return strPreis[0];
             }
-            return "";
+            return txt2fmt;
         }
 
         protected override void OnFontChanged(EventArgs e)
@@ -742,7 +739,7 @@ namespace RENSALIN
                     if ((strPreis.Length != 2) || (strPreis[1].Length <= GetDecPosNo()))
                     {
                         double val = GetValue(ntext);
-                        if (ValueSteps == 0 || Math.Truncate(val / ValueSteps) * ValueSteps == val)
+                        if (ValueSteps == 0 || (decimal)val % (decimal)ValueSteps == 0)
                             if (!((val < 0) && (val < MinimumValue)))
                                 if (!(val > MaximumValue))
                                 {
@@ -764,6 +761,7 @@ namespace RENSALIN
                         // Typing a separator over a selection that contains the separator removes
                         // that selection first, so the separator can be placed again. Otherwise a
                         // second separator is ignored.
+                        CheckSelection();
                         if (text.Substring(SelectionStart, SelectionLength).Contains(CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator))
                             text = text.Remove(SelectionStart, SelectionLength);
 
@@ -798,7 +796,7 @@ namespace RENSALIN
                         SelectionLength = 0;
                         string t = e.KeyChar.ToString() + text.Replace("+", "").Replace("-", "");
                         t = t.Replace("+", "");
-                        SelectionStart += t.Length - text.Length;
+                        SelectionStart = Math.Max(0, SelectionStart + t.Length - text.Length);
                         text = t;
                         Refresh();
                         SetCursor();

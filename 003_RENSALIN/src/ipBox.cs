@@ -167,9 +167,9 @@ namespace RENSALIN
         }
         private void FormatText(string text)
         {
-            for(int i=0;i<text.Length;i++)
-                if(!char.IsDigit(text[i]))
-                    text.Remove(i,1);
+            for(int i=text.Length-1;i>=0;i--)
+                if(!char.IsDigit(text[i])&&text[i]!='.')
+                    text=text.Remove(i,1);
             Text=text;
         }
 
@@ -613,7 +613,7 @@ namespace RENSALIN
             {
                 abzug+=3-items[3].Length;
             }
-            return counter-abzug;
+            return Math.Max(0,Math.Min(Text.Length,counter-abzug));
         }
 
         protected override void OnPaint(PaintEventArgs pe)
@@ -628,58 +628,59 @@ namespace RENSALIN
             // the spare width.
             xpos=(Size.Width-nsz.Width*12-psz.Width*3)>>1;
 
+            // Only the frame needs visual styles; the digits are drawn in any case.
             if(TextBoxRenderer.IsSupported)
             {
                 TextBoxRenderer.DrawTextBox(pe.Graphics, new Rectangle(0,0,this.Size.Width,this.Size.Height), System.Windows.Forms.VisualStyles.TextBoxState.Normal);
                 TextBoxRenderer.DrawTextBox(pe.Graphics, new Rectangle(0,0,this.Size.Width,this.Size.Height), System.Windows.Forms.VisualStyles.TextBoxState.Normal);
+            }
 
-                int skipcount=0;
-                
-                int gesamtc=0;
+            int skipcount=0;
+            
+            int gesamtc=0;
 
-                int octetnumber=0;
-                
-                // The extra dots make sure originaltext has an entry for every group index reached
-                // below, even if Text has fewer dots.
-                string[] originaltext=(Text+"...").Split('.');
+            int octetnumber=0;
+            
+            // The extra dots make sure originaltext has an entry for every group index reached
+            // below, even if Text has fewer dots.
+            string[] originaltext=(Text+"...").Split('.');
 
-                xpos=(Size.Width-nsz.Width*12-psz.Width*3)>>1;
-                Point cursorpos=new Point(xpos,ypos);
-                for(int i=0;i<Text.Length;i++)
+            xpos=(Size.Width-nsz.Width*12-psz.Width*3)>>1;
+            Point cursorpos=new Point(xpos,ypos);
+            for(int i=0;i<Text.Length;i++)
+            {
+                char c=Text[i];
+                bool sel;
+                if((gesamtc>=SelStart)&&(gesamtc<SelStart+SelLen))
+                    sel=true;
+                else
+                    sel=false;
+                // Same slot formula as SetCursor. skipcount counts the characters already
+                // drawn in the current group.
+                int temppos=octetnumber*3+(3-originaltext[octetnumber].Length)+skipcount;
+                cursorpos.X=xpos+nsz.Width*temppos+psz.Width*octetnumber;
+
+                if(this.Focused)
+                    SetCaretPos(cursorpos.X,cursorpos.Y);
+
+                if(c=='.')
                 {
-                    char c=Text[i];
-                    bool sel;
-                    if((gesamtc>=SelStart)&&(gesamtc<SelStart+SelLen))
-                        sel=true;
-                    else
-                        sel=false;
-                    // Same slot formula as SetCursor. skipcount counts the characters already
-                    // drawn in the current group.
-                    int temppos=octetnumber*3+(3-originaltext[octetnumber].Length)+skipcount;
-                    cursorpos.X=xpos+nsz.Width*temppos+psz.Width*octetnumber;
-
-                    if(this.Focused)
-                        SetCaretPos(cursorpos.X,cursorpos.Y);
-
-                    if(c=='.')
-                    {
-                        octetnumber++;
-                        // It is set to -1 because it is incremented below, so the first digit
-                        // after the dot starts at 0. Dots are never drawn highlighted.
-                        skipcount=-1;
-                        sel=false;
-                    }
-                    if(sel)
-                    {
-                        TextRenderer.DrawText(pe.Graphics, c.ToString(), Font,cursorpos, SystemColors.HighlightText,SystemColors.Highlight, TextFormatFlags.NoPadding);
-                    }
-                    else
-                    {
-                        TextRenderer.DrawText(pe.Graphics, c.ToString(), Font,cursorpos, ForeColor, TextFormatFlags.NoPadding);
-                    }
-                    skipcount++;
-                    gesamtc++;
+                    octetnumber++;
+                    // It is set to -1 because it is incremented below, so the first digit
+                    // after the dot starts at 0. Dots are never drawn highlighted.
+                    skipcount=-1;
+                    sel=false;
                 }
+                if(sel)
+                {
+                    TextRenderer.DrawText(pe.Graphics, c.ToString(), Font,cursorpos, SystemColors.HighlightText,SystemColors.Highlight, TextFormatFlags.NoPadding);
+                }
+                else
+                {
+                    TextRenderer.DrawText(pe.Graphics, c.ToString(), Font,cursorpos, ForeColor, TextFormatFlags.NoPadding);
+                }
+                skipcount++;
+                gesamtc++;
             }
         }
 
