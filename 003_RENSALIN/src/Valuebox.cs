@@ -323,9 +323,9 @@ namespace RENSALIN
                 {
                     if (tts.Length == 1)
                     {
-                        // The decimal separator written here is the culture's. Existing decimals are padded with zeros and cut to the step's decimal
-                        // count, so "3,4" with step 0,25 becomes "3,40". A third part such as
-                        // "1,2,3" is dropped.
+                        // The decimal separator written here is the culture's. Existing decimals
+                        // are padded with zeros and cut to the step's decimal count, so "3,4" with
+                        // step 0,25 becomes "3,40". A third part such as "1,2,3" is dropped.
                         tts[0] += CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator + new string('0', steps[1].Length);
                     }
                     else
@@ -948,7 +948,7 @@ namespace RENSALIN
 
         /// <summary>
         /// Draws in three runs, before, inside and after the selection, so the highlight matches
-        /// the caret measurement. Nothing is drawn where visual styles are unsupported.
+        /// the caret measurement. The frame is drawn only where visual styles are supported.
         /// </summary>
         protected override void OnPaint(PaintEventArgs e)
         {
@@ -956,20 +956,18 @@ namespace RENSALIN
             RefreshSizes();
             string pbtext = text + GetUnit();
             if (TextBoxRenderer.IsSupported)
-            {
                 TextBoxRenderer.DrawTextBox(g, new Rectangle(0, 0, Size.Width, Size.Height), TextBoxState.Normal);
-                Point fp = new Point(xpos, ypos);
-                // The selection indexes into text plus unit. Indexes past that length would throw
-                // here.
-                string txt2draw = pbtext.Substring(0, SelectionStart);
-                TextRenderer.DrawText(g, txt2draw, Font, fp, ForeColor, TextFormatFlags.NoPadding);
-                fp.X += TextRenderer.MeasureText(g, txt2draw, Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding).Width;
-                txt2draw = pbtext.Substring(SelectionStart, SelectionLength);
-                TextRenderer.DrawText(g, txt2draw, Font, fp, SystemColors.HighlightText, SystemColors.Highlight, TextFormatFlags.NoPadding);
-                fp.X += TextRenderer.MeasureText(g, txt2draw, Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding).Width;
-                txt2draw = pbtext.Substring(SelectionStart + SelectionLength);
-                TextRenderer.DrawText(g, txt2draw, Font, fp, ForeColor, TextFormatFlags.NoPadding);
-            }
+            Point fp = new Point(xpos, ypos);
+            // The selection indexes into text plus unit. Indexes past that length would throw
+            // here.
+            string txt2draw = pbtext.Substring(0, SelectionStart);
+            TextRenderer.DrawText(g, txt2draw, Font, fp, ForeColor, TextFormatFlags.NoPadding);
+            fp.X += TextRenderer.MeasureText(g, txt2draw, Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding).Width;
+            txt2draw = pbtext.Substring(SelectionStart, SelectionLength);
+            TextRenderer.DrawText(g, txt2draw, Font, fp, SystemColors.HighlightText, SystemColors.Highlight, TextFormatFlags.NoPadding);
+            fp.X += TextRenderer.MeasureText(g, txt2draw, Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding).Width;
+            txt2draw = pbtext.Substring(SelectionStart + SelectionLength);
+            TextRenderer.DrawText(g, txt2draw, Font, fp, ForeColor, TextFormatFlags.NoPadding);
         }
 
         /// <summary>
