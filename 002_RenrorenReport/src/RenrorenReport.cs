@@ -243,7 +243,7 @@ namespace Renroren_Report {
             if (!File.Exists(cfgFile)) {
                     // The file is named as the assembly's simple name (the text before the first
                     // comma) plus ".ini".
-                    MessageBox.Show(lng["ConfNotFound"] + " (" + Assembly.GetExecutingAssembly().GetName().ToString().Split(',')[0].ToString() + 
+                    MessageBox.Show(lng["ConfNotFound"] + " (" + Assembly.GetExecutingAssembly().GetName().ToString().Split(',')[0] + 
                         ".ini)", lng["Error"], MessageBoxButtons.OK);
                     Close();
                 return;
@@ -255,13 +255,6 @@ namespace Renroren_Report {
                 Close();
                 return;
             }
-
-            Counters testC = new Counters();
-            testC.Copies.A4_sw = 1;
-
-            DB_Counters db = new DB_Counters(CopData.ConfigDir + DB_Filename);
-
-            List<string> lst = new List<string>();
 
             InitializeComponent();//after Controls Text
 
@@ -301,7 +294,7 @@ namespace Renroren_Report {
         /// </summary>
         private void dateTimePicker_CloseUp(object sender, EventArgs e) {
             if (dateTimePicker1.Value > dateTimePicker2.Value) {
-                if ((sender as DateTimePicker) == dateTimePicker1) {
+                if (sender == dateTimePicker1) {
                     dateTimePicker1.Value = dateTimePicker2.Value;
                 } else {
                     dateTimePicker2.Value = dateTimePicker1.Value;
@@ -323,7 +316,7 @@ namespace Renroren_Report {
             // Tab, Return or the next CloseUp.
             if (!PickerOpen) {
                 if (dateTimePicker1.Value > dateTimePicker2.Value) {
-                    if ((sender as DateTimePicker) == dateTimePicker1) {
+                    if (sender == dateTimePicker1) {
                         dateTimePicker1.Value = dateTimePicker2.Value;
                     } else {
                         dateTimePicker2.Value = dateTimePicker1.Value;
@@ -548,8 +541,6 @@ namespace Renroren_Report {
                 }
             }
 
-            int idx = CopData.CopArr.Count;
-
             dt = new DataTable();
             try {
                 dt.Rows.Clear();
@@ -558,7 +549,6 @@ namespace Renroren_Report {
             }
 
             foreach (CopierData cop in CopData.CopArr) {
-                DateTime dtF1 = dateTimePicker1.Value;
                     string cmd = string.Format("SELECT {0} FROM '{1}' WHERE {2}='{3}' OR {2}='{4}' GROUP BY {5};", columns, "counters",
                             "cnt_type", DB_Counters.GetCounterTypesString(DB_Counters.CounterTypes.Periode),
                             DB_Counters.GetCounterTypesString(DB_Counters.CounterTypes.Total),
@@ -577,8 +567,6 @@ namespace Renroren_Report {
 
             try {
                 dataGridView1.Columns["Datum"].DefaultCellStyle.Format = "ddd, dd.MM.yyyy";
-                string x = dt.Columns["Datum"].DataType.ToString();
-                string y = dataGridView1.Columns["Datum"].CellType.ToString();
             } catch { }
 
             try {
@@ -586,7 +574,6 @@ namespace Renroren_Report {
             } catch { }
 
             dataGridView1.Refresh();
-            int lineCount = dt.Rows.Count;
         }
 
         private void Counter2DataTable(int CopierNo, Counters cnt, DB_Counters.CounterTypes CntType, DateTime datetime) {
@@ -647,7 +634,7 @@ namespace Renroren_Report {
                                     // week, so the number follows the week's Thursday as in ISO
                                     // 8601. Without the shift, GetWeekOfYear can return 53 for
                                     // late-December days that belong to week 1.
-                                    if ((int)datetime.DayOfWeek >= 1 && (int)datetime.DayOfWeek <= 3)
+                                    if (datetime.DayOfWeek >= DayOfWeek.Monday && datetime.DayOfWeek <= DayOfWeek.Wednesday)
                                         week = CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(datetime.Add(new TimeSpan(3, 0, 0, 0)),
                                                 CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
                                     else
