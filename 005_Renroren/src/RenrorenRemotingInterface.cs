@@ -5,7 +5,7 @@ Remote Copying Interface
 namespace Renroren
 {
 	/// <summary>
-	/// Contract seen by remote callers; the class above returns an empty string on failure.
+	/// Contract seen by remote callers; RenrorenRemoting returns an empty string on failure.
 	/// </summary>
 	public interface RenrorenRemotingInterface
 	{
