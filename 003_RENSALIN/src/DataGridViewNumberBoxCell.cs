@@ -18,8 +18,7 @@ namespace RENSALIN
         public DataGridViewNumberBoxCell()
         {
             // ValueType must be Int64 so the grid parses and formats the cell as a 64-bit integer.
-            Int64 val64 = 0;
-            this.ValueType = val64.GetType();
+            this.ValueType = typeof(Int64);
             this.Style.Alignment = DataGridViewContentAlignment.MiddleRight;
         }
 
@@ -55,9 +54,8 @@ namespace RENSALIN
             else
                 this.DataGridView.EditingControl.Text = Convert.ToString(initialFormattedValue);
             DataGridViewNumberBoxEditingControl ctl = this.DataGridView.EditingControl as DataGridViewNumberBoxEditingControl;
-            DataGridViewColumn col = this.OwningColumn;
 
-            if (col is DataGridViewNumberBoxColumn)
+            if (this.OwningColumn is DataGridViewNumberBoxColumn)
             {
                 ctl.MaximumValue = this.MaxVal;
                 ctl.TextAlign = HorizontalAlignment.Right;

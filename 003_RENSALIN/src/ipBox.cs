@@ -517,8 +517,8 @@ namespace RENSALIN
                     break;
                 // A comma works like a dot. Both jump to the next group, but only when the current
                 // group already holds a digit, so an empty group cannot be skipped this way.
-                case (char)(','):
-                case (char)('.'):
+                case ',':
+                case '.':
                     if(activeoct<3)
                     {
                         items=Text.Split('.');
@@ -543,18 +543,18 @@ namespace RENSALIN
             Cursor.Current=Cursors.IBeam;
             if(e.Button==MouseButtons.Left)
             {
-                int newSelLen=MouseCursor2TextCursor(e.Location);
+                int textPos=MouseCursor2TextCursor(e.Location);
                 // mx is where the drag began. Moving left of it, the mouse sets the start and the
                 // end stays fixed. Moving right, the start stays fixed and the mouse sets the end.
                 if(e.X<=mx)
                 {
-                    SelLen+=SelStart-newSelLen;
-                    SelStart=newSelLen;
+                    SelLen+=SelStart-textPos;
+                    SelStart=textPos;
                     SelRight=false;
                 }
                 else
                 {
-                    SelLen=newSelLen-SelStart;
+                    SelLen=textPos-SelStart;
                     SelRight=true;
                 }
                 this.Refresh();
