@@ -44,8 +44,8 @@ namespace RENSALIN
         private BoxTypes btype;
 
         /// <summary>
-        /// csz is the size of the unit text and tsz the size of the value text, both refreshed by
-        /// RefreshSizes before they are used.
+        /// csz is the size of " " and the currency symbol (for every box type) and tsz the size of
+        /// the value text, both refreshed by RefreshSizes before they are used.
         /// </summary>
         private Size csz;
         private Size tsz;
@@ -318,14 +318,14 @@ namespace RENSALIN
                 // example, a step of 0.25 gives "25" after the split, so two decimals. Whether the
                 // split finds a separator depends on the culture's decimal separator.
                 string[] steps = ValueSteps.ToString().Split('.', ',');
-                string[] tts = txt2fmt.ToString().Split('.', ',');
+                string[] tts = txt2fmt.Split('.', ',');
                 if (steps.Length > 1)
                 {
+                    // The decimal separator written here is the culture's. Existing decimals
+                    // are padded with zeros and cut to the step's decimal count, so "3,4" with
+                    // step 0,25 becomes "3,40". A third part such as "1,2,3" is dropped.
                     if (tts.Length == 1)
                     {
-                        // The decimal separator written here is the culture's. Existing decimals
-                        // are padded with zeros and cut to the step's decimal count, so "3,4" with
-                        // step 0,25 becomes "3,40". A third part such as "1,2,3" is dropped.
                         tts[0] += CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator + new string('0', steps[1].Length);
                     }
                     else
@@ -346,10 +346,10 @@ namespace RENSALIN
                             txt2fmt = txt2fmt.Remove(i, 1);
                 }
 
-                // Both '.' and ',' become the currency decimal separator only when that separator
-                // is '.'. Otherwise '.' is replaced by the separator and the string is split on
-                // its first character. With a comma culture, "1.234,5" splits into three parts,
-                // and only the first two are used.
+                // Every '.' is replaced by the currency decimal separator and the string is split on
+                // that separator's first character, so both '.' and ',' split only when the separator
+                // is ','. With a comma culture, "1.234,5" splits into three parts, and only the first
+                // two are used.
                 string[] strPreis = txt2fmt.Replace(" ", "").Replace(CultureInfo.CurrentCulture.NumberFormat.CurrencySymbol, "").Replace("EUR", "").Replace(".", CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator).Split(CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator[0]);
                 // Leading zeros are stripped and an empty integer part becomes "0", so ",5"
                 // becomes "0,50".
@@ -582,8 +582,7 @@ namespace RENSALIN
                             SelRight = false;
                         }
 
-                        // Shift+Left can make the length negative. If so, the selection is flipped
-                        // so the length is never negative.
+                        // A negative length is flipped, so the length is never negative.
                         if (SelectionLength < 0)
                         {
                             SelectionStart += SelectionLength;
@@ -898,16 +897,15 @@ namespace RENSALIN
         }
 
         /// <summary>
-        /// Maps a client X to a character index. The boundary sits half a comma width before each
-        /// character's end, so a click past a glyph's midpoint lands after it. The result is 0 to
+        /// Maps a client X to a character index. The boundary sits half a comma width after each
+        /// character's start, so a click past a glyph's midpoint lands after it. The result is 0 to
         /// text.Length.
         /// </summary>
         private int MouseCursor2TextCursor(Point mousepos)
         {
             RefreshSizes();
             Graphics g = CreateGraphics();
-            Size charsize = TextRenderer.MeasureText(g, ",", Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding);
-            int hcw = charsize.Width >> 1;
+            int hcw = TextRenderer.MeasureText(g, ",", Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding).Width >> 1;
             int x = mousepos.X - xpos;
             int pos = 0;
             for (; pos < text.Length; pos++)
