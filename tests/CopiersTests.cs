@@ -76,7 +76,7 @@ namespace Tests
             cd.CreateQuestion();
 
             SNMPMessage m = new SNMPMessage(cd.Question);
-            Assert.Equal(ASN_PUD.SNMP_GetRequest, m.Command);
+            Assert.Equal(ASN_PDU.SNMP_GetRequest, m.Command);
             Assert.Equal("public", m.CommunityString);
             Assert.Equal(7, m.RequestId);
             Assert.Equal(3, m.Values.Count);

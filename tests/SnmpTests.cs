@@ -34,10 +34,10 @@ namespace Tests
             string descr = string.Concat(Enumerable.Repeat("Kopierer Flur 2.OG; ", 10));
             SNMPValue counter = new SNMPValue();
             counter.OID.Value = ASN1Value.String2OID("1.3.6.1.2.1.43.10.2.1.4.1.1");
-            counter.Value = new ASN1Value(ASN_PUD.Counter32, 123456);
-            SNMPValue text = new SNMPValue() { OID = new ASN1Value(ASN_PUD.OBJECT_IDENTIFIER, "1.3.6.1.2.1.1.1.0") };
-            text.Value = new ASN1Value(ASN_PUD.OCTET_STRING, descr);
-            SNMPMessage m = new SNMPMessage() { Command = ASN_PUD.SNMP_GetResponse, RequestId = 40000, CommunityString = "intern", ErrorStatus = 5, ErrorIndex = 2 };
+            counter.Value = new ASN1Value(ASN_PDU.Counter32, 123456);
+            SNMPValue text = new SNMPValue() { OID = new ASN1Value(ASN_PDU.OBJECT_IDENTIFIER, "1.3.6.1.2.1.1.1.0") };
+            text.Value = new ASN1Value(ASN_PDU.OCTET_STRING, descr);
+            SNMPMessage m = new SNMPMessage() { Command = ASN_PDU.SNMP_GetResponse, RequestId = 40000, CommunityString = "intern", ErrorStatus = 5, ErrorIndex = 2 };
             m.Values.Add(counter);
             m.Values.Add(text);
 
@@ -45,7 +45,7 @@ namespace Tests
             Assert.Equal("3082", Hex(bytes.Take(2).ToArray()));
 
             SNMPMessage back = new SNMPMessage(bytes);
-            Assert.Equal(ASN_PUD.SNMP_GetResponse, back.Command);
+            Assert.Equal(ASN_PDU.SNMP_GetResponse, back.Command);
             Assert.Equal("intern", back.CommunityString);
             Assert.Equal(40000, back.RequestId);
             Assert.Equal(5, back.ErrorStatus);
@@ -53,7 +53,7 @@ namespace Tests
             Assert.Equal(2, back.Values.Count);
             Assert.Equal("1.3.6.1.2.1.43.10.2.1.4.1.1", ASN1Value.OID2String(back.Values[0].OID.Value));
             Assert.Equal(123456, back.Values[0].Value.ToInteger());
-            Assert.Equal(ASN_PUD.OCTET_STRING, back.Values[1].Value.Type);
+            Assert.Equal(ASN_PDU.OCTET_STRING, back.Values[1].Value.Type);
             Assert.Equal(descr, back.Values[1].Value.Text);
         }
 
@@ -62,11 +62,11 @@ namespace Tests
         {
             SNMPMessage m = new SNMPMessage(Bytes(AgentResponse));
 
-            Assert.Equal(ASN_PUD.SNMP_GetResponse, m.Command);
+            Assert.Equal(ASN_PDU.SNMP_GetResponse, m.Command);
             Assert.Equal(234, m.RequestId);
             Assert.Equal(0, m.ErrorStatus);
             Assert.Equal(2, m.Values.Count);
-            Assert.Equal(ASN_PUD.Counter32, m.Values[0].Value.Type);
+            Assert.Equal(ASN_PDU.Counter32, m.Values[0].Value.Type);
             Assert.Equal("3000000000", m.Values[0].Value.Text);
             Assert.Equal("Flur 2.OG", m.Values[1].Value.Text);
 
@@ -87,7 +87,7 @@ namespace Tests
             // The binding without its SEQUENCE header: OID TLV first, then the value
             v = new SNMPValue("060C2B060102012B0A02010401020500");
             Assert.Equal("OID: 1.3.6.1.2.1.43.10.2.1.4.1.2", v.OID.Text);
-            Assert.Equal(ASN_PUD.NULL, v.Value.Type);
+            Assert.Equal(ASN_PDU.NULL, v.Value.Type);
 
             // Dotted: what stands before "1.3.6." is cut off; the value is NULL as in a request
             v = new SNMPValue("2.1.3.6.1.2.1.1.5.0");
@@ -100,17 +100,17 @@ namespace Tests
         [Fact]
         public void ASN1Value_IntegerEdgeCases_MinimalTwosComplementBothWays()
         {
-            Assert.Equal("0201FF", Hex(new ASN1Value(ASN_PUD.INTEGER, -1).Binary));
-            Assert.Equal("02020080", Hex(new ASN1Value(ASN_PUD.INTEGER, 128).Binary));
-            Assert.Equal("0202FF7F", Hex(new ASN1Value(ASN_PUD.INTEGER, -129).Binary));
-            Assert.Equal("020480000000", Hex(new ASN1Value(ASN_PUD.INTEGER, int.MinValue).Binary));
-            Assert.Equal("410500FFFFFFFF", Hex(new ASN1Value(ASN_PUD.Counter32, -1).Binary));
+            Assert.Equal("0201FF", Hex(new ASN1Value(ASN_PDU.INTEGER, -1).Binary));
+            Assert.Equal("02020080", Hex(new ASN1Value(ASN_PDU.INTEGER, 128).Binary));
+            Assert.Equal("0202FF7F", Hex(new ASN1Value(ASN_PDU.INTEGER, -129).Binary));
+            Assert.Equal("020480000000", Hex(new ASN1Value(ASN_PDU.INTEGER, int.MinValue).Binary));
+            Assert.Equal("410500FFFFFFFF", Hex(new ASN1Value(ASN_PDU.Counter32, -1).Binary));
 
-            Assert.Equal("-129", new ASN1Value(ASN_PUD.INTEGER, Bytes("FF7F")).Text);
+            Assert.Equal("-129", new ASN1Value(ASN_PDU.INTEGER, Bytes("FF7F")).Text);
             // An agent that leaves out the leading 00 of an unsigned type
-            Assert.Equal("4294967295", new ASN1Value(ASN_PUD.Counter32, Bytes("FFFFFFFF")).Text);
+            Assert.Equal("4294967295", new ASN1Value(ASN_PDU.Counter32, Bytes("FFFFFFFF")).Text);
             // Larger than int: Text keeps the number, ToInteger its low 32 bits
-            ASN1Value large = new ASN1Value(ASN_PUD.INTEGER, Bytes("0080000001"));
+            ASN1Value large = new ASN1Value(ASN_PDU.INTEGER, Bytes("0080000001"));
             Assert.Equal("2147483649", large.Text);
             Assert.Equal(int.MinValue + 1, large.ToInteger());
         }
@@ -134,9 +134,9 @@ namespace Tests
         {
             // A MAC that is no UTF-8, one that is but holds control characters, and a C string
             // whose trailing NUL is dropped
-            Assert.Equal("001BA9123456", new ASN1Value(ASN_PUD.OCTET_STRING, Bytes("001BA9123456")).Text);
-            Assert.Equal("080027123456", new ASN1Value(ASN_PUD.OCTET_STRING, Bytes("080027123456")).Text);
-            Assert.Equal("Flur", new ASN1Value(ASN_PUD.OCTET_STRING, Bytes("466C757200")).Text);
+            Assert.Equal("001BA9123456", new ASN1Value(ASN_PDU.OCTET_STRING, Bytes("001BA9123456")).Text);
+            Assert.Equal("080027123456", new ASN1Value(ASN_PDU.OCTET_STRING, Bytes("080027123456")).Text);
+            Assert.Equal("Flur", new ASN1Value(ASN_PDU.OCTET_STRING, Bytes("466C757200")).Text);
         }
 
         [Fact]
@@ -159,7 +159,7 @@ namespace Tests
             foreach (byte[] b in bad)
             {
                 SNMPMessage m = new SNMPMessage(b);
-                Assert.Equal(ASN_PUD.SNMP_GetRequest, m.Command);
+                Assert.Equal(ASN_PDU.SNMP_GetRequest, m.Command);
                 Assert.Equal(0, m.RequestId);
                 Assert.Empty(m.Values);
             }

@@ -76,7 +76,7 @@ namespace Renroren_Manager
             _ip = ip;
             SNMPMessage m = new SNMPMessage();
             m.RequestId = requestid++;
-            m.Command = getnext ? ASN_PUD.SNMP_GetNextRequest : ASN_PUD.SNMP_GetRequest;
+            m.Command = getnext ? ASN_PDU.SNMP_GetNextRequest : ASN_PDU.SNMP_GetRequest;
             _l.Clear();
             foreach (KeyValuePair<string, string> kvp in oid_list)
             {

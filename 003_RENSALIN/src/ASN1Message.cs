@@ -7,7 +7,7 @@ namespace RENSALIN
     /// </summary>
     public class ASN1Message
     {
-        public ASN_PUD Type;
+        public ASN_PDU Type;
         public List<ASN1Value> Values = new List<ASN1Value>();
 
         /// <summary>
@@ -15,7 +15,7 @@ namespace RENSALIN
         /// </summary>
         public ASN1Message()
         {
-            Type = ASN_PUD.SEQUENCE;
+            Type = ASN_PDU.SEQUENCE;
         }
 
         /// <summary>

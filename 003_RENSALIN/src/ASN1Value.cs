@@ -11,7 +11,7 @@ namespace RENSALIN
     /// </summary>
     public class ASN1Value
     {
-        public ASN_PUD Type = ASN_PUD.NULL;
+        public ASN_PDU Type = ASN_PDU.NULL;
 
         private byte[] _value = new byte[0];
 
@@ -34,38 +34,38 @@ namespace RENSALIN
         /// <summary>
         /// A dotted OID for OBJECT_IDENTIFIER, UTF-8 text for every other type
         /// </summary>
-        public ASN1Value(ASN_PUD type, string text)
+        public ASN1Value(ASN_PDU type, string text)
         {
             Type = type;
             if (text == null) return;
-            Value = (type == ASN_PUD.OBJECT_IDENTIFIER) ? String2OID(text) : Encoding.UTF8.GetBytes(text);
+            Value = (type == ASN_PDU.OBJECT_IDENTIFIER) ? String2OID(text) : Encoding.UTF8.GetBytes(text);
         }
 
         /// <summary>
         /// INTEGER (and other types) as minimal two's complement, the unsigned application types
         /// as unsigned number; NULL and the v2 exceptions stay empty.
         /// </summary>
-        public ASN1Value(ASN_PUD type, int number)
+        public ASN1Value(ASN_PDU type, int number)
         {
             Type = type;
             switch (type)
             {
-                case ASN_PUD.NULL:
-                case ASN_PUD.noSuchObject:
-                case ASN_PUD.noSuchInstance:
-                case ASN_PUD.endOfMibView:
+                case ASN_PDU.NULL:
+                case ASN_PDU.noSuchObject:
+                case ASN_PDU.noSuchInstance:
+                case ASN_PDU.endOfMibView:
                     return;
-                case ASN_PUD.Counter32:
-                case ASN_PUD.Gauge32:
-                case ASN_PUD.TimeTicks:
-                case ASN_PUD.Counter64:
+                case ASN_PDU.Counter32:
+                case ASN_PDU.Gauge32:
+                case ASN_PDU.TimeTicks:
+                case ASN_PDU.Counter64:
                     Value = BigEndian(new BigInteger((uint)number));
                     return;
             }
             Value = BigEndian(new BigInteger(number));
         }
 
-        public ASN1Value(ASN_PUD type, byte[] value)
+        public ASN1Value(ASN_PDU type, byte[] value)
         {
             Type = type;
             Value = value;
@@ -107,25 +107,25 @@ namespace RENSALIN
             {
                 switch (Type)
                 {
-                    case ASN_PUD.INTEGER:
+                    case ASN_PDU.INTEGER:
                         return Number(false).ToString();
-                    case ASN_PUD.Counter32:
-                    case ASN_PUD.Gauge32:
-                    case ASN_PUD.TimeTicks:
-                    case ASN_PUD.Counter64:
+                    case ASN_PDU.Counter32:
+                    case ASN_PDU.Gauge32:
+                    case ASN_PDU.TimeTicks:
+                    case ASN_PDU.Counter64:
                         return Number(true).ToString();
-                    case ASN_PUD.OCTET_STRING:
+                    case ASN_PDU.OCTET_STRING:
                         return Printable(_value) ?? Tools.ConvertToHexString(_value);
-                    case ASN_PUD.OBJECT_IDENTIFIER:
+                    case ASN_PDU.OBJECT_IDENTIFIER:
                         return "OID: " + OID2String(_value);
-                    case ASN_PUD.IpAddress:
+                    case ASN_PDU.IpAddress:
                         if (_value.Length == 4) return new IPAddress(_value).ToString();
                         break;
-                    case ASN_PUD.NULL:
+                    case ASN_PDU.NULL:
                         return "";
-                    case ASN_PUD.noSuchObject:
-                    case ASN_PUD.noSuchInstance:
-                    case ASN_PUD.endOfMibView:
+                    case ASN_PDU.noSuchObject:
+                    case ASN_PDU.noSuchInstance:
+                    case ASN_PDU.endOfMibView:
                         return Type.ToString();
                 }
                 return Tools.ConvertToHexString(_value);
@@ -140,12 +140,12 @@ namespace RENSALIN
         {
             switch (Type)
             {
-                case ASN_PUD.INTEGER:
-                case ASN_PUD.Counter32:
-                case ASN_PUD.Gauge32:
-                case ASN_PUD.TimeTicks:
-                case ASN_PUD.Counter64:
-                    return unchecked((int)(uint)(Number(Type != ASN_PUD.INTEGER) & uint.MaxValue));
+                case ASN_PDU.INTEGER:
+                case ASN_PDU.Counter32:
+                case ASN_PDU.Gauge32:
+                case ASN_PDU.TimeTicks:
+                case ASN_PDU.Counter64:
+                    return unchecked((int)(uint)(Number(Type != ASN_PDU.INTEGER) & uint.MaxValue));
             }
             return 0;
         }
@@ -273,7 +273,7 @@ namespace RENSALIN
 
             byte[] value = new byte[len];
             Array.Copy(data, p, value, 0, (int)len);
-            ASN1Value v = new ASN1Value((ASN_PUD)data[pos], value);
+            ASN1Value v = new ASN1Value((ASN_PDU)data[pos], value);
             pos = p + (int)len;
             return v;
         }

@@ -184,11 +184,11 @@ namespace RENSALIN
 
             // GetNext on the printer-table prefix returns the first row under it; a reply below
             // that prefix identifies a printer.
-            msg.Command = ASN_PUD.SNMP_GetNextRequest;
+            msg.Command = ASN_PDU.SNMP_GetNextRequest;
 
             SNMPValue snmpvalue = new SNMPValue();
-            snmpvalue.OID = new ASN1Value(ASN_PUD.OBJECT_IDENTIFIER, ASN1Value.String2OID("1.3.6.1.2.1.43.10.2.1.4"));
-            snmpvalue.Value = new ASN1Value(ASN_PUD.NULL, 0);
+            snmpvalue.OID = new ASN1Value(ASN_PDU.OBJECT_IDENTIFIER, ASN1Value.String2OID("1.3.6.1.2.1.43.10.2.1.4"));
+            snmpvalue.Value = new ASN1Value(ASN_PDU.NULL, 0);
 
             msg.Values.Add(snmpvalue);
 

@@ -19,28 +19,28 @@ namespace RENSALIN
         /// The request id defaults to the IndexOf value of the first OID. For a list, every binding
         /// is sent under that one id.
         /// </summary>
-        public static void RequestOID(snmpSocket s, IPAddress ip, string OID, ASN_PUD RequestType)
+        public static void RequestOID(snmpSocket s, IPAddress ip, string OID, ASN_PDU RequestType)
         {
             RequestOID(s, ip, OID, RequestType, SNMP_OIDs.IndexOf(OID));
         }
 
-        public static void RequestOID(snmpSocket s, IPAddress ip, string OID, ASN_PUD RequestType, int requestid)
+        public static void RequestOID(snmpSocket s, IPAddress ip, string OID, ASN_PDU RequestType, int requestid)
         {
             RequestOID(s, ip, new string[] { OID }, RequestType, requestid);
         }
 
-        public static void RequestOID(snmpSocket s, IPAddress ip, List<string> OIDlist, ASN_PUD RequestType)
+        public static void RequestOID(snmpSocket s, IPAddress ip, List<string> OIDlist, ASN_PDU RequestType)
         {
             if (OIDlist == null || OIDlist.Count == 0) return;
             RequestOID(s, ip, OIDlist, RequestType, SNMP_OIDs.IndexOf(OIDlist[0]));
         }
 
-        public static void RequestOID(snmpSocket s, IPAddress ip, List<string> OIDlist, ASN_PUD RequestType, int requestid)
+        public static void RequestOID(snmpSocket s, IPAddress ip, List<string> OIDlist, ASN_PDU RequestType, int requestid)
         {
             RequestOID(s, ip, OIDlist.ToArray(), RequestType, requestid);
         }
 
-        public static void RequestOID(snmpSocket s, IPAddress ip, string[] OIDlist, ASN_PUD RequestType)
+        public static void RequestOID(snmpSocket s, IPAddress ip, string[] OIDlist, ASN_PDU RequestType)
         {
             if (OIDlist == null || OIDlist.Length == 0) return;
             RequestOID(s, ip, OIDlist, RequestType, SNMP_OIDs.IndexOf(OIDlist[0]));
@@ -50,7 +50,7 @@ namespace RENSALIN
         /// Sends a v1 request with community "public" and a NULL value per OID. An empty or null
         /// list sends nothing.
         /// </summary>
-        public static void RequestOID(snmpSocket s, IPAddress ip, string[] OIDlist, ASN_PUD RequestType, int requestid)
+        public static void RequestOID(snmpSocket s, IPAddress ip, string[] OIDlist, ASN_PDU RequestType, int requestid)
         {
             if (OIDlist == null || OIDlist.Length == 0) return;
 
@@ -66,7 +66,7 @@ namespace RENSALIN
             {
                 SNMPValue s1 = new SNMPValue();
                 s1.OID.Value = ASN1Value.String2OID(OID);
-                s1.Value.Type = ASN_PUD.NULL;
+                s1.Value.Type = ASN_PDU.NULL;
                 m.Values.Add(s1);
             }
 
@@ -74,7 +74,7 @@ namespace RENSALIN
         }
 
         public string CommunityString = "public";
-        public ASN_PUD Command = ASN_PUD.SNMP_GetRequest;
+        public ASN_PDU Command = ASN_PDU.SNMP_GetRequest;
         public List<SNMPValue> Values = new List<SNMPValue>();
         public SNMP_Version Version;
         public int RequestId;
@@ -97,29 +97,29 @@ namespace RENSALIN
             // defaults: version 0, community "public", GetRequest, no values.
             ASN1Message m = new ASN1Message(data);
 
-            if (m.Type != ASN_PUD.SEQUENCE) return;
+            if (m.Type != ASN_PDU.SEQUENCE) return;
             if (m.Values.Count != 3) return;
             int Pos = 0;
             // The version must be a one-byte INTEGER. Value[Pos] with Pos = 0 reads that single
             // byte.
-            if (m.Values[Pos].Type != ASN_PUD.INTEGER || m.Values[Pos].Value.Length != 1) return;
+            if (m.Values[Pos].Type != ASN_PDU.INTEGER || m.Values[Pos].Value.Length != 1) return;
             Version = (SNMP_Version)m.Values[Pos].Value[Pos];
             Pos = 1;
-            if (m.Values[Pos].Type != ASN_PUD.OCTET_STRING) return;
+            if (m.Values[Pos].Type != ASN_PDU.OCTET_STRING) return;
             CommunityString = m.Values[Pos].Text;
             Pos = 2;
             Command = m.Values[Pos].Type;
 
             switch (Command)
             {
-                case ASN_PUD.SNMP_GetRequest:
-                case ASN_PUD.SNMP_GetNextRequest:
-                case ASN_PUD.SNMP_GetResponse:
-                case ASN_PUD.SNMP_SetRequest:
-                case ASN_PUD.SNMP_Trap:
-                case ASN_PUD.SNMP_GetBulkRequest:
-                case ASN_PUD.SNMP_InformRequest:
-                case ASN_PUD.SNMP_SNMPv2_Trap:
+                case ASN_PDU.SNMP_GetRequest:
+                case ASN_PDU.SNMP_GetNextRequest:
+                case ASN_PDU.SNMP_GetResponse:
+                case ASN_PDU.SNMP_SetRequest:
+                case ASN_PDU.SNMP_Trap:
+                case ASN_PDU.SNMP_GetBulkRequest:
+                case ASN_PDU.SNMP_InformRequest:
+                case ASN_PDU.SNMP_SNMPv2_Trap:
                     if (m.Values[Pos].Value.Length == 0) return;
                     // The PDU is parsed again from its full TLV, so its tag must equal Command,
                     // with exactly four elements: id, error-status, error-index and the binding
@@ -128,30 +128,30 @@ namespace RENSALIN
                     if (m1.Type != Command) return;
                     if (m1.Values.Count != 4) return;
                     Pos = 0;
-                    if (m1.Values[Pos].Type != ASN_PUD.INTEGER) return;
+                    if (m1.Values[Pos].Type != ASN_PDU.INTEGER) return;
                     // The INTEGER text is parsed with Convert.ToInt32, so an id outside the int
                     // range throws.
                     RequestId = Convert.ToInt32(m1.Values[Pos].Text);
                     Pos = 1;
-                    if (m1.Values[Pos].Type != ASN_PUD.INTEGER) return;
+                    if (m1.Values[Pos].Type != ASN_PDU.INTEGER) return;
                     ErrorStatus = Convert.ToInt32(m1.Values[Pos].Text.ToString());
                     Pos = 2;
-                    if (m1.Values[Pos].Type != ASN_PUD.INTEGER) return;
+                    if (m1.Values[Pos].Type != ASN_PDU.INTEGER) return;
                     ErrorIndex = Convert.ToInt32(m1.Values[Pos].Text.ToString());
                     Pos = 3;
-                    if (m1.Values[Pos].Type != ASN_PUD.SEQUENCE || m1.Values[Pos].Value.Length == 0) return;
+                    if (m1.Values[Pos].Type != ASN_PDU.SEQUENCE || m1.Values[Pos].Value.Length == 0) return;
                     ASN1Message m2 = new ASN1Message(m1.Values[Pos].Binary);
-                    if (m2.Type != ASN_PUD.SEQUENCE) return;
+                    if (m2.Type != ASN_PDU.SEQUENCE) return;
                     foreach (ASN1Value v in m2.Values)
-                        if (v.Type == ASN_PUD.SEQUENCE)
+                        if (v.Type == ASN_PDU.SEQUENCE)
                         {
                             ASN1Message m3 = new ASN1Message(v.Binary);
                             // Bindings that are not a two-element SEQUENCE starting with an OID
                             // are skipped, not reported.
-                            if (m3.Values.Count == 2 && m3.Values[0].Type == ASN_PUD.OBJECT_IDENTIFIER)
+                            if (m3.Values.Count == 2 && m3.Values[0].Type == ASN_PDU.OBJECT_IDENTIFIER)
                             {
                                 SNMPValue s = new SNMPValue();
-                                s.OID.Type = ASN_PUD.OBJECT_IDENTIFIER;
+                                s.OID.Type = ASN_PDU.OBJECT_IDENTIFIER;
                                 s.OID.Value = m3.Values[0].Value;
                                 s.Value.Type = m3.Values[1].Type;
                                 s.Value.Value = m3.Values[1].Value;
@@ -172,7 +172,7 @@ namespace RENSALIN
             {
                 ASN1Message pdu = new ASN1Message();
 
-                pdu.Type = ASN_PUD.SEQUENCE;
+                pdu.Type = ASN_PDU.SEQUENCE;
 
                 foreach (SNMPValue v in Values)
                     pdu.Values.Add(v.ToASN1Value());
@@ -180,17 +180,17 @@ namespace RENSALIN
                 ASN1Message message1 = new ASN1Message();
                 message1.Type = Command;
 
-                message1.Values.Add(new ASN1Value(ASN_PUD.INTEGER, RequestId));
-                message1.Values.Add(new ASN1Value(ASN_PUD.INTEGER, ErrorStatus));
-                message1.Values.Add(new ASN1Value(ASN_PUD.INTEGER, ErrorIndex));
+                message1.Values.Add(new ASN1Value(ASN_PDU.INTEGER, RequestId));
+                message1.Values.Add(new ASN1Value(ASN_PDU.INTEGER, ErrorStatus));
+                message1.Values.Add(new ASN1Value(ASN_PDU.INTEGER, ErrorIndex));
 
                 message1.Values.Add(pdu.ToASN1Value());
 
                 ASN1Message message = new ASN1Message();
-                message.Type = ASN_PUD.SEQUENCE;
+                message.Type = ASN_PDU.SEQUENCE;
 
-                message.Values.Add(new ASN1Value(ASN_PUD.INTEGER, new byte[] { (byte)Version }));
-                message.Values.Add(new ASN1Value(ASN_PUD.OCTET_STRING, CommunityString));
+                message.Values.Add(new ASN1Value(ASN_PDU.INTEGER, new byte[] { (byte)Version }));
+                message.Values.Add(new ASN1Value(ASN_PDU.OCTET_STRING, CommunityString));
 
                 // This intermediate encoding is never used; only the result after the PDU is
                 // appended is returned.

@@ -13,7 +13,7 @@ namespace RENSALIN
 
         public SNMPValue()
         {
-            OID.Type = ASN_PUD.OBJECT_IDENTIFIER;
+            OID.Type = ASN_PDU.OBJECT_IDENTIFIER;
         }
 
         public static bool IsHex(char c)
@@ -31,7 +31,7 @@ namespace RENSALIN
         /// </summary>
         public SNMPValue(string oidstring)
         {
-            OID.Type = ASN_PUD.OBJECT_IDENTIFIER;
+            OID.Type = ASN_PDU.OBJECT_IDENTIFIER;
             bool allHex = true;
             bool allDots = true;
             foreach (char c in oidstring)
@@ -46,17 +46,17 @@ namespace RENSALIN
                 // Empty input or any input that does not convert back to the full hex length leaves
                 // OID empty and Value untouched.
                 if (bytes.Length == 0 || bytes.Length * 2 != oidstring.Trim().Length) return;
-                if (bytes[0] == (byte)ASN_PUD.OBJECT_IDENTIFIER)
+                if (bytes[0] == (byte)ASN_PDU.OBJECT_IDENTIFIER)
                 {
                     if (bytes.Length > 127) return;
                     byte[] tmpbytes = new byte[bytes.Length + 2];
-                    tmpbytes[0] = (byte)ASN_PUD.SEQUENCE;
+                    tmpbytes[0] = (byte)ASN_PDU.SEQUENCE;
                     tmpbytes[1] = (byte)(bytes.Length & 0xff);
                     bytes.CopyTo(tmpbytes, 2);
                     bytes = tmpbytes;
                 }
 
-                if (bytes[0] == (byte)ASN_PUD.SEQUENCE)
+                if (bytes[0] == (byte)ASN_PDU.SEQUENCE)
                 {
                     ASN1Message m = new ASN1Message(bytes);
                     OID = m.Values[0];
@@ -70,7 +70,7 @@ namespace RENSALIN
                     // as it is.
                     int i1 = oidstring.IndexOf("1.3.6.");
 
-                    OID = new ASN1Value(ASN_PUD.OBJECT_IDENTIFIER, i1 < 0 ? oidstring : "1.3.6." + oidstring.Substring(i1 + "1.3.6.".Length));
+                    OID = new ASN1Value(ASN_PDU.OBJECT_IDENTIFIER, i1 < 0 ? oidstring : "1.3.6." + oidstring.Substring(i1 + "1.3.6.".Length));
                     Value = new ASN1Value();
                 }
         }
@@ -79,7 +79,7 @@ namespace RENSALIN
         {
             ASN1Message m = new ASN1Message()
             {
-                Type = ASN_PUD.SEQUENCE,
+                Type = ASN_PDU.SEQUENCE,
 
                 Values = { OID, Value }
             };

@@ -69,7 +69,7 @@ namespace RENSALIN
 
         private void RequestGeneral()
         {
-            SNMPMessage.RequestOID(_s, _ip, OIDsGeneral, ASN_PUD.SNMP_GetNextRequest, SNMP_OIDs.ID_General);
+            SNMPMessage.RequestOID(_s, _ip, OIDsGeneral, ASN_PDU.SNMP_GetNextRequest, SNMP_OIDs.ID_General);
         }
 
         /// <summary>
@@ -93,7 +93,7 @@ namespace RENSALIN
         private void RequestCover(string description, string state)
         {
             _coverSent = DateTime.Now;
-            SNMPMessage.RequestOID(_s, _ip, new string[] { description, state }, ASN_PUD.SNMP_GetNextRequest, SNMP_OIDs.ID_Cover);
+            SNMPMessage.RequestOID(_s, _ip, new string[] { description, state }, ASN_PDU.SNMP_GetNextRequest, SNMP_OIDs.ID_Cover);
         }
 
         private void s_OnReceive(object sender, snmpEventArgs e)
@@ -108,7 +108,7 @@ namespace RENSALIN
             {
                 return;     // an INTEGER beyond int, not an answer of ours
             }
-            if (m.Command != ASN_PUD.SNMP_GetResponse) return;
+            if (m.Command != ASN_PDU.SNMP_GetResponse) return;
 
             if (m.RequestId == SNMP_OIDs.ID_General)
                 _initFinished = true;
@@ -131,7 +131,7 @@ namespace RENSALIN
                 string row = description.StartsWith(SNMP_OIDs.OID_prtCoverDescription + ".")
                     ? description.Substring(SNMP_OIDs.OID_prtCoverDescription.Length) : null;
 
-                if (row != null && state == SNMP_OIDs.OID_prtCoverState + row && m.Values[1].Value.Type == ASN_PUD.INTEGER)
+                if (row != null && state == SNMP_OIDs.OID_prtCoverState + row && m.Values[1].Value.Type == ASN_PDU.INTEGER)
                 {
                     // PrtCoverStatusTC: other(1), coverOpen(3), coverClosed(4), interlockOpen(5),
                     // interlockClosed(6)

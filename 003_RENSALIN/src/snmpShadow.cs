@@ -214,7 +214,7 @@ namespace RENSALIN {
         // late duplicate does not match again.
         Int32 req_id=++_iReqID;
         foreach (OID_RequestData o in o1) { o.packet_id=req_id; }
-        SNMPMessage.RequestOID ( _s, _ip, o1.RequestedOIDs, o1[0].UseGetNext ? ASN_PUD.SNMP_GetNextRequest : ASN_PUD.SNMP_GetRequest , req_id );
+        SNMPMessage.RequestOID ( _s, _ip, o1.RequestedOIDs, o1[0].UseGetNext ? ASN_PDU.SNMP_GetNextRequest : ASN_PDU.SNMP_GetRequest , req_id );
       }
     }
 

@@ -4,7 +4,7 @@ namespace RENSALIN
     /// BER tags of the elements SNMP uses: universal types, the SNMP application types an agent
     /// answers with, the SNMPv2 exceptions and the PDU tags.
     /// </summary>
-    public enum ASN_PUD : byte
+    public enum ASN_PDU : byte
     {
         INTEGER = 0x02,
         OCTET_STRING = 0x04,
