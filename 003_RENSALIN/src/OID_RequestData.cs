@@ -65,10 +65,10 @@ namespace RENSALIN {
     /// Selects entries tagged with this packet id; the default keeps only those still awaiting a
     /// refresh.
     /// </summary>
-    public OID_RequestsCollection GetOIDs ( Int32 request_id, bool refreshed ) {
+    public OID_RequestsCollection GetOIDs ( Int32 request_id, bool refreshValue ) {
     //---------------------------------------------------------------------------------------------------------------------------------------------
       OID_RequestsCollection o1=new OID_RequestsCollection();
-      foreach (OID_RequestData o in this) if (o.packet_id==request_id && o.RefreshValue==refreshed) o1.Add(o);
+      foreach (OID_RequestData o in this) if (o.packet_id==request_id && o.RefreshValue==refreshValue) o1.Add(o);
       return o1;
     }
 

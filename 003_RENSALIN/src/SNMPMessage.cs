@@ -124,37 +124,37 @@ namespace RENSALIN
                     // The PDU is parsed again from its full TLV, so its tag must equal Command,
                     // with exactly four elements: id, error-status, error-index and the binding
                     // list.
-                    ASN1Message m1 = new ASN1Message(m.Values[Pos].Binary);
-                    if (m1.Type != Command) return;
-                    if (m1.Values.Count != 4) return;
+                    ASN1Message pdu = new ASN1Message(m.Values[Pos].Binary);
+                    if (pdu.Type != Command) return;
+                    if (pdu.Values.Count != 4) return;
                     Pos = 0;
-                    if (m1.Values[Pos].Type != ASN_PDU.INTEGER) return;
+                    if (pdu.Values[Pos].Type != ASN_PDU.INTEGER) return;
                     // The INTEGER text is parsed with Convert.ToInt32, so an id outside the int
                     // range throws.
-                    RequestId = Convert.ToInt32(m1.Values[Pos].Text);
+                    RequestId = Convert.ToInt32(pdu.Values[Pos].Text);
                     Pos = 1;
-                    if (m1.Values[Pos].Type != ASN_PDU.INTEGER) return;
-                    ErrorStatus = Convert.ToInt32(m1.Values[Pos].Text.ToString());
+                    if (pdu.Values[Pos].Type != ASN_PDU.INTEGER) return;
+                    ErrorStatus = Convert.ToInt32(pdu.Values[Pos].Text);
                     Pos = 2;
-                    if (m1.Values[Pos].Type != ASN_PDU.INTEGER) return;
-                    ErrorIndex = Convert.ToInt32(m1.Values[Pos].Text.ToString());
+                    if (pdu.Values[Pos].Type != ASN_PDU.INTEGER) return;
+                    ErrorIndex = Convert.ToInt32(pdu.Values[Pos].Text);
                     Pos = 3;
-                    if (m1.Values[Pos].Type != ASN_PDU.SEQUENCE || m1.Values[Pos].Value.Length == 0) return;
-                    ASN1Message m2 = new ASN1Message(m1.Values[Pos].Binary);
-                    if (m2.Type != ASN_PDU.SEQUENCE) return;
-                    foreach (ASN1Value v in m2.Values)
+                    if (pdu.Values[Pos].Type != ASN_PDU.SEQUENCE || pdu.Values[Pos].Value.Length == 0) return;
+                    ASN1Message bindings = new ASN1Message(pdu.Values[Pos].Binary);
+                    if (bindings.Type != ASN_PDU.SEQUENCE) return;
+                    foreach (ASN1Value v in bindings.Values)
                         if (v.Type == ASN_PDU.SEQUENCE)
                         {
-                            ASN1Message m3 = new ASN1Message(v.Binary);
+                            ASN1Message binding = new ASN1Message(v.Binary);
                             // Bindings that are not a two-element SEQUENCE starting with an OID
                             // are skipped, not reported.
-                            if (m3.Values.Count == 2 && m3.Values[0].Type == ASN_PDU.OBJECT_IDENTIFIER)
+                            if (binding.Values.Count == 2 && binding.Values[0].Type == ASN_PDU.OBJECT_IDENTIFIER)
                             {
                                 SNMPValue s = new SNMPValue();
                                 s.OID.Type = ASN_PDU.OBJECT_IDENTIFIER;
-                                s.OID.Value = m3.Values[0].Value;
-                                s.Value.Type = m3.Values[1].Type;
-                                s.Value.Value = m3.Values[1].Value;
+                                s.OID.Value = binding.Values[0].Value;
+                                s.Value.Type = binding.Values[1].Type;
+                                s.Value.Value = binding.Values[1].Value;
                                 Values.Add(s);
                             }
                         }
@@ -170,21 +170,21 @@ namespace RENSALIN
         {
             get
             {
-                ASN1Message pdu = new ASN1Message();
+                ASN1Message bindings = new ASN1Message();
 
-                pdu.Type = ASN_PDU.SEQUENCE;
+                bindings.Type = ASN_PDU.SEQUENCE;
 
                 foreach (SNMPValue v in Values)
-                    pdu.Values.Add(v.ToASN1Value());
+                    bindings.Values.Add(v.ToASN1Value());
 
-                ASN1Message message1 = new ASN1Message();
-                message1.Type = Command;
+                ASN1Message pdu = new ASN1Message();
+                pdu.Type = Command;
 
-                message1.Values.Add(new ASN1Value(ASN_PDU.INTEGER, RequestId));
-                message1.Values.Add(new ASN1Value(ASN_PDU.INTEGER, ErrorStatus));
-                message1.Values.Add(new ASN1Value(ASN_PDU.INTEGER, ErrorIndex));
+                pdu.Values.Add(new ASN1Value(ASN_PDU.INTEGER, RequestId));
+                pdu.Values.Add(new ASN1Value(ASN_PDU.INTEGER, ErrorStatus));
+                pdu.Values.Add(new ASN1Value(ASN_PDU.INTEGER, ErrorIndex));
 
-                message1.Values.Add(pdu.ToASN1Value());
+                pdu.Values.Add(bindings.ToASN1Value());
 
                 ASN1Message message = new ASN1Message();
                 message.Type = ASN_PDU.SEQUENCE;
@@ -192,11 +192,7 @@ namespace RENSALIN
                 message.Values.Add(new ASN1Value(ASN_PDU.INTEGER, new byte[] { (byte)Version }));
                 message.Values.Add(new ASN1Value(ASN_PDU.OCTET_STRING, CommunityString));
 
-                // This intermediate encoding is never used; only the result after the PDU is
-                // appended is returned.
-                byte[] bytes = message.Binary;
-
-                message.Values.Add(message1.ToASN1Value());
+                message.Values.Add(pdu.ToASN1Value());
 
                 return message.Binary;
 
