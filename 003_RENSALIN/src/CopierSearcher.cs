@@ -32,8 +32,8 @@ namespace RENSALIN
                     IPAddress ip = System.Net.IPAddress.Parse(_iphostentry.AddressList[i].ToString());
                     if (ip.AddressFamily == AddressFamily.InterNetwork)
                     {
-                        // Rebuilds the address from its four bytes so it works as a lookup key
-                        // into adapters.
+                        // Rebuilds the address from its four bytes; it is the lookup key into
+                        // adapters.
                         IPAddress ip2=new IPAddress(new byte[] { ip.GetAddressBytes()[0], ip.GetAddressBytes()[1], ip.GetAddressBytes()[2], ip.GetAddressBytes()[3] });
 
                         // Hosts whose adapter lookup throws are skipped by the empty catch, so
@@ -187,7 +187,7 @@ namespace RENSALIN
             msg.Command = ASN_PDU.SNMP_GetNextRequest;
 
             SNMPValue snmpvalue = new SNMPValue();
-            snmpvalue.OID = new ASN1Value(ASN_PDU.OBJECT_IDENTIFIER, ASN1Value.String2OID("1.3.6.1.2.1.43.10.2.1.4"));
+            snmpvalue.OID = new ASN1Value(ASN_PDU.OBJECT_IDENTIFIER, ASN1Value.String2OID(SNMP_OIDs.OID_prtMarkerLifeCount));
             snmpvalue.Value = new ASN1Value(ASN_PDU.NULL, 0);
 
             msg.Values.Add(snmpvalue);

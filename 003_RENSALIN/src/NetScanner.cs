@@ -148,7 +148,7 @@ namespace RENSALIN
                 if (s1 == null) throw new Exception("Could not create snmp socket");
 
                 SNMPValue snmpV = new SNMPValue();
-                snmpV.OID = new ASN1Value(ASN_PDU.OBJECT_IDENTIFIER, "1.3.6.1.2.1.43.10.2.1.4");    // device attached
+                snmpV.OID = new ASN1Value(ASN_PDU.OBJECT_IDENTIFIER, SNMP_OIDs.OID_prtMarkerLifeCount);    // device attached
                 snmpV.Value = new ASN1Value(ASN_PDU.NULL, 0);
 
                 snmpRandom = new Random().Next(291, 65244);

@@ -34,21 +34,21 @@ namespace RENSALIN {
     /// example the first table row.
     /// </summary>
     private readonly string[] OIDsStart=
-                                        {"1.3.6.1.2.1.43.5.1.1.16" 
-                                        ,"1.3.6.1.2.1.1.1"
-                                        ,"1.3.6.1.2.1.2.2.1.3"
-                                        ,"1.3.6.1.2.1.43.5.1.1.17"
-                                        ,"1.3.6.1.2.1.43.10.2.1.4"
-                                        ,"1.3.6.1.2.1.43.11.1.1.6"
-                                        ,"1.3.6.1.2.1.43.11.1.1.8"
-                                        ,"1.3.6.1.2.1.43.11.1.1.9"
-                                        ,"1.3.6.1.2.1.43.8.2.1.12"
-                                        ,"1.3.6.1.2.1.43.8.2.1.3"
-                                        ,"1.3.6.1.2.1.43.8.2.1.4"
-                                        ,"1.3.6.1.2.1.43.8.2.1.5"
-                                        ,"1.3.6.1.2.1.43.8.2.1.10"
-                                        ,"1.3.6.1.2.1.43.6.1.1.2"
-                                        ,"1.3.6.1.2.1.43.6.1.1.3"
+                                        {SNMP_OIDs.OID_prtGeneralPrinterName 
+                                        ,SNMP_OIDs.OID_sysDescr
+                                        ,SNMP_OIDs.OID_ifType
+                                        ,SNMP_OIDs.OID_prtGeneralSerialNumber
+                                        ,SNMP_OIDs.OID_prtMarkerLifeCount
+                                        ,SNMP_OIDs.OID_prtMarkerSuppliesDescription
+                                        ,SNMP_OIDs.OID_prtMarkerSuppliesMaxCapacity
+                                        ,SNMP_OIDs.OID_prtMarkerSuppliesLevel
+                                        ,SNMP_OIDs.OID_prtInputMediaName
+                                        ,SNMP_OIDs.OID_prtInputDimUnit
+                                        ,SNMP_OIDs.OID_prtInputMediaDimFeedDirDeclared
+                                        ,SNMP_OIDs.OID_prtInputMediaDimXFeedDirDeclared
+                                        ,SNMP_OIDs.OID_prtInputCurrentLevel
+                                        ,SNMP_OIDs.OID_prtCoverDescription
+                                        ,SNMP_OIDs.OID_prtCoverState
                                         };
 
     private int			_iReqID=0;
@@ -103,7 +103,7 @@ namespace RENSALIN {
 
     public string SerialNo { get {
     //------------------------------------------------------------
-      OID_RequestData o=_l["1.3.6.1.2.1.43.5.1.1.17"];
+      OID_RequestData o=_l[SNMP_OIDs.OID_prtGeneralSerialNumber];
       // Value is read without a null check; an entry only matches here once answered, and then
       // Value is set unless an error index stopped it.
       if (o!=null && o.Value.Text.Trim().Length!=0) return o.Value.Text;
@@ -114,8 +114,8 @@ namespace RENSALIN {
     //------------------------------------------------------------
       string model="";
       string addinfo="";
-      OID_RequestData o1=_l["1.3.6.1.2.1.43.5.1.1.16"];
-      OID_RequestData o2=_l["1.3.6.1.2.1.1.1"];
+      OID_RequestData o1=_l[SNMP_OIDs.OID_prtGeneralPrinterName];
+      OID_RequestData o2=_l[SNMP_OIDs.OID_sysDescr];
       if (o1!=null) model=o1.Value.Text;
       if (o2!=null) addinfo=o2.Value.Text;
       // The description OID is used when the model text is shorter than 6 characters or does not
@@ -133,7 +133,7 @@ namespace RENSALIN {
     }}
     public string MAC { get {
     //------------------------------------------------------------
-      OID_RequestData o=_l["1.3.6.1.2.1.2.2.1.6"];
+      OID_RequestData o=_l[SNMP_OIDs.OID_ifPhysAddress];
       if (o!=null) return o.Value.Text; 
       else return "NoMac";
     }}
@@ -173,8 +173,8 @@ namespace RENSALIN {
     private void _SendPing ( object pingdata ) {
       try {
         using (Ping p = new Ping()) {
-          // Runs on a background thread; a 30 s timeout keeps a slow reply from blocking the
-          // caller.
+          // Runs on a background thread (SendPing), so the caller does not wait; the ping itself
+          // waits up to 30 s for a reply.
           PingReply r=p.Send ( (pingdata as PingData).IP, 30000 );
           if (r.Status!=IPStatus.Success) {
             if (_isonline) { _isonline=false; DoOfflineEvent(); }
@@ -263,15 +263,14 @@ namespace RENSALIN {
     private void ChkRec_Consumables ( OID_RequestsCollection recData ) 
     //------------------------------------------------------------
     {
-      var o=recData["1.3.6.1.2.1.2.1"]; 
     }
     private void ChkRec_General ( OID_RequestsCollection recData )
     {
       OID_RequestData o1;
-      o1=_l["1.3.6.1.2.1.2.2.1.3"]; 
+      o1=_l[SNMP_OIDs.OID_ifType]; 
       if (o1!=null) { 
         o1.Value.ToInteger(); 
-        o1=recData["1.3.6.1.2.1.2.2.1.3"]; 
+        o1=recData[SNMP_OIDs.OID_ifType]; 
         // The MAC OID is only added for Ethernet-like or token ring interface types listed here.
         if (o1!=null && 
           Tools.IsIn(
@@ -283,10 +282,10 @@ namespace RENSALIN {
                                       69,     //fastEtherFX(69),
                                       117     //gigabitEthernet(117)
                                     }
-          )) _l.Add("1.3.6.1.2.1.2.2.1.6",true);
+          )) _l.Add(SNMP_OIDs.OID_ifPhysAddress,true);
       }
-      OID_RequestData o2=recData["1.3.6.1.2.1.2.2.1.6"]; o1=o2;
-      if (o2!=null && o1.OID_Answered.StartsWith("1.3.6.1.2.1.2.2.1.6")) {
+      OID_RequestData o2=recData[SNMP_OIDs.OID_ifPhysAddress]; o1=o2;
+      if (o2!=null && o1.OID_Answered.StartsWith(SNMP_OIDs.OID_ifPhysAddress)) {
         for (Int32 i=0; i<recData.Count; i++) {
           // The trailing dot restricts this to instance OIDs of the MAC column.
           if (recData[i].OID_Answered.StartsWith("1.3.6.1.2.1.2.2.1.6.")) {
