@@ -154,7 +154,7 @@ namespace RENSALIN
 			{
 				rep.address=t;
 				rep.recipClass=MAPI_TO;
-				Marshal.StructureToPtr(rep,(IntPtr)ptr,false);
+				Marshal.StructureToPtr(rep,ptr,false);
 				ptr+=size;
 			}
 
@@ -162,7 +162,7 @@ namespace RENSALIN
 			{
 				rep.address=c;
 				rep.recipClass=MAPI_CC;
-				Marshal.StructureToPtr(rep,(IntPtr)ptr,false);
+				Marshal.StructureToPtr(rep,ptr,false);
 				ptr+=size;
 			}
 
@@ -170,7 +170,7 @@ namespace RENSALIN
 			{
 				rep.address=b;
 				rep.recipClass=MAPI_BCC;
-				Marshal.StructureToPtr(rep,(IntPtr)ptr,false);
+				Marshal.StructureToPtr(rep,ptr,false);
 				ptr+=size;
 			}
 
@@ -192,15 +192,15 @@ namespace RENSALIN
 				file.path=f;
                 file.name = System.IO.Path.GetFileName(f);
 				file.position=-1;
-				Marshal.StructureToPtr(file,(IntPtr)ptr,false);
+				Marshal.StructureToPtr(file,ptr,false);
 				ptr+=size;
 			}
 			msg.files=(count==0?IntPtr.Zero:fileIntPtr);
 			msg.fileCount=count;
 
 			// ASSUMING SIMPLE MAPI ERRORS ARE ONLY CRITICAL
-            int error = MAPISendMail(new IntPtr(0), new IntPtr(0), msg, 0x1 | 0x8, 0);
-            if (error != 0 && error != 1)
+            int error = MAPISendMail(new IntPtr(0), new IntPtr(0), msg, MAPI_LOGON_UI | MAPI_DIALOG, 0);
+            if (error != SUCCESS_SUCCESS && error != MAPI_E_USER_ABORT)
 				
 				System.Windows.Forms.MessageBox.Show(@"Fehler beim Versenden der eMail");
 

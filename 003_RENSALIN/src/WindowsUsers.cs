@@ -111,8 +111,7 @@ namespace RENSALIN
 
         public static IntPtr OpenServer(String Name)
         {
-            IntPtr server = WTSOpenServer(Name);
-            return server;
+            return WTSOpenServer(Name);
         }
 
         public static void CloseServer(IntPtr ServerHandle)
@@ -149,7 +148,7 @@ namespace RENSALIN
                 {
                     for (int i = 0; i < count; i++)
                     {
-                        WTS_SESSION_INFO si = (WTS_SESSION_INFO)Marshal.PtrToStructure((System.IntPtr)current, typeof(WTS_SESSION_INFO));
+                        WTS_SESSION_INFO si = (WTS_SESSION_INFO)Marshal.PtrToStructure(current, typeof(WTS_SESSION_INFO));
                         current += dataSize;
                         // A failed query gives null; each query buffer is freed after reading.
                         bool userOk = WTSQuerySessionInformation(server, si.SessionID, WTS_INFO_CLASS.WTSUserName, out buffer, out bytes);
@@ -213,9 +212,8 @@ namespace RENSALIN
         /// </summary>
         public static void LogoffUser(string username)
         {
-            List<int> sessionID = new List<int>();
+            List<int> sessionIDs = new List<int>();
 
-            ConnectionOptions options = new ConnectionOptions();
             string scopePath = Environment.MachineName;
 
             ManagementScope scope = new ManagementScope(@"\\" + scopePath + @"\root\cimv2");
@@ -230,7 +228,7 @@ namespace RENSALIN
                 {
                     if (procObj["Name"].ToString() == "explorer.exe")
                     {
-                        sessionID.Add(Convert.ToInt32(procObj["SessionId"]));
+                        sessionIDs.Add(Convert.ToInt32(procObj["SessionId"]));
                     }
                 }
             }
@@ -240,11 +238,10 @@ namespace RENSALIN
             try
             {
                 uint bytes = 0;
-                IntPtr domain = IntPtr.Zero;
                 string user_name = string.Empty;
 
 
-                foreach (int session in sessionID)
+                foreach (int session in sessionIDs)
                 {
                     // A failed query is skipped; each buffer is freed after reading.
                     if (!WTSQuerySessionInformation(server, session, WTS_INFO_CLASS.WTSUserName, out buffer, out bytes)) continue;
