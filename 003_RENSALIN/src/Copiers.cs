@@ -82,7 +82,6 @@ namespace RENSALIN
             {
                 prices = new PriceListsCollection();
                 prices.LoadFromFile(ConfigDir + "Renroren.xml");
-                uint i = (uint) prices.PriceLists.Count;
             }
             else
             {
@@ -91,14 +90,14 @@ namespace RENSALIN
                 if (prices["Default"].Prices.Count == 0) prices["Default"].Add(1, 0.05M);
                 else prices["Default"].Prices[0].copy_sw_a4 = 0.05M;
             }
-            MaxCopiersPerPage = (uint)Convert.ToUInt32("0"+ini.GetIniValue("Renroren", "CopiersPerPage"));
+            MaxCopiersPerPage = Convert.ToUInt32("0"+ini.GetIniValue("Renroren", "CopiersPerPage"));
             if (MaxCopiersPerPage < 2) MaxCopiersPerPage = 10;
             try
             {
                 DongleIP = Tools.ParseIP(ini.GetIniValue("Renroren", "Dongle-IP"));
             }
             catch { DongleIP = new IPAddress(0); }
-            Interval = (uint)Convert.ToUInt32("0" + ini.GetIniValue("Renroren", "Interval"));
+            Interval = Convert.ToUInt32("0" + ini.GetIniValue("Renroren", "Interval"));
             if (Interval < 40) Interval = 100;
             MaximizedStart = ini.GetIniBool("Renroren", "MaximizedStart", false);
 

@@ -230,9 +230,8 @@ namespace RENSALIN
         }
         public bool CheckTable(string tablename, string[] columns)
         {
-            DataTable dt = new DataTable();
             List<string> existingcolumns = new List<string>();
-            string commandsting = "SELECT * from '" + tablename + "' WHERE id=99999999 LIMIT 0;";
+            string commandstring = "SELECT * from '" + tablename + "' WHERE id=99999999 LIMIT 0;";
             switch (_dbType)
             {
                 case DataBaseType.SQLite:
@@ -244,7 +243,7 @@ namespace RENSALIN
                         conn = new SQLiteConnection(GetConnectionString());
                         conn.Open();
                         cmd = new SQLiteCommand(conn);
-                        cmd.CommandText = commandsting;
+                        cmd.CommandText = commandstring;
                         rdr = cmd.ExecuteReader();
                         for (int i = 0; i < rdr.FieldCount; i++)
                         {
@@ -395,7 +394,7 @@ namespace RENSALIN
                         string typ;
                         for (int i = 0; i < rdr.FieldCount; i++)
                         {
-                            value = Convert.ToString(rdr.GetName(i));
+                            value = rdr.GetName(i);
                             try
                             {
                                 typ = rdr.GetDataTypeName(i).Split('(')[0].ToLower();
@@ -444,7 +443,7 @@ namespace RENSALIN
                             {
                                 try
                                 {
-                                    spalte_name = Convert.ToString(rdr.GetName(i));
+                                    spalte_name = rdr.GetName(i);
                                 }
                                 catch
                                 {

@@ -474,9 +474,9 @@ namespace RENSALIN
         private void GetCounterDataSet(int CopierNo, CounterTypes CounterType)
         {
             Check_n_Create_Table(cntTable);            
-            string C = GetCounterTypeConditions(CounterType);
-            AddCondition(ref C, COPIER + "=" + CopierNo.ToString(), "AND");                       
-            GetDataSet(cntTable, C);
+            string conds = GetCounterTypeConditions(CounterType);
+            AddCondition(ref conds, COPIER + "=" + CopierNo.ToString(), "AND");                       
+            GetDataSet(cntTable, conds);
         }
         
         /// <summary>
@@ -709,7 +709,6 @@ namespace RENSALIN
         /// </summary>
         public bool ResetCounter(int CopierNo, CounterTypes Type)
         {
-            Counters cnt = new Counters();                                 
             GetCounterDataSet(CopierNo, Type);
 
             if (ds == null)
@@ -730,8 +729,7 @@ namespace RENSALIN
             {                
                 string conds = GetCounterTypeConditions(Type);
                 AddCondition(ref conds, COPIER + "=" + CopierNo.ToString(), "AND");
-                bool res = SQL_DoCommand(GetUpdateString(cntTable, conds, Values));
-                return res;
+                return SQL_DoCommand(GetUpdateString(cntTable, conds, Values));
             }
         }
     }
