@@ -9,10 +9,10 @@ using System.Windows.Forms;
 namespace RENSALIN 
 {
 	/// <summary>
-    /// Die Klasse erstellt einen UDP-Socket, welcher sich an einen zufälligen Port bindet (zwischen 60970
+    /// Die Klasse erstellt einen UDP-Socket, welcher sich an den ersten freien Port bindet (zwischen 60970
     /// und 61183, wie bei LPR/LPD).
     /// Dieses Socket soll zur asynchronen Kommunikation mit den LPD-Programmen von SRWIN--Basierten Recodnern verwendet
-    /// werden, da SMNP-Anfragen offenbar wegen zu kurzer Antwortzeiten der Geräte viel zu oft fehlschlagen
+    /// werden, da SNMP-Anfragen offenbar wegen zu kurzer Antwortzeiten der Geräte viel zu oft fehlschlagen
 	/// </summary>
 	public class udpSocket
 	{
@@ -41,7 +41,7 @@ namespace RENSALIN
         /// </summary>
         private System.Threading.Mutex m = new System.Threading.Mutex();
         /// <summary>
-        /// Konstruktor zur Erstellung eines Sockets an zufälligem Port im Bereich 60970 bis 61183
+        /// Konstruktor zur Erstellung eines Sockets am ersten freien Port im Bereich 60970 bis 61183
         /// </summary>
 		public udpSocket()
 		{
@@ -142,8 +142,9 @@ namespace RENSALIN
             EndPoint remEnd = new IPEndPoint(IPAddress.Any, 0);
             try
             {
-                // The byte count is discarded, so handlers see the whole 4096-byte buffer,
-                // including bytes left from earlier packets.
+                // The byte count is discarded; udpEventArgs copies as many bytes of the shared
+                // buffer as packetData.buffer holds, so a shorter datagram is followed by bytes
+                // left from earlier packets.
                 _s.EndReceiveFrom(ar, ref remEnd);
 
                 bool ownpacket = false;
@@ -219,28 +220,28 @@ namespace RENSALIN
                 {
                     // A reply matches a pending request with the same IP and command; then,
                     // depending on the command, the first 1 to 5 data bytes must also match.
-                    if (e.packetData.GetCommand() == (packet as udpBuffer).GetCommand())
+                    if (e.packetData.GetCommand() == packet.GetCommand())
                     {
                         if (!packet.GotAnswer)
                         {
-                            (packet as udpBuffer).DecodePacket();
+                            packet.DecodePacket();
                             // The reply is decoded with the request's SiteCode; only if that
                             // succeeds is it compared.
-                            if (e.packetData.DecodePacket((packet as udpBuffer).SiteCode))
+                            if (e.packetData.DecodePacket(packet.SiteCode))
                             {
                                 bool gotAnswer = false;
-                                switch ((packet as udpBuffer).GetCommand())
+                                switch (packet.GetCommand())
                                 {
                                     case 0x1001:
                                     case 0x1041:
                                     case 0x1101:
                                     case 0x1140:
-                                        if ((packet as udpBuffer).DataLength == 0)
+                                        if (packet.DataLength == 0)
                                         {
                                             gotAnswer = true;
                                             break;
                                         }
-                                        if (e.packetData.GetData(0, 1) != (packet as udpBuffer).GetData(0, 1))
+                                        if (e.packetData.GetData(0, 1) != packet.GetData(0, 1))
                                             break;
                                         gotAnswer = true;
                                         break;
@@ -248,7 +249,7 @@ namespace RENSALIN
                                     case 0x1120:
                                     case 0x4000:
                                     case 0x4010:
-                                        if (e.packetData.GetData(0, 1) != (packet as udpBuffer).GetData(0, 1))
+                                        if (e.packetData.GetData(0, 1) != packet.GetData(0, 1))
                                             break;
                                         gotAnswer = true;
                                         break;
@@ -262,19 +263,19 @@ namespace RENSALIN
                                     case 0x1381:
                                     case 0x13C1:
                                     case 0x13C2:
-                                        if (e.packetData.GetData(0, 2) != (packet as udpBuffer).GetData(0, 2))
+                                        if (e.packetData.GetData(0, 2) != packet.GetData(0, 2))
                                             break;
                                         gotAnswer = true;
                                         break;
 
                                     case 0x12C1:
-                                        if (e.packetData.GetData(0, 3) != (packet as udpBuffer).GetData(0, 3))
+                                        if (e.packetData.GetData(0, 3) != packet.GetData(0, 3))
                                             break;
                                         gotAnswer = true;
                                         break;
 
                                     case 0xE081:
-                                        if (e.packetData.GetData(0, 4) != (packet as udpBuffer).GetData(0, 4))
+                                        if (e.packetData.GetData(0, 4) != packet.GetData(0, 4))
                                             break;
                                         gotAnswer = true;
                                         break;
@@ -286,9 +287,9 @@ namespace RENSALIN
                                     case 0xE023:
                                         // The first five data bytes must all match.
                                         gotAnswer = true;
-                                        for (uint j = (packet as udpBuffer).DataStart; j <= (packet as udpBuffer).DataStart + 4; j++)
+                                        for (uint j = packet.DataStart; j <= packet.DataStart + 4; j++)
                                         {
-                                            if (e.packetData.buffer[j] != (packet as udpBuffer).buffer[j])
+                                            if (e.packetData.buffer[j] != packet.buffer[j])
                                                 gotAnswer = false;
                                         }
                                         break;
@@ -307,11 +308,11 @@ namespace RENSALIN
                                 {
                                     try
                                     {
-                                        lock (ubufs) ubufs.Remove(packet as udpBuffer);
+                                        lock (ubufs) ubufs.Remove(packet);
                                     }
                                     catch { }
-                                    (packet as udpBuffer).buffer = e.packetData.buffer.Clone() as byte[];
-                                    (packet as udpBuffer).GotAnswer = true;
+                                    packet.buffer = e.packetData.buffer.Clone() as byte[];
+                                    packet.GotAnswer = true;
                                 }
                             }
                         }
@@ -320,7 +321,7 @@ namespace RENSALIN
             }
         }
 
-        // Overloads von SendPacket - ip muss nicht unbedingt mit angegeben werden, da es im legacypacket steht
+        // Overloads von SendPacket - ip muss nicht unbedingt mit angegeben werden, da es in packet.ip steht
         public bool SendPacket(udpBuffer packet)
         {
             return this.SendPacket(packet.ip, packet);
