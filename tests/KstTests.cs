@@ -16,7 +16,7 @@ namespace Tests
             TestUtil.Write(dir, "x.csv", "1;Y;Y;nl;1;1;1\n");
 
             Devices devices = new Devices();
-            devices.SearchKstSticks2(dir);
+            devices.SearchKstSticks(dir);
             Assert.Single(devices.Items);
             Device d = devices[(ushort)12];
             Assert.Null(d.IP);

@@ -169,9 +169,9 @@ namespace RENSALIN
         private string _MAC = null;
 
         [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private ushort _uiDevNo = 65535;
+        private ushort _uiDevNo = defaultDevNo;
         [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private ushort _uiSC = 65535;
+        private ushort _uiSC = defaultSiteCode;
 
         /// <summary>
         /// Marks a cost centre without a limit. It is used both for "nl" in import files and for
@@ -209,9 +209,9 @@ namespace RENSALIN
         private const byte defaultProtocolVersion = 255;
 
         [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private byte _decPos = 255;
+        private byte _decPos = defaultDecimalPositions;
         [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private byte _ProtoVrs = 255;
+        private byte _ProtoVrs = defaultProtocolVersion;
 
         public string device_id = GetID();
 
@@ -385,27 +385,27 @@ namespace RENSALIN
                 {
                     // The site code is asked for first because every later request, authentication
                     // included, is sent with it.
-                    _s.SendPacket(new udpBuffer(IP, udpCommand.READ, (byte)18, (byte)0));
+                    _s.SendPacket(new udpBuffer(IP, udpCommand.READ, 18, 0));
                     return true;
                 }
                 if (_uiDevNo == defaultDevNo)
                 {
-                    _s.SendPacket(new udpBuffer(IP, udpCommand.READ, (byte)0, (byte)16));
+                    _s.SendPacket(new udpBuffer(IP, udpCommand.READ, 0, 16));
                     return true;
                 }
                 if (_name == null || _name.Trim().Length == 0)
                 {
-                    _s.SendPacket(new udpBuffer(IP, udpCommand.READ, (byte)0, (byte)1));
+                    _s.SendPacket(new udpBuffer(IP, udpCommand.READ, 0, 1));
                     return true;
                 }
                 if (_MAC == null || _MAC.Trim().Length == 0)
                 {
-                    _s.SendPacket(new udpBuffer(IP, udpCommand.READ, (byte)0, (byte)2));
+                    _s.SendPacket(new udpBuffer(IP, udpCommand.READ, 0, 2));
                     return true;
                 }
                 if (_swVersion == null || _swVersion.Trim().Length == 0)
                 {
-                    _s.SendPacket(new udpBuffer(IP, udpCommand.READ, (byte)0, (byte)3));
+                    _s.SendPacket(new udpBuffer(IP, udpCommand.READ, 0, 3));
                     return true;
                 }
                 // Both fields start at 255 and are set only by a successful authentication, so
@@ -619,7 +619,7 @@ namespace RENSALIN
 
 
         /// <summary>
-        /// Charges amounts from cardinfo object in the card
+        /// Returns the value the card would have after charging sub_value; the card is not changed
         /// </summary>
         /// <param name="cardinfo">cardinfo object</param>
         public decimal TestCharge(udpCommunication.CardInfo cardinfo, decimal sub_value)
@@ -628,7 +628,7 @@ namespace RENSALIN
         }
 
         /// <summary>
-        /// Charges amount from cardinfo object in the card
+        /// Returns the value the card would have after charging sub_value; the card is not changed
         /// </summary>
         /// <param name="cardinfo">cardinfo object</param>
         public decimal TestCharge(ushort SiteCode, udpCommunication.CardInfo cardinfo, decimal sub_value)
@@ -672,7 +672,7 @@ namespace RENSALIN
             // the one-based device no. The DeviceNo setter throws if the value falls outside 1 to
             // 1023.
             if (IP == null) return 0;
-            udpBuffer buffer = new udpBuffer(IP, udpCommand.READ, (byte)0, (byte)16);
+            udpBuffer buffer = new udpBuffer(IP, udpCommand.READ, 0, 16);
             if (_s.DoPacket(IP, 60970, ref buffer))
             {
                 if (buffer.DataLength > 0)
@@ -776,7 +776,7 @@ namespace RENSALIN
                 if (_s == null) return;
                 // The device no is read first so DeviceNo is current before the table is fetched.
                 // If there is no answer, the device is reported as not responding.
-                udpBuffer buffer = new udpBuffer(IP, udpCommand.READ, (byte)0, (byte)16);
+                udpBuffer buffer = new udpBuffer(IP, udpCommand.READ, 0, 16);
                 _s.DoPacket(IP, 60970, ref buffer);
                 if (buffer.GotAnswer)
                 {
@@ -786,7 +786,7 @@ namespace RENSALIN
                     }
                     buffer.DataLength = 0;
                     buffer.SetData("");
-                    buffer.SetCommand(udpCommand.READ, (byte)19, (byte)0);
+                    buffer.SetCommand(udpCommand.READ, 19, 0);
                     _s.DoPacket(IP, 60970, ref buffer);
                     if (buffer.DataLength > 0)
                     {
@@ -803,7 +803,7 @@ namespace RENSALIN
                             {
                                 buffer.DataLength = 2;
                                 buffer.SetData(0, (byte)cnt);
-                                buffer.SetCommand(udpCommand.READ, (byte)19, (byte)65);
+                                buffer.SetCommand(udpCommand.READ, 19, 65);
                                 _s.DoPacket(IP, 60970, ref buffer);
                                 grpvalues[cnt] = (ushort)(buffer.GetData(2, 2) * 10);
                                 if (progressHandler != null)
@@ -817,7 +817,7 @@ namespace RENSALIN
                                 KSTs.KST_Enabled = true;
                                 buffer.DataLength = 2;
                                 buffer.SetData(0, cnt);
-                                buffer.SetCommand(udpCommand.READ, (byte)19, (byte)1);
+                                buffer.SetCommand(udpCommand.READ, 19, 1);
                                 _s.DoPacket(IP, 60970, ref buffer);
                                 if (buffer.DataLength > 0)
                                 {

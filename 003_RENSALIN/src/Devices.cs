@@ -201,7 +201,7 @@ namespace RENSALIN
         /// <summary>
         /// Ermittelt alle im Pfad stPath vorhandenen KST-Dateien.
         /// </summary>
-        public void SearchKstSticks2(string stPath)
+        public void SearchKstSticks(string stPath)
         {
             string[] f = Directory.GetFiles(stPath + "\\", "*.csv");
             foreach (string sFile in f)

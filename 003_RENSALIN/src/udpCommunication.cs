@@ -404,9 +404,7 @@ namespace RENSALIN
             if (b.DataLength != 2)
                 return false;
 
-            string responsestring = b.GetDataString(0x00);
-
-            return responsestring.Equals("OK");
+            return b.GetDataString(0x00).Equals("OK");
         }
 
         public CardErrorInfo GetCardErrorInfo(IPAddress ip)

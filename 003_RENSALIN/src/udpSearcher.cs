@@ -145,7 +145,7 @@ namespace RENSALIN
 		protected void SendRequest ( IPAddress ip )
 		//------------------------------------------------------------
 		{
-			udpBuffer b=new udpBuffer (ip, udpCommand.READ, (byte)0, 1);
+			udpBuffer b=new udpBuffer (ip, udpCommand.READ, 0, 1);
 			s.SendPacket(b);
 		}
 
